@@ -307,8 +307,8 @@ public sealed class AutoMonitorService
                                 verifications.Add(PotionStatusMatcher.Find(pixels, regionWidth, regionHeight, item.Pixels, item.Width, item.Height, quality, token, item.ActivePixels));
                             else
                             {
-                                var template = MaskedMatcher.Find(pixels, regionWidth, regionHeight, item.Pixels, item.Width, item.Height, item.Mask, lowDetail: 56, token);
-                                var contour = ContourMatcher.Find(pixels, regionWidth, regionHeight, item.Pixels, item.Width, item.Height, lowDetail: 56, token);
+                                var template = MaskedMatcher.Find(pixels, regionWidth, regionHeight, item.Pixels, item.Width, item.Height, item.Mask, nominal: 56, token);
+                                var contour = ContourMatcher.Find(pixels, regionWidth, regionHeight, item.Pixels, item.Width, item.Height, nominal: 56, token);
                                 verifications.Add(BuffVerification.Evaluate(template, contour, quality));
                             }
                         }

@@ -120,7 +120,7 @@ public class BuffSettingsWindow : Window
             // Content.
             if (SkillLettering.TryGetValue(b.Name, out var letter)) SettingsSkin.Lettering(choice, letter);
             choices.Add(choice);
-            (b.IsItem ? items : skills).Children.Add(choice);
+            (b.IsItem ? (Panel)items : skills).Children.Add(choice);
         }
         // The last item loses its bottom spacing, matching the row-height formula in ChoiceGroup.
         if (items.Children.Count > 0) ((FrameworkElement)items.Children[items.Children.Count - 1]).Margin = new(0);

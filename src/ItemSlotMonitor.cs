@@ -6,10 +6,6 @@ using System.Windows.Media.Imaging;
 namespace LineageStatusMonitor;
 
 /// <summary>
-/// 單一格的讀取結果：未知、空白或放著物品。
-/// </summary>
-public enum SlotReading { Unknown, Empty, Present }
-/// <summary>
 /// Arms after two consecutive Present readings, then reports once after three consecutive Empty
 /// readings. Unknown resets the counters but not the armed flag.
 /// </summary>

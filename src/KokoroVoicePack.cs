@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Speech.Synthesis;

@@ -572,7 +572,7 @@ public class MainWindow : Window
     }
 
     public void ShowMonitorPage() => Navigate(MainTab.Monitor, null);
-    public void Navigate(MainTab tab, string query)
+    public void Navigate(MainTab tab, string query = null)
     {
         if (tab == MainTab.Monitor) { ShowPage(monitorPage); return; }
         var feature = FeatureRegistry.For(tab);
@@ -1143,7 +1143,7 @@ public class MainWindow : Window
                 OperatingSystem = Environment.OSVersion.VersionString,
                 Roles = cards.Select(card => card.Monitor.History.Snapshot()).ToArray()
             };
-        }, category, renderMockupMode ? new ReportSubmitter() : null);
+        }, category, renderMockupMode ? new ReportSubmitter(null) : null);
     }
     /// <summary>
     /// The speech engine is reconfigured only after the new voice settings are saved. On failure
@@ -1617,7 +1617,7 @@ public class MainWindow : Window
         dialog.Content = TargetPickerTheme.Frame(content);
         var note = new TextBlock { Text = "只列出可見視窗；同名視窗請用 PID 區分。", FontSize = 22, FontFamily = SettingsSkin.Heading, Foreground = Skin.Brush("#F1E2BE"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 16) };
         content.Children.Add(note);
-        Func<object> source = () => TargetWindowPreference.Order(renderMockupMode
+        Func<IEnumerable<TargetWindow>> source = () => TargetWindowPreference.Order(renderMockupMode
             ? new[] { cards[0].Target, cards[1].Target }.Where(t => t is not null)
             : Windows.List(), cards[index].Profile.ProcessName);
         var list = TargetPickerTheme.List(source());

@@ -174,7 +174,7 @@ public static class MockupRenderer
         }
         else if (pageName.StartsWith("settings"))
         {
-            var main = new MainWindow(MainWindow.MockupSettings(), preview: true);
+            var main = new MainWindow(MainWindow.MockupSettings(), renderMockup: true);
             var settings = main.CreateRoleSettings(0, previewSkillCount);
             if (settingsPage.StartsWith("settings-system") || settingsPage.StartsWith("settings-items"))
                 SelectSettingsTab((DependencyObject)settings.Content!, settingsPage.StartsWith("settings-system") ? 1 : 2);
@@ -208,7 +208,7 @@ public static class MockupRenderer
                     monitorSettings.Characters[i].WindowTitle = "";
                     monitorSettings.Characters[i].ProcessName = "";
                 }
-            var main = new MainWindow(monitorSettings, preview: true);
+            var main = new MainWindow(monitorSettings, renderMockup: true);
             element = (FrameworkElement)main.Content!;
         }
         else if (pageName == "craft")
@@ -284,7 +284,7 @@ public static class MockupRenderer
             System.Globalization.CultureInfo.InvariantCulture, out scale) || scale is < .3 or > 1)))
             throw new ArgumentException("更新介面預覽格式：update:newer@0.75（0.3～1）。");
 
-        var window = new MainWindow(MainWindow.MockupSettings(), preview: true);
+        var window = new MainWindow(MainWindow.MockupSettings(), renderMockup: true);
         window.ApplyUpdateResultForPreview(PreviewStatus(parts[0]));
         window.OpenUpdatePanel();
 
@@ -412,7 +412,7 @@ public static class MockupRenderer
             if (dimensions.Length != 2 || !double.TryParse(dimensions[0], out width) || !double.TryParse(dimensions[1], out height) || width is < 400 or > 2400 || height is < 300 or > 1800)
                 throw new ArgumentException("導覽預覽尺寸超出範圍。");
         }
-        var window = new MainWindow(MainWindow.MockupSettings(), preview: true);
+        var window = new MainWindow(MainWindow.MockupSettings(), renderMockup: true);
         var content = (FrameworkElement)window.Content!;
         window.Content = null;
         var panel = new Border { Background = Brushes.Black, Child = content, Width = width, Height = height };
@@ -420,8 +420,8 @@ public static class MockupRenderer
         // name other than "drop" or "craft" falls back to the monitor tab.
         foreach (string target in parts[0].Split(','))
         {
-            window.Navigate(target == "drop" ? MainTab.Drop :
-                target == "craft" ? MainTab.Craft :
+            window.Navigate(target == "drop" ? MainTab.DropSearch :
+                target == "craft" ? MainTab.Crafting :
                 MainTab.Monitor, null);
             panel.Measure(new Size(width, height)); panel.Arrange(new Rect(0, 0, width, height)); panel.UpdateLayout();
         }
@@ -504,7 +504,7 @@ public static class MockupRenderer
         string[] stepParts = parts[0].Split("-step", StringSplitOptions.None);
         // "help-3-step2" becomes chapter "help-3" and helpStep 1; steps are 1-based in the spec.
         if (stepParts.Length == 2 && stepParts[0].StartsWith("help-")) { helpStep = int.Parse(stepParts[1]) - 1; parts[0] = stepParts[0]; }
-        var main = new MainWindow(MainWindow.MockupSettings(), preview: true);
+        var main = new MainWindow(MainWindow.MockupSettings(), renderMockup: true);
         UserGuideWindow CreateGuide()
         {
             var guide = new UserGuideWindow(main);

@@ -221,7 +221,7 @@ public static class SettingsSkin
     }
 
     /// <summary>Use measured T13 glyphs, but scale their document glyphs with the card.</summary>
-    public static AdaptiveLettering Adaptive(string name, string text, double x, double y, double size, Brush fill, double lineHeight) => new(name, text, size, fill, lineHeight) { Margin = new(x, y, 0, 0) };
+    public static AdaptiveLettering Adaptive(string name, string text, double x, double y, double size, Brush fill, double lineHeight = 0) => new(name, text, size, fill, lineHeight) { Margin = new(x, y, 0, 0) };
 
     /// <summary>
     /// The margin places the crop relative to the card origin. The left padding is the space

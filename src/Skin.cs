@@ -60,7 +60,7 @@ namespace LineageStatusMonitor
         /// Renders the single physical frame and page controls from the frozen
         /// v10.0 layout.
         /// </summary>
-        public static Canvas CanvasFor(string pageName, bool includeExamples)
+        public static Canvas CanvasFor(string pageName, bool includeExamples = false)
         {
             SkinPage page = Layout.Page(pageName);
             var canvas = new Canvas();
@@ -337,7 +337,7 @@ namespace LineageStatusMonitor
             return (System.Windows.Media.Brush)new BrushConverter().ConvertFromString(html ?? "#FFFFFF");
         }
         public static Size MeasureText(string value,int glyphH,bool bold){var m=new FormattedText(value??"",System.Globalization.CultureInfo.GetCultureInfo("zh-TW"),FlowDirection.LeftToRight,new Typeface(new FontFamily("Microsoft JhengHei UI"),FontStyles.Normal,bold?FontWeights.Bold:FontWeights.Normal,FontStretches.Normal),FontSizeForGlyph(glyphH,bold),Brushes.White,1.0);return new Size(m.WidthIncludingTrailingWhitespace,m.Height);}
-        public static double FontSizeForGlyph(int glyphH,bool bold){string key=glyphH+":"+(bold?"b":"n");double cached;if(fontSizes.TryGetValue(key,out cached))return cached;
+        public static double FontSizeForGlyph(int glyphH,bool bold = false){string key=glyphH+":"+(bold?"b":"n");double cached;if(fontSizes.TryGetValue(key,out cached))return cached;
             // Solve the visible glyph height of the reference character to glyphH.
             // The em box is only the layout envelope.
             double low=6,high=48;for(int i=0;i<18;i++){double mid=(low+high)/2;var g=GlyphBounds(mid,bold);if(g.Height>glyphH)high=mid;else low=mid;}

@@ -228,7 +228,7 @@ public static class UnifiedTheme
             const int sy = 4;
             const int sh = 49;
             var sourcePath = Skin.UiPath("unified-buttons.png");
-            var source = UiPalette.Soften(ButtonArtwork.TransparentExterior(new CroppedBitmap(UiPalette.LoadOriginal(sourcePath, keepExternal: true), new Int32Rect(sx, sy, sw, sh)), true, true), sourcePath);
+            var source = UiPalette.Soften(ButtonArtwork.TransparentExterior(new CroppedBitmap(UiPalette.LoadOriginal(sourcePath, true), new Int32Rect(sx, sy, sw, sh)), true, true), sourcePath);
             // Nine-slice with 10 px side columns and 6 px top and bottom rows. For primary art (sw
             // 174, sh 49): dx {0,10,164}, hs {10,154,10}, vs {6,37,6}.
             int[] dx = { 0, 10, sw - 10 };
