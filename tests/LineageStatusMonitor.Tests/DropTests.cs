@@ -37,6 +37,8 @@ public class DropTests
             Assert.True(ItemDetailCatalog.TryItem(item.Id, out var detail));
             Assert.Equal(item.Name, detail.GetProperty("name").GetString());
             Assert.True(File.Exists(Path.Combine(Shipped, detail.GetProperty("icon").GetString())));
+            // The popup reads ldam whenever sdam is there.
+            Assert.True(!detail.TryGetProperty("sdam", out _) || detail.TryGetProperty("ldam", out _));
         }
         var books = db.AllItems.Where(i => ItemDetailCatalog.TryItem(i.Id, out var d) && d.TryGetProperty("spell", out var s)
             && ItemDetailCatalog.TrySpell(s.GetProperty("id").GetInt32(), out _)).ToArray();
