@@ -115,6 +115,8 @@ public static class RecipeResolver
         Action<string, long, bool, List<string>>? record = null,
         ExpansionTrace? trace = null)
     {
+        // Tracked by enchant key, so an upgrade (+1 X made from plain X) is not taken for a loop.
+        itemId = CraftingData.MaterialKey(itemId, recipe.OutputEnchant);
         if (visiting.Contains(itemId))
         {
             var path = visiting.Skip(visiting.IndexOf(itemId)).Concat(new[] { itemId }).ToList();

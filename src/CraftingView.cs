@@ -288,7 +288,9 @@ namespace LineageStatusMonitor
             // and the exception lists the branch with the repeated item at the end. Every return
             // from this method must remove the output again; otherwise a sibling branch that
             // legitimately uses the same item would be reported as circular.
-            if (!path.Add(recipe.OutputItemId)) throw new CircularRecipeException(path.Concat(new[] { recipe.OutputItemId }).ToList());
+            // Keyed with the output enchant, so an upgrade of the same item is not a loop.
+            string key = CraftingData.MaterialKey(recipe.OutputItemId, recipe.OutputEnchant);
+            if (!path.Add(key)) throw new CircularRecipeException(path.Concat(new[] { key }).ToList());
             var result = new List<MaterialNode>();
             // The surplus dictionary is shared by the whole tree, so leftovers from batches made
             // for an earlier node can cover a later one. Because of this, the order of the
@@ -296,7 +298,7 @@ namespace LineageStatusMonitor
             // whole request, batches is 0 and the node gets no children.
             long batches = RecipeResolver.TakeBatches(recipe, desired, surplus);
             int index = 0;
-            if (batches == 0) { path.Remove(recipe.OutputItemId); return result; }
+            if (batches == 0) { path.Remove(key); return result; }
             foreach (var m in recipe.Materials)
             {
                 // checked() turns an overflowing material count into an OverflowException, which
@@ -321,7 +323,7 @@ namespace LineageStatusMonitor
             // collides with a numbered child path. Material.Count holds the fee for one batch, and
             // the node Count holds the fee multiplied by the number of batches.
             if (recipe.GoldCost.GetValueOrDefault() > 0) result.Add(new MaterialNode { Material = new RecipeMaterial { ItemId = "currency_gold", Count = recipe.GoldCost.Value }, Count = checked(recipe.GoldCost.Value * batches), Depth = depth, Path = prefix + "/fee" });
-            path.Remove(recipe.OutputItemId); return result;
+            path.Remove(key); return result;
         }
         private void RefreshMaterialTree()
         {
