@@ -25,10 +25,6 @@ internal sealed class CraftDiagramView : DockPanel
 
     internal CraftDiagramView(CraftDiagramNode root, string baseSummary, bool approximate)
     {
-        var fit = new Button { Content = "全覽", Width = 90, Height = 34, MinHeight = 0, FontSize = 15, HorizontalAlignment = HorizontalAlignment.Right, ToolTip = "縮放至整張圖／回到原尺寸" };
-        // A second click goes back to the natural size.
-        fit.Click += delegate { if (zoom.ScaleX < 1) zoom.ScaleX = zoom.ScaleY = 1; else FitDiagram(); };
-        header.Children.Add(fit);
         header.Children.Add(Line("基礎材料合計：" + (string.IsNullOrWhiteSpace(baseSummary) ? "—" : baseSummary), "#E7D6A3"));
         if (approximate) AddCaution("部分產量沿用先前「預設1」規則；未取得逐筆產出實證，總量供估算。");
         SetDock(header, Dock.Top);
