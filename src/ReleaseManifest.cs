@@ -21,8 +21,10 @@ public sealed class ReleaseManifest
     public string PackageFile { get; set; } = "";
     public string? Notes { get; set; }
     /// <summary>
-    /// True for a package already placed in the updates folder; it is never downloaded.
+    /// True for a package already placed in the updates folder; it is never downloaded. Never read
+    /// from a remote manifest.
     /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public bool IsLocal { get; set; }
     public string DownloadUrl { get; set; } = "";
 }
