@@ -34,7 +34,7 @@ public class VoiceSettingsWindow : Window
     /// Cancelled when the window closes, which stops a running download.
     /// </summary>
     private readonly CancellationTokenSource closing = new();
-    public VoiceSettings Result { get; private set; }
+    public VoiceSettings? Result { get; private set; }
 
     public VoiceSettingsWindow(Window owner, VoiceSettings current, List<BuffEntry> catalog)
     {
@@ -171,7 +171,7 @@ public class VoiceSettingsWindow : Window
             if (!int.TryParse(boxes[i].Text, out seconds[i]) || seconds[i] < 3 || seconds[i] > 300)
             { error = "重複間隔請輸入 3–300 的整數秒。"; return false; }
         draft.Style = StyleIds[style.SelectedIndex];
-        draft.VoiceName = ((VoiceOption)voice.SelectedItem).Id;
+        draft.VoiceName = ((VoiceOption)voice.SelectedItem).Id!;
         draft.Rate = rate.SelectedIndex;
         draft.AnnounceCharacter = announce.IsChecked == true;
         draft.PriorityEnabled = priority.IsChecked == true;
