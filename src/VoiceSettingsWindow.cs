@@ -29,7 +29,7 @@ public class VoiceSettingsWindow : Window
     private readonly TextBox[] ruleSeconds = new TextBox[3];
     private readonly List<(BuffEntry Entry, TextBox Alias)> aliases = new();
     private readonly TextBlock status = SettingsSkin.BodyText(SpeechAlerts.Status, 19, SettingsSkin.White);
-    private readonly Button install = new() { Content = "下載離線聲線", Tag = "Dark", MinWidth = 240, Height = 50 };
+    private readonly Button install = new() { Content = "下載離線聲線", Tag = "Dark", MinWidth = 240 };
     /// <summary>
     /// Cancelled when the window closes, which stops a running download.
     /// </summary>
@@ -105,10 +105,10 @@ public class VoiceSettingsWindow : Window
         var names = new WrapPanel();
         foreach (var entry in catalog)
         {
-            var box = new TextBox { Text = draft.Alias(entry.Id, entry.Name), Width = 220, Height = 50, ToolTip = "空白即使用預設：" + VoiceSettings.DefaultAlias(entry.Id, entry.Name) };
+            var box = new TextBox { Text = draft.Alias(entry.Id, entry.Name), Width = 200, Height = 50, ToolTip = "空白即使用預設：" + VoiceSettings.DefaultAlias(entry.Id, entry.Name) };
             aliases.Add((entry, box));
-            var label = Label(entry.Name); label.Width = 210; label.TextTrimming = TextTrimming.CharacterEllipsis; label.ToolTip = entry.Name;
-            var cell = Row(label, box); cell.Margin = new(0, 0, 30, 8);
+            var label = Label(entry.Name); label.Width = 190; label.TextTrimming = TextTrimming.CharacterEllipsis; label.ToolTip = entry.Name;
+            var cell = Row(label, box); cell.Margin = new(0, 0, 24, 8);
             names.Children.Add(cell);
         }
 
@@ -122,14 +122,15 @@ public class VoiceSettingsWindow : Window
         var cancel = new Button { Content = "取消", Width = 174, IsCancel = true, Margin = new(11, 0, 0, 0) };
         var preview = new Button { Content = "試聽目前設定", Width = 260, Margin = new(11, 0, 0, 0) };
         preview.Click += (_, _) => Preview();
-        var footer = SettingsTheme.ActionArea(Row(save, cancel, preview));
+        var actions = Row(save, cancel, preview); actions.Margin = new(0);
+        var footer = SettingsTheme.ActionArea(actions);
         footer.VerticalAlignment = VerticalAlignment.Bottom; footer.HorizontalAlignment = HorizontalAlignment.Left;
         footer.ContentHost.Margin = new(0); footer.Margin = new(26, 0, 0, 33);
 
         var pages = new Grid { Margin = new(0, 0, 0, 101) };
         pages.RowDefinitions.Add(new() { Height = new GridLength(5, GridUnitType.Star) });
         pages.RowDefinitions.Add(new() { Height = new GridLength(3, GridUnitType.Star) });
-        pages.Children.Add(SettingsTheme.Section("語音與播報名稱", SettingsTheme.Scroll(options), new(50, 80, 42, 21)));
+        pages.Children.Add(SettingsTheme.Section("聲線與提醒", SettingsTheme.Scroll(options), new(50, 80, 42, 21)));
         var aliasSection = SettingsTheme.Section("法術播報名稱", SettingsTheme.Scroll(names), new(50, 82, 42, 21));
         // As in the role settings, the lower section overlaps the upper one and is drawn on top.
         aliasSection.Margin = new(0, -7, 0, 0); Grid.SetRow(aliasSection, 1); Panel.SetZIndex(aliasSection, 1);
