@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LineageStatusMonitor.Tests;
 
-public class MonitorTests
+public partial class MonitorTests
 {
     [Fact]
     public void PickerListsTheSavedProcessFirstAndKeepsTheOrderWithin()
