@@ -35,8 +35,9 @@ public static class Windows
         var result = new List<TargetWindow>();
         EnumWindows((hwnd, _) =>
         {
+            if (!IsWindowVisible(hwnd) || Cloaked(hwnd)) return true;
             int length = GetWindowTextLength(hwnd);
-            if (!IsWindowVisible(hwnd) || Cloaked(hwnd) || length == 0) return true;
+            if (length == 0) return true;
             var title = new StringBuilder(length + 1);
             GetWindowText(hwnd, title, title.Capacity);
             GetWindowThreadProcessId(hwnd, out uint processId);
