@@ -42,9 +42,9 @@ public sealed class SkinLayout
 public sealed class SkinPage
 {
     [JsonInclude, JsonPropertyName("hotspots")]
-    private Dictionary<string, int[]> hotspots;
+    private Dictionary<string, int[]> HotspotMap { get; set; }
     [JsonInclude, JsonPropertyName("texts")]
-    private Dictionary<string, SkinText> texts;
+    private Dictionary<string, SkinText> TextMap { get; set; }
 
     public string Name { get; internal set; }
     /// <summary>Plate file under catalog/ui, drawn at design size.</summary>
@@ -52,13 +52,14 @@ public sealed class SkinPage
     /// <summary>Null when the page has none.</summary>
     public SkinSprite[] Sprites { get; set; }
     /// <summary>Null when the page has none.</summary>
+    // Kept out of the JSON contract: its name would collide with "texts".
     [JsonIgnore]
-    public SkinText[] Texts => texts?.Values.ToArray();
+    public SkinText[] Texts => TextMap?.Values.ToArray();
 
-    public SkinText Text(string key) => texts?.GetValueOrDefault(key);
+    public SkinText Text(string key) => TextMap?.GetValueOrDefault(key);
 
     /// <summary>x, y, width, height on the design canvas, or null for an unknown key.</summary>
-    public int[] Hotspot(string key) => hotspots.GetValueOrDefault(key);
+    public int[] Hotspot(string key) => HotspotMap.GetValueOrDefault(key);
 }
 
 /// <summary>
