@@ -164,8 +164,9 @@ public class MonitorLogicTests
         using var stream = File.OpenRead(Path.Combine(BuffCatalog.DirectoryPath, "ocr", "rules.json"));
         var rules = (List<TextRule>)new DataContractJsonSerializer(typeof(List<TextRule>)).ReadObject(stream);
         Assert.False(rules.Exists(r => r == null || string.IsNullOrEmpty(r.Id) || r.Seconds < 1 || r.Seconds > 86400 || r.StackLimit is < 0 or > 86400));
-        var tracker = new TextEvidenceTracker(rules);
-        Assert.All(BuffCatalog.Defaults, id => Assert.True(tracker.Skills.ContainsKey(id)));
+        // Every timed skill of the catalog has a rule, and every rule names a catalog entry.
+        var skills = BuffCatalog.Load().Where(e => e.Category == "skill" && e.Duration > 0).Select(e => e.Id).Order();
+        Assert.Equal(skills, new TextEvidenceTracker(rules).Skills.Keys.Order());
         Assert.All(rules, r => Assert.True(r.StartPhrases.Length > 0 && r.EndPhrases.Length > 0));
     }
 }
