@@ -101,7 +101,7 @@ public sealed class ProblemReportWindow : Window
             await sender.SendAsync(pending, lifetime.Token); if(!closed) { succeeded = true; StatusText.Text = "回報已送出，收件編號：" + pending.Id; }
         }
         catch(OperationCanceledException) { if(!closed) StatusText.Text = "尚未確認收件，請稍後重試；重試會沿用同一編號。"; }
-        catch(Exception exception) when(exception is System.IO.IOException || exception is InvalidOperationException || exception is System.Net.Http.HttpRequestException) { if(!closed) StatusText.Text = exception is System.Net.Http.HttpRequestException ? "網路連線失敗，尚未確認收件；可重試或另存回報檔。" : exception.Message; }
+        catch(Exception exception) when(exception is System.IO.IOException || exception is System.IO.InvalidDataException || exception is InvalidOperationException || exception is System.Net.Http.HttpRequestException) { if(!closed) StatusText.Text = exception is System.Net.Http.HttpRequestException ? "網路連線失敗，尚未確認收件；可重試或另存回報檔。" : exception.Message; }
         finally { busy=false; if(!closed) { Kind.IsEnabled=Notes.IsEnabled=true; SubmitButton.Content="送出回報"; SubmitButton.IsEnabled=sender.Ready && !succeeded; } }
     }
 }
