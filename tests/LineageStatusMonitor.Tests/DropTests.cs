@@ -92,7 +92,9 @@ public class DropTests
         Assert.Equal(new[] { 1, 4, 7 }, Ids(db.DropsForMonster(102)).OrderBy(i => i));
         Assert.Empty(db.DropsForMonster(105));
         Assert.Empty(db.DropsForMonster(999));
-        // The crafting page's query selects by exact name among the name matches.
+        // The crafting page asks for a material by its exact name.
+        var ore = Assert.Single(db.SearchItems("鐵礦石", 200), i => i.Name == "鐵礦石");
+        Assert.Equal("哥布林", Assert.Single(db.MonstersForItem(ore.Id)).Name);
         Assert.Equal(new[] { 1, 2 }, Ids(db.SearchItems(" 金 ", 200)).OrderBy(i => i));
         Assert.Equal(db.ItemCount, db.SearchItems("", 200).Count());
         Assert.Equal(3, db.SearchItems("", 3).Count());
@@ -148,10 +150,10 @@ public class DropTests
         Assert.Empty(Find(f => f.FavoritesOnly = true).Items);
 
         var last = Find(f => { f.PageSize = 3; f.Page = 9; });
-        Assert.Equal((7, 3, 3), (last.Total, last.Page, last.PageCount));
-        Assert.Equal(new[] { 7 }, Ids(last.Items));
+        Assert.Equal((8, 3, 3), (last.Total, last.Page, last.PageCount));
+        Assert.Equal(new[] { 7, 8 }, Ids(last.Items));
         var first = Find(f => { f.PageSize = 0; f.Page = -1; });
-        Assert.Equal((1, 7), (first.Page, first.PageCount));
+        Assert.Equal((1, 8), (first.Page, first.PageCount));
         var none = Find(f => f.Keyword = "無此道具");
         Assert.Equal((0, 1, 1), (none.Total, none.Page, none.PageCount));
     }
