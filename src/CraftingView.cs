@@ -547,6 +547,7 @@ namespace LineageStatusMonitor
             var info = Text("製作資料：" + v + (data.Recipes.Count > 0 ? "（" + data.Recipes.Count + " 筆配方）" : "（尚無配方資料）") + "；圖示與分類取自 NC 官方天堂經典版資料庫。", 70, 990, 16, "#ADACA2");
             Skin.FitWidth(info, 860);
             if (data.Errors.Count > 0) info.ToolTip = "資料驗證錯誤（已略過）：\n" + string.Join("\n", data.Errors.Take(20));
+            if (notice != null) info.Text = notice.Text;
             ShowList(); var first = entries.FirstOrDefault(e => e.HasRecipe) ?? entries.FirstOrDefault(); if (first != null) Select(first);
         }
         private void Hot(double x, double y, double w, double h, Action a)
@@ -615,7 +616,7 @@ namespace LineageStatusMonitor
             var e = entries.FirstOrDefault(x => x.Name == name || (x.ItemId != null && data.NameOf(x.ItemId) == name));
             if (e == null) return false;
             if (e.ItemId != null) GoTo(e.ItemId);
-            else { search.Text = ""; group = "全部"; RefreshGroups(); ShowList(); Select(e); }
+            else { favoriteOnly.IsChecked = false; search.Text = ""; group = "全部"; RefreshGroups(); ShowList(); Select(e); }
             return true;
         }
         internal void Choose(Recipe r) { chosen = r; ShowRecipe(); ShowNeeds(); }
