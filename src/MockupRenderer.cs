@@ -620,12 +620,12 @@ public static class MockupRenderer
             var bitmap = (BitmapSource)phase.ImageSource;
             records.Add(new { type = "buttonTile", name = border.Name, box = Bounds(border, root), viewport = phase.Viewport.ToString(), mode = phase.TileMode.ToString(), atlasWidth = bitmap.PixelWidth, atlasHeight = bitmap.PixelHeight, dpiX = bitmap.DpiX, dpiY = bitmap.DpiY });
         }
-        if (node is Border trim && (trim.Name == "Tableft" || trim.Name == "Tabright") && trim.Background is ImageBrush)
-            records.Add(new { type = "tabTrim", side = trim.Name == "Tableft" ? "left" : "right", active = trim.Background == trim.TryFindResource("SettingsTab-active-left") || trim.Background == trim.TryFindResource("SettingsTab-active-right"), box = Bounds(trim, root) });
+        if (node is Image trim && (trim.Name == "Tableft" || trim.Name == "Tabright") && trim.Source is BitmapSource)
+            records.Add(new { type = "tabTrim", side = trim.Name == "Tableft" ? "left" : "right", active = trim.Source == trim.TryFindResource("SettingsTab-active-left") || trim.Source == trim.TryFindResource("SettingsTab-active-right"), box = Bounds(trim, root) });
         if (node is Border tabTitle && Convert.ToString(tabTitle.Tag)!.StartsWith("T13TitleSide:"))
             records.Add(new { type = "titleSide", side = Convert.ToString(tabTitle.Tag), box = Bounds(tabTitle, root) });
-        if (node is System.Windows.Shapes.Path tabSurface && tabSurface.Name == "Tabsurface")
-            records.Add(new { type = "tabSurface", box = Bounds(tabSurface, root), active = tabSurface.Fill == tabSurface.TryFindResource("SettingsTab-active-middle") });
+        if (node is Border tabSurface && tabSurface.Name == "Tabmiddle")
+            records.Add(new { type = "tabSurface", box = Bounds(tabSurface, root), active = tabSurface.Background == tabSurface.TryFindResource("SettingsTab-active-middle") });
         if (node is Grid tabBand && tabBand.Name == "TabBand")
             records.Add(new { type = "tabBand", box = Bounds(tabBand, root) });
         if (node is Image image && image.Tag is string imageName && (imageName.StartsWith("T13Decor:") || imageName.StartsWith("T13Join:") || imageName.StartsWith("T13TabIcon:") || imageName.StartsWith("T13CaptionIcon:") || imageName.StartsWith("T13TabBandDecor:")))
