@@ -20,7 +20,7 @@ public sealed class HiddenMusicPlayer : IDisposable
     /// Uppercase hex SHA-256 of the embedded audio. It also names the cached file, so a cached copy
     /// whose content hash differs is rewritten.
     /// </summary>
-    public const string AssetHash = "36EBC5AEF6DA50B59CF69E13998D0082D2DF448A52D6AE411FC6AE7126B47DB2";
+    public const string AssetHash = "4A5E23E89D034B1BDA19D22BEF9E1A685F6FCE92FA4B46688220185BD3B3150C";
     private readonly Action<Uri> play;
     private readonly Action stop;
     private readonly MediaPlayer? player;

@@ -111,6 +111,9 @@ public class VoiceTests
         Assert.NotNull(audio);
         // An MPEG-1 Layer III frame header.
         Assert.Equal((0xFF, 0xFB), (audio.ReadByte(), audio.ReadByte()));
+        // The cached copy is named and checked by AssetHash, so it must be the embedded file's hash.
+        audio.Position = 0;
+        Assert.Equal(HiddenMusicPlayer.AssetHash, Convert.ToHexString(SHA256.HashData(audio)));
     }
 
     [Fact]
