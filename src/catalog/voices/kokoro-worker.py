@@ -21,7 +21,8 @@ def main():
     # Only protocol lines go to the real stdout; library messages go to stderr, which the program
     # drains and discards.
     out, sys.stdout = sys.stdout, sys.stderr
-    with open(sys.argv[1], encoding="utf-8") as f:
+    # runtime.json is written by hand; utf-8-sig also takes a BOM, which the program accepts too.
+    with open(sys.argv[1], encoding="utf-8-sig") as f:
         root = json.load(f)["ModelRoot"]
 
     import numpy as np
