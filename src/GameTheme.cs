@@ -2,6 +2,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shell;
 
@@ -62,7 +63,10 @@ public static class GameTheme
         top.SetValue(DockPanel.DockProperty, Dock.Top);
         top.SetValue(ContentControl.ContentProperty, caption);
         root.AppendChild(top);
-        root.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+        // As in the default window template, the content sits in an adorner layer.
+        var adorners = new FrameworkElementFactory(typeof(AdornerDecorator));
+        adorners.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+        root.AppendChild(adorners);
         window.Template = new ControlTemplate(typeof(Window)) { VisualTree = root };
         window.Loaded += (_, _) =>
         {
