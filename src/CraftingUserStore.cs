@@ -35,7 +35,7 @@ public sealed class CraftingUserStore
                     ?? new Dictionary<string, string>(StringComparer.Ordinal);
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             LoadError = ex.Message;
             Value = new CraftingPreferences();

@@ -119,42 +119,47 @@ public static class DirectUpdater
             // A unique partial name, opened with CreateNew, keeps concurrent downloads from
             // sharing a file.
             var partial = package + ".part-" + Guid.NewGuid().ToString("N");
-            using (var client = UpdateChecker.CreateClient(TimeSpan.FromMinutes(10)))
-            using (var response = await UpdateChecker.GetTrustedResponse(
-                client,
-                UpdateChecker.PackageUri(release.DownloadUrl),
-                cancellation))
+            // The partial file is removed on every failure; after the move it no longer exists.
+            try
             {
-                response.EnsureSuccessStatusCode();
-                // RequestUri is the final address after redirects; an HTML body means a login or
-                // confirmation page instead of the zip.
-                if (response.RequestMessage!.RequestUri!.Scheme != Uri.UriSchemeHttps
-                    || response.Content.Headers.ContentType?.MediaType == "text/html")
-                    throw new InvalidDataException("下載來源需要登入或確認，未取得可驗證的ZIP更新包。");
-                // ContentLength may be absent; the running count below still enforces the size.
-                if (response.Content.Headers.ContentLength is long contentLength && contentLength != release.Size)
-                    throw new InvalidDataException("下載檔案大小與更新資訊不符。");
-                using (var input = await response.Content.ReadAsStreamAsync(cancellation))
-                using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (var client = UpdateChecker.CreateClient(TimeSpan.FromMinutes(10)))
+                using (var response = await UpdateChecker.GetTrustedResponse(
+                    client,
+                    UpdateChecker.PackageUri(release.DownloadUrl),
+                    cancellation))
                 {
-                    var buffer = new byte[128 * 1024];
-                    long count = 0, last = 0;
-                    int n;
-                    while ((n = await input.ReadAsync(buffer, cancellation)) > 0)
+                    response.EnsureSuccessStatusCode();
+                    // RequestUri is the final address after redirects; an HTML body means a login or
+                    // confirmation page instead of the zip.
+                    if (response.RequestMessage!.RequestUri!.Scheme != Uri.UriSchemeHttps
+                        || response.Content.Headers.ContentType?.MediaType == "text/html")
+                        throw new InvalidDataException("下載來源需要登入或確認，未取得可驗證的ZIP更新包。");
+                    // ContentLength may be absent; the running count below still enforces the size.
+                    if (response.Content.Headers.ContentLength is long contentLength && contentLength != release.Size)
+                        throw new InvalidDataException("下載檔案大小與更新資訊不符。");
+                    using (var input = await response.Content.ReadAsStreamAsync(cancellation))
+                    using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
-                        // The check runs before writing, so the partial file never exceeds
-                        // release.Size.
-                        count += n; if (count > release.Size) throw new InvalidDataException("下載超過預期大小。");
-                        await output.WriteAsync(buffer.AsMemory(0, n), cancellation);
-                        // Reports after each 1 MiB or more; integer division shows 5,500,000 bytes
-                        // as 5 MB.
-                        if (count - last >= 1024 * 1024) { progress?.Report($"正在下載更新：{count / 1048576} / {release.Size / 1048576} MB"); last = count; }
+                        var buffer = new byte[128 * 1024];
+                        long count = 0, last = 0;
+                        int n;
+                        while ((n = await input.ReadAsync(buffer, cancellation)) > 0)
+                        {
+                            // The check runs before writing, so the partial file never exceeds
+                            // release.Size.
+                            count += n; if (count > release.Size) throw new InvalidDataException("下載超過預期大小。");
+                            await output.WriteAsync(buffer.AsMemory(0, n), cancellation);
+                            // Reports after each 1 MiB or more; integer division shows 5,500,000 bytes
+                            // as 5 MB.
+                            if (count - last >= 1024 * 1024) { progress?.Report($"正在下載更新：{count / 1048576} / {release.Size / 1048576} MB"); last = count; }
+                        }
                     }
                 }
+                using (var p = File.OpenRead(partial)) Verify(p, release);
+                // Only verified data ever reaches the package path.
+                File.Move(partial, package);
             }
-            using (var p = File.OpenRead(partial)) Verify(p, release);
-            // Only verified data ever reaches the package path.
-            File.Move(partial, package);
+            finally { File.Delete(partial); }
         }
         cancellation.ThrowIfCancellationRequested(); progress?.Report("正在檢查並準備更新，原版本保留中…");
         return await Task.Run(() => Stage(package, release, VersionsRoot, cancellation), cancellation);
@@ -241,34 +246,43 @@ public static class DirectUpdater
         // Requires 100 MiB of headroom beyond the uncompressed total.
         if (drive.AvailableFreeSpace < total + 100L * 1024 * 1024) throw new IOException("磁碟空間不足，原版本未更改。");
         Directory.CreateDirectory(stage);
-        // 必須先完成整個暫存版本的驗證，之後才 rename。這避免失敗遺留「看似完整」的資料夾。
-        foreach (var item in targets)
+        // A stage folder left by any failure or cancellation is removed, so it does not pile up.
+        try
         {
-            cancellation.ThrowIfCancellationRequested();
-            Directory.CreateDirectory(Path.GetDirectoryName(item.Target)!);
-            using var input = item.Entry.Open(); using var output = new FileStream(item.Target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            var buffer = new byte[128 * 1024]; long copied = 0; int n;
-            while ((n = input.Read(buffer, 0, buffer.Length)) > 0)
+            // 必須先完成整個暫存版本的驗證，之後才 rename。這避免失敗遺留「看似完整」的資料夾。
+            foreach (var item in targets)
             {
                 cancellation.ThrowIfCancellationRequested();
-                // Entry.Length is the size the archive declares. A stream that yields more is
-                // rejected, and one that yields less is caught after the loop.
-                copied += n; if (copied > item.Entry.Length) throw new InvalidDataException("解壓大小不符。");
-                output.Write(buffer, 0, n);
+                Directory.CreateDirectory(Path.GetDirectoryName(item.Target)!);
+                using var input = item.Entry.Open(); using var output = new FileStream(item.Target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                var buffer = new byte[128 * 1024]; long copied = 0; int n;
+                while ((n = input.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    cancellation.ThrowIfCancellationRequested();
+                    // Entry.Length is the size the archive declares. A stream that yields more is
+                    // rejected, and one that yields less is caught after the loop.
+                    copied += n; if (copied > item.Entry.Length) throw new InvalidDataException("解壓大小不符。");
+                    output.Write(buffer, 0, n);
+                }
+                if (copied != item.Entry.Length) throw new InvalidDataException("解壓內容不完整。");
             }
-            if (copied != item.Entry.Length) throw new InvalidDataException("解壓內容不完整。");
+            // The exe's own file version must equal the manifest version, so a manifest cannot label a
+            // different build.
+            var fileVersion = UpdateChecker.NormalizeVersion(FileVersionInfo.GetVersionInfo(Path.Combine(stage, "LineageStatusMonitor.exe")).FileVersion);
+            if (fileVersion != UpdateChecker.NormalizeVersion(release.Version)) throw new InvalidDataException("更新包版本與更新資訊不符。");
+            var pins = new Dictionary<string, string>();
+            foreach (var file in new[] { "LineageStatusMonitor.exe", "LineageStatusMonitor.dll" })
+                using (var s = File.OpenRead(Path.Combine(stage, file))) pins[file] = Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant();
+            File.WriteAllText(Path.Combine(stage, "background-client-pin.json"), JsonSerializer.Serialize(pins));
+            File.WriteAllText(Path.Combine(stage, "installed-update.json"), JsonSerializer.Serialize(new { version = release.Version, sha256 = release.Sha256, size = release.Size, installedUtc = DateTime.UtcNow }));
+            cancellation.ThrowIfCancellationRequested();
+            Directory.Move(stage, destination);
         }
-        // The exe's own file version must equal the manifest version, so a manifest cannot label a
-        // different build.
-        var fileVersion = UpdateChecker.NormalizeVersion(FileVersionInfo.GetVersionInfo(Path.Combine(stage, "LineageStatusMonitor.exe")).FileVersion);
-        if (fileVersion != UpdateChecker.NormalizeVersion(release.Version)) throw new InvalidDataException("更新包版本與更新資訊不符。");
-        var pins = new Dictionary<string, string>();
-        foreach (var file in new[] { "LineageStatusMonitor.exe", "LineageStatusMonitor.dll" })
-            using (var s = File.OpenRead(Path.Combine(stage, file))) pins[file] = Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant();
-        File.WriteAllText(Path.Combine(stage, "background-client-pin.json"), JsonSerializer.Serialize(pins));
-        File.WriteAllText(Path.Combine(stage, "installed-update.json"), JsonSerializer.Serialize(new { version = release.Version, sha256 = release.Sha256, size = release.Size, installedUtc = DateTime.UtcNow }));
-        cancellation.ThrowIfCancellationRequested();
-        Directory.Move(stage, destination);
+        catch
+        {
+            Directory.Delete(stage, true);
+            throw;
+        }
         return destination;
     }
 

@@ -29,7 +29,7 @@ namespace LineageStatusMonitor
         {
             // This is true only on the first call after the buff was last armed. Disarming here
             // keeps Observe from notifying the same removal again.
-            bool shouldNotify = !notified;
+            bool shouldNotify = armed;
             armed = false; notified = true;
             presentCount = missingCount = 0; State = "疑似消失，請確認";
             return shouldNotify;

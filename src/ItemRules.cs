@@ -16,7 +16,7 @@ public static class ItemRules
             && options.ValueKind == JsonValueKind.Array
             && options.EnumerateArray().Any(IsTwoHandedOption))
             return true;
-        return item.TryGetProperty("oneHanded", out var flag) && flag.ValueKind == JsonValueKind.True;
+        return item.TryGetProperty("oneHanded", out var flag) && flag.ValueKind == JsonValueKind.False;
     }
     /// <summary>
     /// Matches only an object option whose name, trimmed, equals the two-hand label exactly.

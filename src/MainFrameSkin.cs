@@ -219,7 +219,7 @@ public static class MainFrameSkin
                     int sourcePixel = ((gy + 50) * 1448 + sourceX) * 4;
                     int outputPixel = (y * 770 + x) * 4;
                     byte b = framePixels[sourcePixel], g = framePixels[sourcePixel + 1], r = framePixels[sourcePixel + 2];
-                    bool crimson = r >= 25 && !(g < r * .5) && r - b >= 12;
+                    bool crimson = r >= 25 && g < r * .5 && r - b >= 12;
                     if (!crimson) continue;
                     Buffer.BlockCopy(framePixels, sourcePixel, rectangle, outputPixel, 3);
                     // Alpha follows the weaker of red and doubled green. Example: r = 100 and g =

@@ -47,6 +47,7 @@ internal static class MonsterImage
             catch (IOException) { cache[id] = null; }
             catch (NotSupportedException) { cache[id] = null; }
             catch (ArgumentException) { cache[id] = null; }
+            catch (FormatException) { cache[id] = null; }
         }
         return null;
     }

@@ -320,7 +320,8 @@ public static class SettingsTheme
                 "<RepeatButton Command='{x:Static ScrollBar.LineUpCommand}'><RepeatButton.Template><ControlTemplate TargetType='{x:Type RepeatButton}'><Border Background='{DynamicResource scroll-top}'/></ControlTemplate></RepeatButton.Template></RepeatButton>" +
                 "<Border Grid.Row='1' Background='{DynamicResource scroll-track}'/><Track x:Name='PART_Track' Grid.Row='1' Orientation='Vertical' IsDirectionReversed='True'><Track.DecreaseRepeatButton><RepeatButton Style='{DynamicResource ScrollStep}' Command='{x:Static ScrollBar.PageUpCommand}'/></Track.DecreaseRepeatButton>" +
                 "<Track.Thumb><Thumb MinHeight='82'><Thumb.Template><ControlTemplate TargetType='{x:Type Thumb}'><Border Height='82' VerticalAlignment='Center' Background='{DynamicResource scroll-thumb}'/></ControlTemplate></Thumb.Template></Thumb></Track.Thumb>" +
-                "<Track.IncreaseRepeatButton><RepeatButton Style='{DynamicResource ScrollStep}' Command='{x:Static ScrollBar.PageDownCommand}'/></Track.IncreaseRepeatButton></Track></Grid></ControlTemplate>")));
+                "<Track.IncreaseRepeatButton><RepeatButton Style='{DynamicResource ScrollStep}' Command='{x:Static ScrollBar.PageDownCommand}'/></Track.IncreaseRepeatButton></Track>" +
+                "<RepeatButton Grid.Row='2' Command='{x:Static ScrollBar.LineDownCommand}'><RepeatButton.Template><ControlTemplate TargetType='{x:Type RepeatButton}'><Border Background='{DynamicResource scroll-bottom}'/></ControlTemplate></RepeatButton.Template></RepeatButton></Grid></ControlTemplate>")));
         window.Resources[typeof(ScrollBar)] = scrollStyle;
 
         window.Resources[typeof(Button)] = GoldButtonStyle(window.Resources);

@@ -73,11 +73,13 @@ public sealed class UserGuideWindow : Window
         layout.Children.Add(Reading);
         Content = GuideReportTheme.Frame(layout);
 
-        // Below 750 px of layout width, the margin, sidebar width and chapter font shrink. The
-        // wide values here must stay equal to the initial ones set above.
+        // Below 750 px of layout width at the wide margin, the margin, sidebar width and chapter
+        // font shrink. The width is judged with the current margin added back, so the narrower
+        // compact margin cannot switch the layout back. The wide values here must stay equal to
+        // the initial ones set above.
         layout.SizeChanged += (_, _) =>
         {
-            var compact = layout.ActualWidth < 750;
+            var compact = layout.ActualWidth + layout.Margin.Left + layout.Margin.Right < 750 + 76 + 150;
             layout.Margin = compact ? new Thickness(64) : new Thickness(76, 54, 150, 48);
             layout.ColumnDefinitions[0].Width = new GridLength(compact ? 168 : 330);
             layout.ColumnDefinitions[1].Width = new GridLength(compact ? 14 : 38);

@@ -178,6 +178,9 @@ public class CraftingTests
             Assert.NotNull(broken.LoadError);
             Assert.Throws<InvalidDataException>(() => broken.ToggleFavorite("recipe:iron_helm"));
             Assert.Equal("{ broken", File.ReadAllText(path));
+            // A file holding only a JSON null falls back to the defaults in the same way.
+            File.WriteAllText(path, "null");
+            Assert.NotNull(new CraftingUserStore(path).LoadError);
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }

@@ -248,6 +248,10 @@ public class DropTests
         Assert.True(ItemRules.IsTwoHandedOption(e[0]));
         Assert.False(ItemRules.IsTwoHandedOption(e[1]) || ItemRules.IsTwoHandedOption(e[2]));
         Assert.False(ItemRules.IsTwoHanded(e[3]) || ItemRules.IsTwoHanded(doc.RootElement) || ItemRules.IsTwoHanded(default));
+        // Without a two-hand option the oneHanded flag decides.
+        using var flags = JsonDocument.Parse("[{\"oneHanded\":true},{\"oneHanded\":false}]");
+        Assert.False(ItemRules.IsTwoHanded(flags.RootElement[0]));
+        Assert.True(ItemRules.IsTwoHanded(flags.RootElement[1]));
 
         var found = new[] { new DropItem { Id = 1, Name = "A" }, new DropItem { Id = 2, Name = "B" } };
         Assert.Same(found[1], ItemRules.KeepSelection(found, new DropItem { Id = 2, Name = "B" }));

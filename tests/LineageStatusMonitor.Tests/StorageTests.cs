@@ -192,7 +192,8 @@ public class DirectUpdaterTests
         var changed = Describe(good, current);
         changed.Sha256 = new string('0', 64);
         Assert.Throws<InvalidDataException>(() => DirectUpdater.Stage(good, changed, versions, CancellationToken.None));
-        Assert.DoesNotContain(Directory.GetDirectories(versions), d => !Path.GetFileName(d).StartsWith("stage-"));
+        // No refused package leaves a version or stage folder behind.
+        Assert.Empty(Directory.GetDirectories(versions));
     }
 }
 
