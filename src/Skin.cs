@@ -303,9 +303,13 @@ namespace LineageStatusMonitor
                 text.FontSize=width>maxWidth&&width>0?baseSize*maxWidth/width:baseSize;
             };
             fit();
-            // Each call adds another value-changed handler to the same TextBlock.
-            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
-                TextBlock.TextProperty,typeof(TextBlock)).AddValueChanged(text,(s,e)=>fit());
+            // Each call adds another value-changed handler to the same TextBlock. It is held only
+            // while the block is loaded, so a discarded block is not kept alive by the descriptor.
+            var descriptor=System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
+                TextBlock.TextProperty,typeof(TextBlock));System.EventHandler changed=(s,e)=>fit();
+            descriptor.AddValueChanged(text,changed);
+            text.Unloaded+=(s,e)=>descriptor.RemoveValueChanged(text,changed);
+            text.Loaded+=(s,e)=>{descriptor.RemoveValueChanged(text,changed);descriptor.AddValueChanged(text,changed);fit();};
         }
         public static ComboBox Combo(Canvas canvas,SkinPage page,string key,
                                      IEnumerable source,string selected){
