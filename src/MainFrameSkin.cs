@@ -181,14 +181,14 @@ public static class MainFrameSkin
             // round(70.82) = 71.
             var sourceX = x < 43 ? x : (int)Math.Round(44 + (x - 43) * 228 / 221.0);
             var si = (sourceY * 1448 + sourceX) * 4;
-            var color = (y * width + x) * 4;
+            var di = (y * width + x) * 4;
             var b = original[si]; var g = original[si + 1]; var r = original[si + 2];
             var inFuse = x < 30 || (x < 50 && sourceY >= slantStart && sourceY < slantEnd) || (x >= 50 && sourceY >= 208 && sourceY < 272);
             var tone = r >= 25 && r >= g && r - b >= 12 && (x < 30 || g >= r * .2);
-            Buffer.BlockCopy(original, si, pixels, color, 3);
+            Buffer.BlockCopy(original, si, pixels, di, 3);
             // Inside this block a pixel is opaque only in the fuse region and with a reddish tone.
             // Every other pixel becomes transparent, hiding the column's own art there.
-            pixels[color + 3] = (byte)((inFuse && tone) ? 255 : 0);
+            pixels[di + 3] = (byte)((inFuse && tone) ? 255 : 0);
         }
         var result = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
         result.Freeze();
@@ -354,11 +354,11 @@ public static class MainFrameSkin
                 if (!left && tag == "MainInnerCorner:bl") { image.Source = Image("inner-corner-bl"); image.Width = 70; image.Height = 68; image.Margin = new Thickness(-12, 0, 0, -12); }
             }
             if (child is not Border border) continue;
-            var tag2 = Convert.ToString(border.Tag);
+            var borderTag = Convert.ToString(border.Tag);
             var margin = border.Margin;
-            if (!right && tag2 == "MainInnerEdge:right") { border.Margin = new Thickness(margin.Left, margin.Top, margin.Right, 56); border.Background = SettingsTheme.Tile(Image("rail-right-a")); }
-            if (!left && tag2 == "MainInnerEdge:left") { border.Margin = new Thickness(margin.Left, margin.Top, margin.Right, 56); border.Background = SettingsTheme.Tile(Image("rail-left-b")); }
-            if (tag2 == "MainInnerEdge:bottom") border.Margin = new Thickness(left ? margin.Left : 58, margin.Top, right ? margin.Right : 58, margin.Bottom);
+            if (!right && borderTag == "MainInnerEdge:right") { border.Margin = new Thickness(margin.Left, margin.Top, margin.Right, 56); border.Background = SettingsTheme.Tile(Image("rail-right-a")); }
+            if (!left && borderTag == "MainInnerEdge:left") { border.Margin = new Thickness(margin.Left, margin.Top, margin.Right, 56); border.Background = SettingsTheme.Tile(Image("rail-left-b")); }
+            if (borderTag == "MainInnerEdge:bottom") border.Margin = new Thickness(left ? margin.Left : 58, margin.Top, right ? margin.Right : 58, margin.Bottom);
         }
         if (right)
             foreach (var child in frame.Children)
@@ -552,7 +552,7 @@ public static class MainFrameSkin
         return sum / s.Height;
     }
 
-    static double JointScore(BandSource s, int a, int d)
+    static double JointScore(BandSource s, int a, int shift)
     {
         // Combines three terms. Fine detail is compared over a 24-column window at both ends, the
         // raw mismatch across the seam counts at reduced weight, and the 8-column colour averages
@@ -560,9 +560,9 @@ public static class MainFrameSkin
         var width = s.Width; var stride = width * 4; double curvature = 0;
         for (var y = 9; y < 61; y++)
             for (var i = -12; i < 12; i++)
-                curvature += Math.Abs(s.HighPass[y * width + a + i] - s.HighPass[y * width + a + d + i]);
+                curvature += Math.Abs(s.HighPass[y * width + a + i] - s.HighPass[y * width + a + shift + i]);
         curvature /= 52 * 24;
-        var pair = (RawDiff(s, a - 1, a + d - 1) + RawDiff(s, a, a + d)) / 3;
+        var pair = (RawDiff(s, a - 1, a + shift - 1) + RawDiff(s, a, a + shift)) / 3;
         double colorProfile = 0;
         for (var y = 10; y < 58; y++)
             for (var c = 0; c < 3; c++)
@@ -571,7 +571,7 @@ public static class MainFrameSkin
                 for (var i = 0; i < 8; i++)
                 {
                     left += s.Pixels[y * stride + (a - 8 + i) * 4 + c];
-                    right += s.Pixels[y * stride + (a + d + i) * 4 + c];
+                    right += s.Pixels[y * stride + (a + shift + i) * 4 + c];
                 }
                 colorProfile += Math.Abs(left - right) / 8;
             }
@@ -607,12 +607,12 @@ public static class MainFrameSkin
                 var rightPart = Range(s.TextEnd, s.Width);
                 // The outer guard and the 8 columns next to the lettering are never touched. The
                 // spread changes only the run between them.
-                var equal = Spread(s, leftPart, textWidth, s.GuardLeft, leftPart.Count - 8, null)
+                var columns = Spread(s, leftPart, textWidth, s.GuardLeft, leftPart.Count - 8, null)
                     ?? Resize(s, leftPart, textWidth, s.GuardLeft, 8);
-                equal.AddRange(Range(s.TextStart, s.TextEnd));
-                equal.AddRange(Spread(s, rightPart, right, 8, rightPart.Count - s.GuardRight, null)
+                columns.AddRange(Range(s.TextStart, s.TextEnd));
+                columns.AddRange(Spread(s, rightPart, right, 8, rightPart.Count - s.GuardRight, null)
                     ?? Resize(s, rightPart, right, 8, s.GuardRight));
-                return equal.ToArray();
+                return columns.ToArray();
             }
         }
         return TextFree(s, width).ToArray();
@@ -673,7 +673,7 @@ public static class MainFrameSkin
         // Looks for a single removed block that covers all the lettering and is within 40 columns
         // of the amount that has to go. The score adds a penalty of 0.15 for each column of
         // mismatch.
-        var removed = s.Width - width; int joint = -1, iso = 0; double best = double.MaxValue;
+        var removed = s.Width - width; int joint = -1, bestShift = 0; double best = double.MaxValue;
         for (var shift = s.TextEnd - s.TextStart; shift <= removed + 40; shift++)
         {
             if (Math.Abs(removed - shift) > 40) continue;
@@ -683,15 +683,15 @@ public static class MainFrameSkin
                 // d grows with a, so once it crosses the right guard margin no later a can fit.
                 if (d > s.Width - s.GuardRight - 14) break;
                 var score = JointScore(s, a, shift) + .15 * Math.Abs(removed - shift);
-                if (score < best) { best = score; joint = a; iso = shift; }
+                if (score < best) { best = score; joint = a; bestShift = shift; }
             }
         }
         if (joint < 0) return null;
-        var left = Range(0, joint); left.AddRange(Range(joint + iso, s.Width));
-        if (left.Count == width) return left;
+        var columns = Range(0, joint); columns.AddRange(Range(joint + bestShift, s.Width));
+        if (columns.Count == width) return columns;
         // The remaining difference is spread at least 14 columns away from the joint so the seam
         // itself stays as chosen.
-        return Spread(s, left, width, s.GuardLeft, left.Count - s.GuardRight, x => Math.Abs(x - joint) >= 14);
+        return Spread(s, columns, width, s.GuardLeft, columns.Count - s.GuardRight, x => Math.Abs(x - joint) >= 14);
     }
 
     static List<int> TextFree(BandSource s, int width)
@@ -718,8 +718,8 @@ public static class MainFrameSkin
         var tightRemoved = letters + 20;
         var tightCut = CutAcrossLettering(s, tightRemoved, 0, 0);
         if (tightCut < 0) { tightRemoved = letters; tightCut = s.TextStart; }
-        var columns2 = Range(0, tightCut); columns2.AddRange(Range(tightCut + tightRemoved, s.Width));
-        return Resize(s, columns2, width, s.GuardLeft, s.GuardRight);
+        var tightColumns = Range(0, tightCut); tightColumns.AddRange(Range(tightCut + tightRemoved, s.Width));
+        return Resize(s, tightColumns, width, s.GuardLeft, s.GuardRight);
     }
 
     static int CutAcrossLettering(BandSource s, int removed, double target, double weight)
@@ -764,13 +764,13 @@ public static class MainFrameSkin
             // no position fits, pass is halved and the search is retried.
             int pass = Math.Max(1, Math.Min(Math.Min(need, maxPass), (picks - guardLeft - guardRight) / 2));
             int best = -1; double score = double.MaxValue;
-            // eq is a prefix count of seams, meaning places where the next entry is not the next
+            // seamCount is a prefix count of seams, meaning places where the next entry is not the next
             // source column. A run can be repeated only when it contains no seam, so duplicated
             // blocks always come from unbroken source.
-            var eq = new int[picks + 1]; for (var y = 0; y < picks; y++) eq[y + 1] = eq[y] + (y + 1 < picks && current[y + 1] != current[y] + 1 ? 1 : 0);
+            var seamCount = new int[picks + 1]; for (var i = 0; i < picks; i++) seamCount[i + 1] = seamCount[i] + (i + 1 < picks && current[i + 1] != current[i] + 1 ? 1 : 0);
             for (var a = guardLeft - 1 + pass; a <= picks - guardRight - 2; a++)
             {
-                var left = eq[a] - eq[a + 1 - pass]; if (left != 0) continue;
+                var seams = seamCount[a] - seamCount[a + 1 - pass]; if (seams != 0) continue;
                 var value = Diff(s, current[a + 1], current[a + 1 - pass]) + Diff(s, current[a], current[a - pass]);
                 if (value < score) { score = value; best = a; }
             }
