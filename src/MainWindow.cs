@@ -159,11 +159,11 @@ public class MainWindow : Window
         // the axis being dragged. Top or bottom drags (edges 3 and 6) use height; every other edge
         // uses width. At 100% scaling, dragging the bottom edge to leave 1049 DIPs of content
         // gives 1.0.
-        double requestedWidth = edge is 3 or 6
+        double canvasScale = edge is 3 or 6
             ? (rect.Bottom - rect.Top - chromeH) * dpiY / 1049
             : (rect.Right - rect.Left - chromeW) * dpiX / 1448;
         var fitted = MainWindowSizing.Resize(work, chromeW * dpiX, chromeH * dpiY,
-            requestedWidth);
+            canvasScale);
         // The fitted size goes back to device pixels before it is written into the native
         // rectangle.
         int width = (int)Math.Round(fitted.Width / dpiX);
@@ -427,30 +427,30 @@ public class MainWindow : Window
         double x = area[0] + area[2] - widths.Sum() - 8.0 * (keys.Length - 1);
         for (int i = 0; i < keys.Length; i++)
         {
-            var h = page.Hotspot(keys[i]);
+            var hotspot = page.Hotspot(keys[i]);
             var action = MainFrameSkin.Gold(Skin.HotButton(actionBar, page, keys[i], "", actions[i]),
-                x, h[1], widths[i], h[3], i == 0, 18, true);
+                x, hotspot[1], widths[i], hotspot[3], i == 0, 18, true);
             action.Style = HeaderActionStyle(action.Style);
             // The font is scaled to the hotspot height: a 63-high hotspot gives exactly
             // RoleButtonText.Size (14).
-            action.FontSize = RoleButtonText.Size * 63.0 / h[3];
+            action.FontSize = RoleButtonText.Size * 63.0 / hotspot[3];
             x += widths[i] + 8;
         }
         var sourceLayout = Skin.Layout.Page("drop").Text("source");
-        var tag = new TextBlock { Text = "雙角色守望 / 自動識別 · 穩定確認 · 消失提醒",
+        var tagline = new TextBlock { Text = "雙角色守望 / 自動識別 · 穩定確認 · 消失提醒",
             FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei UI"),
             FontSize = Skin.FontSizeForGlyph(sourceLayout.GlyphH, sourceLayout.Bold) };
-        tag.FontWeight = sourceLayout.Bold ? FontWeights.Bold : FontWeights.Normal;
-        tag.Foreground = Skin.Brush(sourceLayout.Color); tag.IsHitTestVisible = false;
-        tag.Tag = "MainHeaderTagline";
-        Panel.SetZIndex(tag, 20);
-        canvas.Children.Add(tag);
+        tagline.FontWeight = sourceLayout.Bold ? FontWeights.Bold : FontWeights.Normal;
+        tagline.Foreground = Skin.Brush(sourceLayout.Color); tagline.IsHitTestVisible = false;
+        tagline.Tag = "MainHeaderTagline";
+        Panel.SetZIndex(tagline, 20);
+        canvas.Children.Add(tagline);
         // Re-measure after decode/cache jitter; the fixed centre, not a nearby banner edge, is the contract.
-        tag.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        tagline.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         // The tagline is centred on TaglineCentre by measuring it, so a change in glyph size keeps
         // it centred at (724, 1011).
-        Canvas.SetLeft(tag, Math.Round(TaglineCentre.X - tag.DesiredSize.Width / 2));
-        Canvas.SetTop(tag, Math.Round(TaglineCentre.Y - tag.DesiredSize.Height / 2));
+        Canvas.SetLeft(tagline, Math.Round(TaglineCentre.X - tagline.DesiredSize.Width / 2));
+        Canvas.SetTop(tagline, Math.Round(TaglineCentre.Y - tagline.DesiredSize.Height / 2));
     }
 
     private void BuildSkinCard(Canvas canvas, SkinPage page, int index, string prefix)
@@ -929,7 +929,7 @@ public class MainWindow : Window
         var startActions = actions;
         card.StartMonitor = Button("開始", () => StartMonitoring(card)); card.StartMonitor.ToolTip = "開始此角色偵測"; startActions.Children.Add(card.StartMonitor);
         card.StopMonitor = Button("停止", () => StopMonitoring(card)); card.StopMonitor.ToolTip = "停止此角色偵測"; startActions.Children.Add(card.StopMonitor);
-        var voiceButton = Button("設定", () => Configure(card)); voiceButton.ToolTip = "監控／門檻設定"; startActions.Children.Add(voiceButton);
+        var settingsButton = Button("設定", () => Configure(card)); settingsButton.ToolTip = "監控／門檻設定"; startActions.Children.Add(settingsButton);
         foreach (Button b in startActions.Children) { b.Padding = new Thickness(1, 7, 1, 7); b.Margin = new Thickness(2, 5, 2, 5); b.FontSize = 11; b.Height = 38; }
         card.VitalStatus = Text("HP／MP 提醒未啟用", 13, GameTheme.Ink); stack.Children.Add(card.VitalStatus);
         card.MonitorStatus = Text("尚未開始偵測", 14, GameTheme.Gold); stack.Children.Add(card.MonitorStatus);
@@ -1288,10 +1288,10 @@ public class MainWindow : Window
         SettingsPlace(reminders, SettingsRowButton("已施法／重新倒數", "recast", () =>
         {
             // The parsed value is in minutes; the timer takes seconds, hence × 60.
-            if (int.TryParse(minutes.Text, out var seconds) && seconds is >= 1 and <= 240)
+            if (int.TryParse(minutes.Text, out var value) && value is >= 1 and <= 240)
             {
                 SpeechAlerts.CancelOwner(c.Timer);
-                c.Timer.Start(seconds * 60);
+                c.Timer.Start(value * 60);
                 Render();
             }
         }), 28, 192);
@@ -1521,10 +1521,10 @@ public class MainWindow : Window
             ToolTip = detail, Tag = "RoleSkillRow:" + prefix };
         // The bar leaves 5 px at the left, a 12 px gap and a 66 px icon frame at the right. The
         // remaining-time text is right-aligned 12 px inside the bar's end.
-        double textL = rowWidth - 5 - 12 - 66;
+        double barWidth = rowWidth - 5 - 12 - 66;
         Canvas.SetLeft(row, 0); Canvas.SetTop(row, 0);
         row.Children.Add(new Image { Source = Skin.Image("buff_bar.png"),
-            Width = textL, Height = 35, Stretch = System.Windows.Media.Stretch.Fill });
+            Width = barWidth, Height = 35, Stretch = System.Windows.Media.Stretch.Fill });
         Canvas.SetLeft(row.Children[0], 5); Canvas.SetTop(row.Children[0], 34);
         var nameLayout = page.Text(prefix + "_buff0_name");
         Skin.AddText(row, new SkinText { X = 8, Top = 7, Text = entry.Name,
@@ -1537,10 +1537,10 @@ public class MainWindow : Window
         var remainLayout = page.Text(prefix + "_buff0_remain");
         string remain = "剩餘時間  " + remaining;
         double remainWidth = Skin.MeasureText(remain, remainLayout.GlyphH, false).Width;
-        Skin.AddText(row, new SkinText { X = (int)Math.Round(5 + textL - 12 - remainWidth),
+        Skin.AddText(row, new SkinText { X = (int)Math.Round(5 + barWidth - 12 - remainWidth),
             Top = 39, Text = remain, GlyphH = remainLayout.GlyphH, Color = remainLayout.Color, Bold = false,
             Align = "left" }, "剩餘時間  " + remaining);
-        double iconL = 5 + textL + 12, iconT = 4;
+        double iconL = 5 + barWidth + 12, iconT = 4;
         // Monocolor readiness softens the real icon; do not imply that a static
         // placeholder represents Buff evidence.
         double opacity = state == "已辨識存在" || state == "文字確認生效，等待圖示" ? 1.0 : 0.30;
