@@ -160,8 +160,8 @@ public class MainWindow : Window
         // uses width. At 100% scaling, dragging the bottom edge to leave 1049 DIPs of content
         // gives 1.0.
         double canvasScale = edge is 3 or 6
-            ? (rect.Bottom - rect.Top - chromeH) * dpiY / 1049
-            : (rect.Right - rect.Left - chromeW) * dpiX / 1448;
+            ? (rect.Bottom - rect.Top - chromeH) * dpiY / Skin.DesignHeight
+            : (rect.Right - rect.Left - chromeW) * dpiX / Skin.DesignWidth;
         var fitted = MainWindowSizing.Resize(work, chromeW * dpiX, chromeH * dpiY,
             canvasScale);
         // The fitted size goes back to device pixels before it is written into the native
@@ -400,10 +400,10 @@ public class MainWindow : Window
 
         // The header chrome is lifted by 18px without taking layout space away
         // from the role content; the action bar sits above it.
-        var headerRoot = new Canvas { Width = 1448, Height = 165,
+        var headerRoot = new Canvas { Width = Skin.DesignWidth, Height = 165,
             RenderTransform = new TranslateTransform(0, -18) };
         canvas.Children.Add(headerRoot);
-        var actionBar = new Canvas { Width = 1448, Height = 165, Tag = "MainActionBar" };
+        var actionBar = new Canvas { Width = Skin.DesignWidth, Height = 165, Tag = "MainActionBar" };
         canvas.Children.Add(actionBar);
         var labels = new[] { "▶ 一鍵開始偵測", "■ 停止全部偵測", "匯出問題回報", "收合為懸浮球" };
         var keys = new[] { "hdr_start", "hdr_stopall", "hdr_export", "hdr_float" };
