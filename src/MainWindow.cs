@@ -926,11 +926,10 @@ public class MainWindow : Window
         actions.Children.Add(Button("選擇視窗", () => Pick(i))); actions.Children.Add(Button("解除綁定", () => { StopMonitoring(card); card.Target = null; card.Profile.WindowTitle = ""; card.Profile.ProcessName = ""; card.Profile.Region = null; Render(); }));
         stack.Children.Add(actions);
         card.Monitor = new AutoMonitorService(card.Profile, catalog, () => card.Target, () => AlertsMuted);
-        var startActions = actions;
-        card.StartMonitor = Button("開始", () => StartMonitoring(card)); card.StartMonitor.ToolTip = "開始此角色偵測"; startActions.Children.Add(card.StartMonitor);
-        card.StopMonitor = Button("停止", () => StopMonitoring(card)); card.StopMonitor.ToolTip = "停止此角色偵測"; startActions.Children.Add(card.StopMonitor);
-        var settingsButton = Button("設定", () => Configure(card)); settingsButton.ToolTip = "監控／門檻設定"; startActions.Children.Add(settingsButton);
-        foreach (Button b in startActions.Children) { b.Padding = new Thickness(1, 7, 1, 7); b.Margin = new Thickness(2, 5, 2, 5); b.FontSize = 11; b.Height = 38; }
+        card.StartMonitor = Button("開始", () => StartMonitoring(card)); card.StartMonitor.ToolTip = "開始此角色偵測"; actions.Children.Add(card.StartMonitor);
+        card.StopMonitor = Button("停止", () => StopMonitoring(card)); card.StopMonitor.ToolTip = "停止此角色偵測"; actions.Children.Add(card.StopMonitor);
+        var settingsButton = Button("設定", () => Configure(card)); settingsButton.ToolTip = "監控／門檻設定"; actions.Children.Add(settingsButton);
+        foreach (Button b in actions.Children) { b.Padding = new Thickness(1, 7, 1, 7); b.Margin = new Thickness(2, 5, 2, 5); b.FontSize = 11; b.Height = 38; }
         card.VitalStatus = Text("HP／MP 提醒未啟用", 13, GameTheme.Ink); stack.Children.Add(card.VitalStatus);
         card.MonitorStatus = Text("尚未開始偵測", 14, GameTheme.Gold); stack.Children.Add(card.MonitorStatus);
         // Keep several monitored skills and diagnostic rows reachable inside the card.
@@ -951,7 +950,7 @@ public class MainWindow : Window
         card.Skill = Input(card.Profile.Skill); reminders.Children.Add(card.Skill);
         var minutes = new StackPanel { Orientation = Orientation.Horizontal }; minutes.Children.Add(Text("持續分鐘", 13, Ink)); card.Minutes = Input(card.Profile.Minutes.ToString()); card.Minutes.Width = 70; card.Minutes.Margin = new Thickness(12, 0, 0, 0); minutes.Children.Add(card.Minutes); reminders.Children.Add(minutes);
         card.Clock = Text("— — : — —", 40, GameTheme.Gold); card.Clock.FontFamily = new System.Windows.Media.FontFamily("Georgia"); card.Clock.HorizontalAlignment = HorizontalAlignment.Center;
-        reminders.Children.Add(new Border { Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(13,17,14)), BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(94,78,47)), BorderThickness = new Thickness(1), Margin = new Thickness(0,10,0,3), Padding = new Thickness(6), Child = card.Clock });
+        reminders.Children.Add(new Border { Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(13,17,14)), BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(94,78,47)), BorderThickness = new Thickness(1), Margin = new Thickness(0,10,0,3), Padding = new Thickness(6), Child = card.Clock });
         card.Status = Text("等待手動開始", 13, Ink); reminders.Children.Add(card.Status);
         var countdownActions = new WrapPanel();
         countdownActions.Children.Add(Button("已施法／重新倒數", () => { if (ValidateMinutes(card, out var n)) { SpeechAlerts.CancelOwner(card.Timer); card.Timer.Start(n * 60); } Render(); }));
@@ -1595,8 +1594,7 @@ public class MainWindow : Window
     }
     private void Pick(int index)
     {
-        var dialog = CreateTargetPicker(index);
-        dialog.ShowDialog();
+        CreateTargetPicker(index).ShowDialog();
     }
     public Window CreateTargetPicker(int index)
     {
