@@ -478,8 +478,8 @@ public class MainWindow : Window
         card.Job.Padding = new Thickness(12, 0, 30, 0);
         card.Job.VerticalContentAlignment = VerticalAlignment.Center;
         card.Job.Tag = "RoleJob:" + prefix;
-        // Static A/B glyphs are separate final-page assets. Keep values left
-        // aligned instead of reserving roughly 30px at the old left slot.
+        // Static A/B glyphs are separate page assets. Keep values left
+        // aligned instead of reserving roughly 30px at the left slot.
         card.Job.HorizontalContentAlignment = HorizontalAlignment.Left;
         var jobItem = new Style(typeof(ComboBoxItem), card.Job.ItemContainerStyle);
         jobItem.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
@@ -523,7 +523,7 @@ public class MainWindow : Window
         var roleActions = new[] { select, clear, card.StartMonitor, card.StopMonitor, settingsButton };
         for (int i = 0; i < roleActions.Length; i++)
         {
-            // Align the final rounded gold button artwork in a consistent set.
+            // Align the rounded gold button artwork in a consistent set.
             roleActions[i].MinHeight = 0;
             MainRoleLayout.Place(roleActions[i], MainRoleLayout.Action(index, i));
         }
