@@ -687,7 +687,7 @@ internal sealed class DropQueryView : Grid
         try {
             // The "search for this item" callback is only offered when the snapshot lists monsters
             // that drop the item.
-            var popup = new ItemDetailPopup(item, 1448, 1049, database.MonstersForItem(item.Id).Any() ? SearchFor : null);
+            var popup = new ItemDetailPopup(item, Skin.DesignWidth, Skin.DesignHeight, database.MonstersForItem(item.Id).Any() ? SearchFor : null);
             popup.Closed += () => {
                 if (regionHistory.Count > 0 && IsVisible) monsterSearch.Focus();
             };
