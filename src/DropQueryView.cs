@@ -320,11 +320,11 @@ internal sealed class DropQueryView : Grid
     private void ShowItems()
     {
         itemRows.Children.Clear();
-        var search = QueryItems();
+        var result = QueryItems();
         // The catalog may return a different page than the one asked for, so the stored page
         // follows the result.
-        itemPage = search.Page;
-        var items = search.Items;
+        itemPage = result.Page;
+        var items = result.Items;
         // A selection that is no longer in the results is dropped together with its monster and
         // region history.
         var kept = ItemRules.KeepSelection(items, selectedItem);
@@ -334,13 +334,13 @@ internal sealed class DropQueryView : Grid
         } else selectedItem = kept;
         // Auto-select only for a non-empty search that the user has not just deselected. An item
         // named like the constructor's selection is preferred, otherwise the first row.
-        if (selectedItem == null && !itemSelectionCleared && items.Length > 0 && this.search.Text.Trim().Length > 0)
+        if (selectedItem == null && !itemSelectionCleared && items.Length > 0 && search.Text.Trim().Length > 0)
             selectedItem = items.FirstOrDefault(i => i.Name == initialItem) ?? items[0];
         foreach (var item in items)
             itemRows.Children.Add(ItemRow(item, selectedItem != null && item.Id == selectedItem.Id));
-        itemCount.Text = "找到 " + search.Total + " 項 · 點選查掉落／雙擊明細";
-        pageLabel.Text = search.Page + " / " + search.PageCount;
-        previousPage.IsEnabled = search.Page > 1; nextPage.IsEnabled = search.Page < search.PageCount;
+        itemCount.Text = "找到 " + result.Total + " 項 · 點選查掉落／雙擊明細";
+        pageLabel.Text = result.Page + " / " + result.PageCount;
+        previousPage.IsEnabled = result.Page > 1; nextPage.IsEnabled = result.Page < result.PageCount;
         ShowMonsters();
     }
 
@@ -510,9 +510,9 @@ internal sealed class DropQueryView : Grid
             // and selects the monster. The context menu below is built in both modes.
             if (direct) text.Inlines.Add(link);
             else text.Inlines.Add(new Run(region));
-            var search = new MenuItem {Header = "檢索此地區：" + region};
-            search.Click += (_, _) => ApplyRegionQuery(region);
-            menu.Items.Add(search);
+            var menuItem = new MenuItem {Header = "檢索此地區：" + region};
+            menuItem.Click += (_, _) => ApplyRegionQuery(region);
+            menu.Items.Add(menuItem);
         }
         text.ContextMenu = menu;
         text.ToolTip = direct ? "點地區反查同區怪物；右鍵可選全部地區。Esc 返回原查詢。" : "右鍵選「檢索此地區」反查怪物；左鍵僅選取怪物。Esc 返回原查詢。";
@@ -732,7 +732,7 @@ internal sealed class DropQueryView : Grid
         search.GotKeyboardFocus += (_, _) => ShowSuggestions();
         // The suggestion panel stays open when focus moves into it, for example by the Down key
         // below.
-        search.LostKeyboardFocus += (_, e) => { if (!WithinInput(e.NewFocus as DependencyObject, suggestionPanel)) HideSuggestions(); };
+        search.LostKeyboardFocus += (_, e) => { if (!IsWithin(e.NewFocus as DependencyObject, suggestionPanel)) HideSuggestions(); };
         search.PreviewKeyDown += (_, e) => {
             if (e.Key == Key.Enter) { SubmitItemSearch(); e.Handled = true; }
             else if (e.Key == Key.Escape) HideSuggestions();
@@ -790,7 +790,7 @@ internal sealed class DropQueryView : Grid
         // A mouse press anywhere outside the search box and the panel closes the suggestions.
         rootCanvas.PreviewMouseDown += (_, e) => {
             if (suggestionPanel.Visibility != Visibility.Visible || !(e.OriginalSource is DependencyObject source)) return;
-            if (!WithinInput(source, search) && !WithinInput(source, suggestionPanel)) HideSuggestions();
+            if (!IsWithin(source, search) && !IsWithin(source, suggestionPanel)) HideSuggestions();
         };
 
         var classLayout = new StackPanel { Margin = new Thickness(12) };
@@ -841,7 +841,7 @@ internal sealed class DropQueryView : Grid
     /// logical tree. Other nodes climb the visual tree. Returns false when the walk reaches the top
     /// without meeting the root.
     /// </summary>
-    private static bool WithinInput(DependencyObject node, DependencyObject root) { while(node!=null){ if(node==root)return true; node=node is Visual||node is System.Windows.Media.Media3D.Visual3D?VisualTreeHelper.GetParent(node):LogicalTreeHelper.GetParent(node)??(node as FrameworkContentElement)?.Parent; } return false; }
+    private static bool IsWithin(DependencyObject node, DependencyObject root) { while(node!=null){ if(node==root)return true; node=node is Visual||node is System.Windows.Media.Media3D.Visual3D?VisualTreeHelper.GetParent(node):LogicalTreeHelper.GetParent(node)??(node as FrameworkContentElement)?.Parent; } return false; }
     /// <summary>
     /// Suggestions open only while the search box has focus, unless forced, as after clearing
     /// history. An empty box lists recent searches, otherwise catalog suggestions.
