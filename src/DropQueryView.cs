@@ -498,8 +498,7 @@ internal sealed class DropQueryView : Grid
         }
         var menu = QueryMenu();
         bool first = true;
-        foreach (var value in values) {
-            string region = value;
+        foreach (var region in values) {
             if (!first) text.Inlines.Add(new Run("、"));
             first = false;
             var link = new Hyperlink(new Run(region)) {Foreground = text.Foreground,
@@ -658,11 +657,10 @@ internal sealed class DropQueryView : Grid
     }
     private static WpfButton FlatRow(double width, double height, bool selected)
     {
-        var button = new WpfButton{Width = width, Height = height, MinHeight = 0, Padding = new Thickness(0),
+        return new WpfButton{Width = width, Height = height, MinHeight = 0, Padding = new Thickness(0),
             BorderThickness = new Thickness(0), Background = selected ? new SolidColorBrush(Color.FromArgb(37, 157, 134, 72)) : Brushes.Transparent,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch, Template = rowTemplate, Cursor = Cursors.Hand};
-        return button;
     }
     private static TextBlock RowText(string value, int glyphH, string color, double x, double y, double width, bool bold = false, bool center = false)
     {
@@ -850,9 +848,9 @@ internal sealed class DropQueryView : Grid
         suggestionTitle.Text=recent?"最近搜尋":"搜尋建議"; clearSearchHistory.IsEnabled=browserStore.Value.Recent.Length>0;
         // Catalog suggestions turn on exact-name search and recent entries turn it off. The guard
         // stops the text change from querying before the submit does.
-        suggestionHint.Text=recent?"紀錄僅存本機，最多 10 筆。":"按 Enter 或「搜尋」後加入紀錄。"; foreach(var text in items){ var value=text; var b=SuggestionButton(value); b.Click+=(_,_)=>{updatingItemControls=true;search.Text=value;exactSearch.IsChecked=!recent;updatingItemControls=false;SubmitItemSearch();}; suggestionRows.Children.Add(b);}
+        suggestionHint.Text=recent?"紀錄僅存本機，最多 10 筆。":"按 Enter 或「搜尋」後加入紀錄。"; foreach(var value in items){ var b=SuggestionButton(value); b.Click+=(_,_)=>{updatingItemControls=true;search.Text=value;exactSearch.IsChecked=!recent;updatingItemControls=false;SubmitItemSearch();}; suggestionRows.Children.Add(b);}
         if(items.Length==0)suggestionRows.Children.Add(new TextBlock{Text=recent?"尚無搜尋紀錄":"沒有符合的建議",FontSize=15,Foreground=Skin.Brush("#A9AEA8"),TextAlignment=TextAlignment.Center,Margin=new Thickness(12,14,12,14)}); suggestionPanel.Visibility=Visibility.Visible; }
-    private static WpfButton SuggestionButton(string text) { var b=new WpfButton{Content=text,ToolTip=text,MinHeight=42,FontFamily=new FontFamily("Microsoft JhengHei UI"),FontSize=Skin.FontSizeForGlyph(16),Foreground=Skin.Brush("#D2CBC5"),Background=Brushes.Transparent,BorderThickness=new Thickness(0),Padding=new Thickness(12,7,12,7),HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Center,Template=suggestionTemplate,Cursor=Cursors.Hand};return b;}
+    private static WpfButton SuggestionButton(string text) { return new WpfButton{Content=text,ToolTip=text,MinHeight=42,FontFamily=new FontFamily("Microsoft JhengHei UI"),FontSize=Skin.FontSizeForGlyph(16),Foreground=Skin.Brush("#D2CBC5"),Background=Brushes.Transparent,BorderThickness=new Thickness(0),Padding=new Thickness(12,7,12,7),HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Center,Template=suggestionTemplate,Cursor=Cursors.Hand};}
     /// <summary>Keep local preference failures visible without disturbing the main monitor.</summary>
     private void ReportBrowserError(Exception ex) { status.Text = "本機收藏/搜尋紀錄無法儲存。"; status.ToolTip = ex.Message; }
         /// <summary>
