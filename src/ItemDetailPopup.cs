@@ -454,18 +454,18 @@ namespace LineageStatusMonitor
             Children.Add(shade);
             // A spell-book layout is used only when the item data has spell.id and the spell
             // catalogue also has that id. Everything else uses the item layout.
-            bool has = ItemDetailCatalog.TryItem(item.Id, out var cache);
+            bool hasData = ItemDetailCatalog.TryItem(item.Id, out var itemData);
             bool isSpell = false;
             JsonElement spell = default;
-            if (has && cache.TryGetProperty("spell", out var spellRef)
+            if (hasData && itemData.TryGetProperty("spell", out var spellRef)
                 && spellRef.TryGetProperty("id", out var idElement))
                 isSpell = ItemDetailCatalog.TrySpell(
                     idElement.GetInt32(), out spell);
             // Without catalogue data, BuildItem receives a default element and falls back to the
             // name and category from the DropItem.
             var plate = isSpell
-                ? BuildSpell(cache, spell)
-                : BuildItem(has ? cache : default, has);
+                ? BuildSpell(itemData, spell)
+                : BuildItem(hasData ? itemData : default, hasData);
             InstallPlate(plate, isSpell);
             // Focus is needed for the Escape KeyDown handler to receive keys.
             Focusable = true;
@@ -517,27 +517,27 @@ namespace LineageStatusMonitor
             return "取得方式：" + text;
         }
 
-        private Canvas BuildItem(JsonElement d, bool has)
+        private Canvas BuildItem(JsonElement d, bool hasData)
         {
             var plate = Plate("popup_item.png", DescriptionExtraHeight);
             CloseButton(plate, 905, 17, 67, 65);
             // Covers the plate's built-in icon frame at (74,140,208,200) with parchment blended
             // from x 600, y 140.
             CoverIconFrame(plate, "popup_item.png", new Int32Rect(74, 140, 208, 200), 600, 140);
-            FramedIcon(plate, has ? Str(d, "icon") : "", 175, 239.5, 136.94,
+            FramedIcon(plate, hasData ? Str(d, "icon") : "", 175, 239.5, 136.94,
                 "popup_item.png", new Int32Rect(78, 145, 199, 191),
                 "Item", null);
 
-            Text(plate, (has && Int(d, "enchantLevel") > 0
+            Text(plate, (hasData && Int(d, "enchantLevel") > 0
                     ? "+" + Int(d, "enchantLevel") + " " : "") + this.item.Name,
                 306, 162, 44, NameColor, true, 420, 60);
-            string cat = has ? Str(d, "categoryName") : this.item.Category;
+            string cat = hasData ? Str(d, "categoryName") : this.item.Category;
 
             ActionButtons(plate, 925, 154, 60);
 
-            FitChips(plate, 302, 282, 51, ItemChips(d, has, cat), 628);
+            FitChips(plate, 302, 282, 51, ItemChips(d, hasData, cat), 628);
 
-            var r = has ? ItemRows(d, cat)
+            var rows = hasData ? ItemRows(d, cat)
                 : new List<KeyValuePair<string, string>> {
                     new KeyValuePair<string, string>("種類",
                         string.IsNullOrEmpty(cat) ? "—" : cat)
@@ -550,9 +550,9 @@ namespace LineageStatusMonitor
             Func<int, int, double> widest = (from, to) =>
             {
                 double w = 0;
-                for (int i = from; i < to && i < r.Count; i++)
-                    if (r[i].Key.Length > 0) w = Math.Max(w,
-                        Skin.MeasureText(r[i].Key, 22, false).Width);
+                for (int i = from; i < to && i < rows.Count; i++)
+                    if (rows[i].Key.Length > 0) w = Math.Max(w,
+                        Skin.MeasureText(rows[i].Key, 22, false).Width);
                 return w;
             };
             double kw1 = widest(0, 5), kw2 = widest(5, 10);
@@ -561,23 +561,23 @@ namespace LineageStatusMonitor
             double kx1 = 104, vx1 = kx1 + kw1 + 24;
             double leftLimit = 455, kx2 = 512, vx2 = kx2 + kw2 + 24;
             double rightLimit = 925;
-            for (int i = 0; i < r.Count && i < 10; i++)
+            for (int i = 0; i < rows.Count && i < 10; i++)
             {
-                if (r[i].Key.Length == 0) continue;
+                if (rows[i].Key.Length == 0) continue;
                 bool second = i >= 5;
                 int row = i % 5;
                 double y = ys[row];
                 Bullet(plate, second ? kx2 - 37 : kx1 - 37, y + 13);
-                Text(plate, r[i].Key, second ? kx2 : kx1, y + 14, 22, Gold, false,
+                Text(plate, rows[i].Key, second ? kx2 : kx1, y + 14, 22, Gold, false,
                     (second ? kw2 : kw1) + 4, 30);
                 // Values too wide for one line wrap into a 48 px zone starting 2 px below the row
                 // top.
-                RichValue(plate, r[i].Value, second ? vx2 : vx1, y + 14, 22,
+                RichValue(plate, rows[i].Value, second ? vx2 : vx1, y + 14, 22,
                     second ? rightLimit - vx2 : leftLimit - vx1, 30,
                     y + 2, 48);
             }
-            string text = has ? Str(d, "description") : "";
-            string quest = has ? QuestLine(d) : "";
+            string text = hasData ? Str(d, "description") : "";
+            string quest = hasData ? QuestLine(d) : "";
             if (quest.Length > 0)
                 text = text.Length > 0 ? text + "\n" + quest : quest;
             Text(plate, text.Length > 0 ? text
@@ -586,14 +586,14 @@ namespace LineageStatusMonitor
         }
 
         private static List<Tuple<string, bool, int>> ItemChips(
-            JsonElement d, bool has, string cat)
+            JsonElement d, bool hasData, string cat)
         {
             // Each tuple holds the text, whether it is an option chip, and its drop rank. Higher
             // ranks are dropped first when the row is too wide: damageable 5, weapon range 4,
             // enchant 3, trade and set 2, options 1, category 0.
             var chips = new List<Tuple<string, bool, int>>();
             if (!string.IsNullOrEmpty(cat)) chips.Add(Tuple.Create(cat, false, 0));
-            if (!has) return chips;
+            if (!hasData) return chips;
             // An item is a weapon if it has sdam and armour if it has ac. Both can be true.
             bool isWeapon = d.TryGetProperty("sdam", out _);
             bool isArmor = d.TryGetProperty("ac", out _);
@@ -670,8 +670,8 @@ namespace LineageStatusMonitor
         // the right. Overflow moves between the columns keeping the order.
         private static List<KeyValuePair<string, string>> ItemRows(JsonElement d, string cat)
         {
-            var a = new List<KeyValuePair<string, string>>();
-            var b = new List<KeyValuePair<string, string>>();
+            var left = new List<KeyValuePair<string, string>>();
+            var right = new List<KeyValuePair<string, string>>();
             // Blank values add no row, so later rows move up.
             Action<List<KeyValuePair<string, string>>, string, string> add = (list, k, v) => {
                 if (!string.IsNullOrWhiteSpace(v))
@@ -679,46 +679,46 @@ namespace LineageStatusMonitor
             };
             bool isWeapon = d.TryGetProperty("sdam", out var sdamElement);
             bool isArmor = d.TryGetProperty("ac", out var acElement);
-            add(a, "種類", string.IsNullOrEmpty(cat) ? "—" : cat);
-            add(a, "別名", Str(d, "name2"));
+            add(left, "種類", string.IsNullOrEmpty(cat) ? "—" : cat);
+            add(left, "別名", Str(d, "name2"));
             if (isWeapon) {
                 // Any item with sdam must also have ldam, because GetProperty throws when it is
                 // absent.
-                add(a, "攻擊(小/大)", Dmg(sdamElement) + " / " + Dmg(d.GetProperty("ldam")));
-                add(a, "單手/雙手", ItemRules.IsTwoHanded(d) ? "雙手" : "單手");
+                add(left, "攻擊(小/大)", Dmg(sdamElement) + " / " + Dmg(d.GetProperty("ldam")));
+                add(left, "單手/雙手", ItemRules.IsTwoHanded(d) ? "雙手" : "單手");
             }
             if (isArmor)
-                add(a, "防禦力", Dmg(acElement));
+                add(left, "防禦力", Dmg(acElement));
             if (Int(d, "equipLevel") > 0)
-                add(a, "等級限制", Int(d, "equipLevel") + " 等級以上");
+                add(left, "等級限制", Int(d, "equipLevel") + " 等級以上");
             // Weight is shown as its raw JSON text.
-            add(a, "重量", d.TryGetProperty("weight", out var we) ? we.ToString() : "");
-            add(a, "材質", Str(d, "material"));
-            add(b, "職業", Join(d, "classNames", "、"));
+            add(left, "重量", d.TryGetProperty("weight", out var weight) ? weight.ToString() : "");
+            add(left, "材質", Str(d, "material"));
+            add(right, "職業", Join(d, "classNames", "、"));
             if (isWeapon || isArmor) {
-                add(b, "強化", Str(d, "enchantDescription"));
-                add(b, "損傷與否", Bool(d, "damageable") ? "損傷" : "不損傷");
+                add(right, "強化", Str(d, "enchantDescription"));
+                add(right, "損傷與否", Bool(d, "damageable") ? "損傷" : "不損傷");
             }
-            add(b, isWeapon || isArmor ? "選項" : "效果",
+            add(right, isWeapon || isArmor ? "選項" : "效果",
                 isWeapon || isArmor ? OptionsText(d, true) : Options(d));
-            add(b, "取得", Source(d));
-            var r = new List<KeyValuePair<string, string>>();
+            add(right, "取得", Source(d));
+            var rows = new List<KeyValuePair<string, string>>();
             // Left-column overflow moves, last first, to the front of the right column, keeping
             // the reading order. For example, 7 left rows leave 5 and push 2 right.
-            while (a.Count > 5) {
-                b.Insert(0, a[a.Count - 1]);
-                a.RemoveAt(a.Count - 1);
+            while (left.Count > 5) {
+                right.Insert(0, left[left.Count - 1]);
+                left.RemoveAt(left.Count - 1);
             }
             // If the right column has more than 5 rows and the left has room, its first rows move
             // to the end of the left column.
-            while (b.Count > 5 && a.Count < 5) {
-                a.Add(b[0]);
-                b.RemoveAt(0);
+            while (right.Count > 5 && left.Count < 5) {
+                left.Add(right[0]);
+                right.RemoveAt(0);
             }
-            r.AddRange(a);
-            while (r.Count < 5) r.Add(new KeyValuePair<string, string>("", ""));
-            r.AddRange(b.Take(5));
-            return r;
+            rows.AddRange(left);
+            while (rows.Count < 5) rows.Add(new KeyValuePair<string, string>("", ""));
+            rows.AddRange(right.Take(5));
+            return rows;
         }
 
         // Base value followed by the enchant bonus in red, e.g. 5(+2).
@@ -739,17 +739,17 @@ namespace LineageStatusMonitor
 
         private static string OptionsText(JsonElement d, bool colored)
         {
-            if (!d.TryGetProperty("options", out var o)
-                || o.ValueKind != JsonValueKind.Array) return "";
-            return string.Join("、", o.EnumerateArray()
+            if (!d.TryGetProperty("options", out var options)
+                || options.ValueKind != JsonValueKind.Array) return "";
+            return string.Join("、", options.EnumerateArray()
                 .Where(option => !ItemRules.IsTwoHandedOption(option))
                 .Select(option => {
                     string name = Str(option, "name"), origin = Str(option, "origin"),
                         max = Str(option, "originMax");
-                    string a = (name + " " + origin + (max.Length > 0
+                    string text = (name + " " + origin + (max.Length > 0
                         ? "~" + max : "")).Trim();
-                    return colored && a.Length > 0
-                        ? "{c:" + AttrColor(name, origin) + "}" + a + "{/c}" : a;
+                    return colored && text.Length > 0
+                        ? "{c:" + AttrColor(name, origin) + "}" + text + "{/c}" : text;
                 })
                 .Where(x => x.Length > 0));
         }
@@ -849,7 +849,7 @@ namespace LineageStatusMonitor
         /// Two markups: {red}…{/red} in group 1, and {c:#RRGGBB}…{/c} with the colour in group 2
         /// and the text in group 3. Matches are lazy and never nested.
         /// </summary>
-        private static readonly Regex Tag = new Regex(@"\{red\}(.*?)\{/red\}|\{c:(#[0-9A-Fa-f]{6})\}(.*?)\{/c\}");
+        private static readonly Regex Markup = new Regex(@"\{red\}(.*?)\{/red\}|\{c:(#[0-9A-Fa-f]{6})\}(.*?)\{/c\}");
 
         private static void HeadingSymbols(Canvas canvas, string file)
         {
@@ -1277,7 +1277,7 @@ namespace LineageStatusMonitor
         private static void AddRuns(TextBlock t, string value)
         {
             int index = 0;
-            foreach (Match m in Tag.Matches(value ?? "")) {
+            foreach (Match m in Markup.Matches(value ?? "")) {
                 if (m.Index > index)
                     t.Inlines.Add(new Run(value.Substring(index, m.Index - index)));
                 // The red form uses the theme red. The colour form uses its own #RRGGBB.
@@ -1316,7 +1316,7 @@ namespace LineageStatusMonitor
                 // Coloured parts of 10 characters or fewer, or 、-separated parts without colour,
                 // are kept unbroken when wrapping.
                 string wrapped = value.Contains("{c:")
-                    ? Tag.Replace(value, m => m.Groups[2].Success
+                    ? Markup.Replace(value, m => m.Groups[2].Success
                         && m.Groups[3].Length <= 10
                         ? "{c:" + m.Groups[2].Value + "}"
                             + NoBreak(m.Groups[3].Value) + "{/c}" : m.Value)
