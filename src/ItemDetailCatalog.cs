@@ -44,9 +44,9 @@ namespace LineageStatusMonitor
                 if (root.ValueKind != JsonValueKind.Array) throw new InvalidDataException("根節點必須是陣列。");
                 foreach (var e in root.EnumerateArray())
                 {
-                    int id; JsonElement idText;
+                    int id; JsonElement idElement;
                     // TryGetInt32 rejects a non-numeric, fractional or out-of-range id.
-                    if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("id", out idText) || !idText.TryGetInt32(out id))
+                    if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("id", out idElement) || !idElement.TryGetInt32(out id))
                         throw new InvalidDataException("法術缺少有效 ID。");
                     nextSpells.Add(id, e.Clone());
                 }
