@@ -125,13 +125,13 @@ namespace LineageStatusMonitor
             AutomationProperties.SetAutomationId(qtyBox, "CraftQuantity");
             AutomationProperties.SetName(qtyBox, "製作數量");
             Place(new Border { Width = 320, Height = 44, Background = Skin.Brush("#151718"), BorderBrush = Skin.Brush("#685336"), BorderThickness = new Thickness(1) }, 69, 325);
-            var ph = Text("輸入道具名稱搜尋…", 77, 338, 18, "#838987", false); ph.Width = 304; ph.IsHitTestVisible = false;
+            var placeholder = Text("輸入道具名稱搜尋…", 77, 338, 18, "#838987", false); placeholder.Width = 304; placeholder.IsHitTestVisible = false;
             search.Background = Brushes.Transparent; search.BorderThickness = new Thickness(0); search.Foreground = Skin.Brush("#D2CBC5"); search.CaretBrush = Skin.Brush("#FFE1A0"); search.FontFamily = new FontFamily("Microsoft JhengHei UI");
             search.Width = 304; search.Height = 36; search.Padding = new Thickness(0); search.TextAlignment = TextAlignment.Center; search.FontSize = Skin.FontSizeForGlyph(18, false); search.VerticalContentAlignment = VerticalAlignment.Center;
             Place(search, 77, 329);
             QueryPageLayout.AddSearchClear(canvas, search, 77, 329, 304, 36);
-            search.TextChanged += delegate { ph.Visibility = search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed; ShowList(); };
-            Panel.SetZIndex(ph, 303);
+            search.TextChanged += delegate { placeholder.Visibility = search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed; ShowList(); };
+            Panel.SetZIndex(placeholder, 303);
             for (int i = 0; i < Groups.Length; i++)
             {
                 int idx = i; var r = GroupRects[i];
@@ -390,8 +390,8 @@ namespace LineageStatusMonitor
             {
                 // Only intermediates carry an output count, taken from their first base recipe.
                 // Every other node gets 0.
-                var subs = data.BaseRecipesFor(m.Material.ItemId); long inputQuantity = m.Intermediate && subs.Count > 0 ? subs[0].OutputCount : 0;
-                var node = new CraftDiagramNode { Key = m.Material.Key, Name = data.DisplayName(m.Material.ItemId, m.Material.Enchant), Icon = IconPathForId(m.Material.ItemId), Count = m.Count, Shared = m.SharedCount, OutputCount = inputQuantity, Path = m.Path, Enhanced = m.Material.IsEnhancedEquipment, Ambiguous = m.Ambiguous };
+                var subs = data.BaseRecipesFor(m.Material.ItemId); long outputCount = m.Intermediate && subs.Count > 0 ? subs[0].OutputCount : 0;
+                var node = new CraftDiagramNode { Key = m.Material.Key, Name = data.DisplayName(m.Material.ItemId, m.Material.Enchant), Icon = IconPathForId(m.Material.ItemId), Count = m.Count, Shared = m.SharedCount, OutputCount = outputCount, Path = m.Path, Enhanced = m.Material.IsEnhancedEquipment, Ambiguous = m.Ambiguous };
                 // The checks run in a fixed order: enhanced, ambiguous, fully covered by surplus,
                 // intermediate, gold, base. A node is "共用前批餘量" only when the surplus covers all of
                 // its count.
@@ -464,11 +464,11 @@ namespace LineageStatusMonitor
             {
                 CraftItem item;
                 if (!data.Items.TryGetValue(itemId, out item)) continue;
-                var nc3 = NcEntryFor(item); var outs = data.RecipesFor(itemId);
+                var ncEntry = NcEntryFor(item); var recipes = data.RecipesFor(itemId);
                 // The entry shows an enchant level only when every recipe produces the same one;
                 // otherwise the plain name is used.
-                int? enchant = outs.Count > 0 && outs.All(r => r.OutputEnchant == outs[0].OutputEnchant) ? outs[0].OutputEnchant : (int?)null;
-                list.Add(new CraftEntry { ItemId = itemId, Name = data.DisplayName(itemId, enchant), Group = GroupOf(item.Category, nc3?.Category), SubCategory = !string.IsNullOrWhiteSpace(item.SubCategory) ? item.SubCategory : nc3 != null ? nc3.Category : "", IconPath = IconPathFor(item) });
+                int? enchant = recipes.Count > 0 && recipes.All(r => r.OutputEnchant == recipes[0].OutputEnchant) ? recipes[0].OutputEnchant : (int?)null;
+                list.Add(new CraftEntry { ItemId = itemId, Name = data.DisplayName(itemId, enchant), Group = GroupOf(item.Category, ncEntry?.Category), SubCategory = !string.IsNullOrWhiteSpace(item.SubCategory) ? item.SubCategory : ncEntry != null ? ncEntry.Category : "", IconPath = IconPathFor(item) });
                 names.Add(item.Name);
             }
             // 非製作但有取得方式的道具另列；類別保留官方值。
@@ -478,10 +478,10 @@ namespace LineageStatusMonitor
                 // Names are deduplicated across all three passes. An item reached only by
                 // acquisition is skipped when an entry with the same name already exists.
                 if (!data.Items.TryGetValue(key, out item) || names.Contains(item.Name)) continue;
-                var nc4 = NcEntryFor(item);
+                var ncEntry = NcEntryFor(item);
                 // The category "其它" is passed as null so the NC category can place the item in a
                 // more specific group.
-                list.Add(new CraftEntry { SourceItemId = key, Name = item.Name, Group = GroupOf(item.Category == "其它" ? null : item.Category, nc4?.Category), SubCategory = !string.IsNullOrWhiteSpace(item.SubCategory) ? item.SubCategory : nc4 != null ? nc4.Category : "", IconPath = IconPathFor(item) });
+                list.Add(new CraftEntry { SourceItemId = key, Name = item.Name, Group = GroupOf(item.Category == "其它" ? null : item.Category, ncEntry?.Category), SubCategory = !string.IsNullOrWhiteSpace(item.SubCategory) ? item.SubCategory : ncEntry != null ? ncEntry.Category : "", IconPath = IconPathFor(item) });
                 names.Add(item.Name);
             }
             // NC items marked craftable that have no recipe and no sources get neither ItemId nor
@@ -543,8 +543,8 @@ namespace LineageStatusMonitor
             MainUpdateEntry.Add(canvas, page.Plate, delegate { OwnerWindow()?.CheckUpdatesFromSkin(); });
             QueryPageLayout.Prepare(canvas, new[]{new[]{31,230,423,737},new[]{454,230,963,737}}, new[]{"製作項目","製作配方"});
             BuildCompactControls();
-            string v = string.IsNullOrWhiteSpace(data.Meta.DataVersion) ? "尚未提供" : data.Meta.DataVersion;
-            var info = Text("製作資料：" + v + (data.Recipes.Count > 0 ? "（" + data.Recipes.Count + " 筆配方）" : "（尚無配方資料）") + "；圖示與分類取自 NC 官方天堂經典版資料庫。", 70, 990, 16, "#ADACA2");
+            string version = string.IsNullOrWhiteSpace(data.Meta.DataVersion) ? "尚未提供" : data.Meta.DataVersion;
+            var info = Text("製作資料：" + version + (data.Recipes.Count > 0 ? "（" + data.Recipes.Count + " 筆配方）" : "（尚無配方資料）") + "；圖示與分類取自 NC 官方天堂經典版資料庫。", 70, 990, 16, "#ADACA2");
             Skin.FitWidth(info, 860);
             if (data.Errors.Count > 0) info.ToolTip = "資料驗證錯誤（已略過）：\n" + string.Join("\n", data.Errors.Take(20));
             if (notice != null) info.Text = notice.Text;
@@ -664,7 +664,7 @@ namespace LineageStatusMonitor
                 return;
             }
             if (all.Count == 0) { HeaderValues(new[] { "配方資料待補", "—", "—", "—" }, new List<CraftNpc>(), false); matRows.Children.Add(Note("此道具官網標示可製作，但尚未提供配方資料。", Dim)); materialPrefixCount = matRows.Children.Count; return; }
-            bool same = CraftingData.Equivalent(all); var excl = chosen ?? (same ? all[0] : null);
+            bool same = CraftingData.Equivalent(all); var current = chosen ?? (same ? all[0] : null);
             // NPCs are gathered from every recipe and deduplicated. Recipes without a known NPC
             // add nothing.
             var npcs = all.Select(r => r.NpcId != null && data.Npcs.TryGetValue(r.NpcId, out var n) ? n : null).Where(n => n != null).Distinct().ToList();
@@ -673,10 +673,10 @@ namespace LineageStatusMonitor
             bool guide = npcs.Any(n => n.LocationGuide != null && n.LocationGuide.Steps != null && n.LocationGuide.Steps.Count > 0); if (guide) npcLocation += "　位置導引 ›";
             // The fee text must begin with "另計 " or "已列於材料". HeaderValues matches those prefixes
             // to shorten the text, so changing the wording here means changing it there too.
-            string goldFee = (excl ?? all[0]).GoldCost.GetValueOrDefault() > 0 ? "另計 " + (excl ?? all[0]).GoldCost.Value.ToString("N0") + " 金幣" : (excl ?? all[0]).Materials.Any(m => m.ItemId == "currency_gold") ? "已列於材料（不另計）" : "—";
-            string[] headerValues = { npcName, npcLocation, RateText((excl ?? all[0]).SuccessRate), goldFee };
+            string goldFee = (current ?? all[0]).GoldCost.GetValueOrDefault() > 0 ? "另計 " + (current ?? all[0]).GoldCost.Value.ToString("N0") + " 金幣" : (current ?? all[0]).Materials.Any(m => m.ItemId == "currency_gold") ? "已列於材料（不另計）" : "—";
+            string[] headerValues = { npcName, npcLocation, RateText((current ?? all[0]).SuccessRate), goldFee };
             HeaderValues(headerValues, npcs, guide);
-            var output = new List<string>(); var currentRecipe = excl ?? all[0]; if (currentRecipe.OutputCount > 1) output.Add("每次製作產出 " + currentRecipe.OutputCount + " 個"); if (currentRecipe.MaxBatch != null) output.Add("一次可製作 1～" + currentRecipe.MaxBatch.Value + " 個");
+            var output = new List<string>(); var currentRecipe = current ?? all[0]; if (currentRecipe.OutputCount > 1) output.Add("每次製作產出 " + currentRecipe.OutputCount + " 個"); if (currentRecipe.MaxBatch != null) output.Add("一次可製作 1～" + currentRecipe.MaxBatch.Value + " 個");
             if (output.Count > 0) matRows.Children.Add(Note(string.Join("；", output), "#B9A676"));
             var method = all.Select(r => r.Method).FirstOrDefault(x => x != null);
             if (method != null) { var m = Note(method.Text + (string.IsNullOrWhiteSpace(method.FailureCondition) ? "" : "\n⚠ " + method.FailureCondition), "#E7A35A"); m.Tag = "CraftMethodWarning"; matRows.Children.Add(m); }
