@@ -103,7 +103,7 @@ namespace LineageStatusMonitor
             }
             return new
             {
-                selected = selected == null ? (string)null : selected.Name,
+                selected = selected == null ? null : selected.Name,
                 search = search.Text,
                 quantity = Qty(),
                 viewMode = basicMaterials ? "basic" : "tree",
@@ -467,7 +467,7 @@ namespace LineageStatusMonitor
                 var ncEntry = NcEntryFor(item); var recipes = data.RecipesFor(itemId);
                 // The entry shows an enchant level only when every recipe produces the same one;
                 // otherwise the plain name is used.
-                int? enchant = recipes.Count > 0 && recipes.All(r => r.OutputEnchant == recipes[0].OutputEnchant) ? recipes[0].OutputEnchant : (int?)null;
+                int? enchant = recipes.Count > 0 && recipes.All(r => r.OutputEnchant == recipes[0].OutputEnchant) ? recipes[0].OutputEnchant : null;
                 list.Add(new CraftEntry { ItemId = itemId, Name = data.DisplayName(itemId, enchant), Group = GroupOf(item.Category, ncEntry?.Category), SubCategory = !string.IsNullOrWhiteSpace(item.SubCategory) ? item.SubCategory : ncEntry != null ? ncEntry.Category : "", IconPath = IconPathFor(item) });
                 names.Add(item.Name);
             }
@@ -674,8 +674,7 @@ namespace LineageStatusMonitor
             // The fee text must begin with "另計 " or "已列於材料". HeaderValues matches those prefixes
             // to shorten the text, so changing the wording here means changing it there too.
             string goldFee = (current ?? all[0]).GoldCost.GetValueOrDefault() > 0 ? "另計 " + (current ?? all[0]).GoldCost.Value.ToString("N0") + " 金幣" : (current ?? all[0]).Materials.Any(m => m.ItemId == "currency_gold") ? "已列於材料（不另計）" : "—";
-            string[] headerValues = { npcName, npcLocation, RateText((current ?? all[0]).SuccessRate), goldFee };
-            HeaderValues(headerValues, npcs, guide);
+            HeaderValues(new[] { npcName, npcLocation, RateText((current ?? all[0]).SuccessRate), goldFee }, npcs, guide);
             var output = new List<string>(); var currentRecipe = current ?? all[0]; if (currentRecipe.OutputCount > 1) output.Add("每次製作產出 " + currentRecipe.OutputCount + " 個"); if (currentRecipe.MaxBatch != null) output.Add("一次可製作 1～" + currentRecipe.MaxBatch.Value + " 個");
             if (output.Count > 0) matRows.Children.Add(Note(string.Join("；", output), "#B9A676"));
             var method = all.Select(r => r.Method).FirstOrDefault(x => x != null);
@@ -687,12 +686,12 @@ namespace LineageStatusMonitor
                 for (int i = 0; i < all.Count; i++) barGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 for (int i = 0; i < all.Count; i++)
                 {
-                    var one = all[i]; var rr = one;
+                    var one = all[i];
                     // The chosen recipe is matched by reference, so it must be one of the
                     // instances returned by RecipesFor.
                     var b = new Button { Content = OptionLabel(one, all), Tag = ReferenceEquals(one, chosen) ? "Primary" : null, Height = 44, MinHeight = 44, Margin = new Thickness(4, 0, 4, 0), Padding = new Thickness(6, 0, 6, 0), FontSize = 15, ToolTip = string.Join("、", one.Materials.Select(m => data.DisplayName(m.ItemId, m.Enchant) + "×" + m.Count.ToString("N0"))) };
                     Grid.SetColumn(b, i);
-                    b.Click += delegate { Choose(rr); };
+                    b.Click += delegate { Choose(one); };
                     barGrid.Children.Add(b);
                 }
                 matRows.Children.Add(barGrid);
