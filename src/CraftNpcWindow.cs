@@ -75,8 +75,7 @@ public sealed class CraftNpcWindow : Window
         var close = new Button { Content = "關閉", Width = 110, Height = 40, MinHeight = 0,
                                  HorizontalAlignment = HorizontalAlignment.Right,
                                  Margin = new Thickness(0, 10, 0, 0) };
-        void closeHandler(object s, RoutedEventArgs e) => Close();
-        close.Click += closeHandler;
+        close.Click += (_, _) => Close();
         var root = new DockPanel { Margin = new Thickness(10) };
         // Close is docked and added before the scroll viewer, so the viewer fills the rest and the
         // button stays visible at the bottom.
@@ -87,10 +86,9 @@ public sealed class CraftNpcWindow : Window
         Content = GameTheme.Frame(root);
         // Fitting waits for Loaded, when Owner is known; a non-MainWindow owner falls back to the
         // system work area.
-        void loadedHandler(object s, RoutedEventArgs e) =>
+        Loaded += (_, _) =>
             FitToWorkArea((Owner as MainWindow)?.AvailableWorkArea
                           ?? SystemParameters.WorkArea);
-        Loaded += loadedHandler;
     }
 
     /// <summary>
