@@ -152,7 +152,7 @@ public sealed class CraftingData
         List<string> errors,
         IEnumerable<CraftAcquisition> acquisitions)
     {
-        // 先走原本的驗證流程（它會自己建 ErrorList，這裡回頭把取得方式補上去）
+        // 先走驗證流程（它會自己建 ErrorList，這裡回頭把取得方式補上去）
         var data = Build(items, recipes, npcs, locations, meta, errors);
 
         // ── 取得方式：索引到道具，並剔除指向不存在道具／NPC 的紀錄。
