@@ -26,7 +26,7 @@ public static class SettingsTabTheme
 		var grid = new Grid
 		{
 			Width = SettingsTabSpec.Width[index],
-			Height = 66
+			Height = SettingsTabSpec.TabHeight
 		};
 		// Idle art is added first and active art second, so both sit in the same cell. StateStyle
 		// shows only one of them at a time.
@@ -107,13 +107,13 @@ public static class SettingsTabTheme
 			Header = TabHeader(title, index),
 			Content = content,
 			Width = SettingsTabSpec.Width[index],
-			Height = 66
+			Height = SettingsTabSpec.TabHeight
 		};
 		AutomationProperties.SetName(item, title);
 		// The items host is a single Grid cell placed 50 pixels in, so every tab is stacked there.
 		// This margin alone spreads them out, and subtracting 50 makes Start measured from the
 		// band's left edge.
-		item.Margin = new Thickness(SettingsTabSpec.Start[index] - 50, 0, 0, 0);
+		item.Margin = new Thickness(SettingsTabSpec.Start[index] - SettingsTabSpec.TabLeft, 0, 0, 0);
 		item.HorizontalAlignment = HorizontalAlignment.Left;
 		item.VerticalAlignment = VerticalAlignment.Top;
 		// Resources set on the item take priority over the TabControl defaults for DynamicResource
@@ -167,9 +167,9 @@ public static class SettingsTabTheme
 		tabs.AlternationCount = 3;
 		tabs.Template = (ControlTemplate)XamlReader.Parse(
 			@"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='{x:Type TabControl}"
-			+ @"'><Grid x:Name='TabBand' Height='" + 95
+			+ @"'><Grid x:Name='TabBand' Height='" + SettingsTabSpec.TabBandHeight
 			+ @"' Background='Transparent'><Grid IsItemsHost='True' HorizontalAlignment='Left' VerticalAlignment='Top' Margin='"
-			+ 50 + "," + 19
+			+ SettingsTabSpec.TabLeft + "," + SettingsTabSpec.TabTop
 			+ @",0,0'/></Grid></ControlTemplate>");
 		var itemTemplate =
 			"<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='{x:Type TabItem}'>" +
