@@ -189,8 +189,8 @@ public static class SettingsTheme
 
         if (level == FrameLevel.Outer)
         {
-            grid.MinWidth = 1040;
-            grid.MinHeight = 760;
+            grid.MinWidth = FrameSpec.MinimumWidth;
+            grid.MinHeight = FrameSpec.MinimumHeight;
             OuterFrameTheme.AddTo(grid);
             grid.SetContent(child, FrameSpec.OuterPadding);
         }
@@ -200,13 +200,13 @@ public static class SettingsTheme
             if (titled) SettingsSkin.AddTitled(grid, title!);
             else
             {
-                grid.MinHeight = 40; grid.MinWidth = 300;
+                grid.MinHeight = FrameSpec.PlainMinimumHeight; grid.MinWidth = FrameSpec.PlainMinimumWidth;
                 // The side edges are inset 8 at the top and 10 at the bottom, matching the heights
                 // of the top and bottom strips.
-                Strip(grid, "frame-l2/title_edge_top.png", double.NaN, 8, HorizontalAlignment.Stretch, VerticalAlignment.Top, new Thickness(0));
-                Strip(grid, "frame-l2/edge_left.png",     28, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new Thickness(0, 8, 0, 10));
-                Strip(grid, "frame-l2/edge_right.png",    25, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new Thickness(0, 8, 0, 10));
-                Strip(grid, "frame-l2/edge_bottom.png", double.NaN,    10, HorizontalAlignment.Stretch, VerticalAlignment.Bottom, new Thickness(0));
+                Strip(grid, "frame-l2/title_edge_top.png", double.NaN, FrameSpec.TitleEdgeTopHeight, HorizontalAlignment.Stretch, VerticalAlignment.Top, new Thickness(0));
+                Strip(grid, "frame-l2/edge_left.png",     FrameSpec.InnerLeft, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new Thickness(0, FrameSpec.TitleEdgeTopHeight, 0, FrameSpec.InnerBottom));
+                Strip(grid, "frame-l2/edge_right.png",    FrameSpec.InnerRight, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new Thickness(0, FrameSpec.TitleEdgeTopHeight, 0, FrameSpec.InnerBottom));
+                Strip(grid, "frame-l2/edge_bottom.png", double.NaN,    FrameSpec.InnerBottom, HorizontalAlignment.Stretch, VerticalAlignment.Bottom, new Thickness(0));
             }
             grid.SetContent(child, titled ? FrameSpec.TitledPadding : FrameSpec.PlainPadding);
         }

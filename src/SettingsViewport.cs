@@ -29,13 +29,13 @@ public sealed class SettingsViewport : ScrollViewer
     protected override Size MeasureOverride(Size available)
     {
         // An unbounded size falls back to fixed values so the frame never gets an infinite size.
-        var width = double.IsInfinity(available.Width) ? 1262 : available.Width;
-        var height = double.IsInfinity(available.Height) ? 904 : available.Height;
+        var width = double.IsInfinity(available.Width) ? FrameSpec.DefaultWidth : available.Width;
+        var height = double.IsInfinity(available.Height) ? FrameSpec.DefaultHeight : available.Height;
         // When the height is under 760, a vertical scrollbar will show, so its width comes off
         // first: 1200 wide with a 17 px bar gives 1183, never below 1040.
-        frame.Width = SystemMath.Max(1040, SystemMath.Floor(width - (height < 760 ? SystemParameters.VerticalScrollBarWidth : 0)));
+        frame.Width = SystemMath.Max(FrameSpec.MinimumWidth, SystemMath.Floor(width - (height < FrameSpec.MinimumHeight ? SystemParameters.VerticalScrollBarWidth : 0)));
         // A horizontal scrollbar likewise takes its height off whenever the width is under 1040.
-        frame.Height = SystemMath.Max(760, SystemMath.Floor(height - (width < 1040 ? SystemParameters.HorizontalScrollBarHeight : 0)));
+        frame.Height = SystemMath.Max(FrameSpec.MinimumHeight, SystemMath.Floor(height - (width < FrameSpec.MinimumWidth ? SystemParameters.HorizontalScrollBarHeight : 0)));
         return base.MeasureOverride(available);
     }
 }
