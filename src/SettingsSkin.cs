@@ -138,20 +138,20 @@ public static class SettingsSkin
         var top = VerticalAlignment.Top; var bottom = VerticalAlignment.Bottom; var stretch = HorizontalAlignment.Stretch;
         // The three header strips stack to 22 + 59 + 14 = 95 = HeaderHeight, at tops 0, 22 and 81.
         // The sides leave Rail (50) on the left and CornerWide (108) on the right.
-        outer.Children.Add(Strip("header-top", double.NaN, 22, stretch, top, new(50, 0, 108, 0), 10, "SettingsHeader:top"));
+        outer.Children.Add(Strip("header-top", double.NaN, 22, stretch, top, new(Rail, 0, CornerWide, 0), 10, "SettingsHeader:top"));
         // The last argument only shifts the tile phase of this strip.
-        outer.Children.Add(Strip("header-middle", double.NaN, 59, stretch, top, new(50, 22, 108, 0), 10, "SettingsHeader:middle", 885));
-        outer.Children.Add(Strip("header-bottom", double.NaN, 14, stretch, top, new(50, 81, 108, 0), 10, "SettingsHeader:bottom"));
+        outer.Children.Add(Strip("header-middle", double.NaN, 59, stretch, top, new(Rail, 22, CornerWide, 0), 10, "SettingsHeader:middle", 885));
+        outer.Children.Add(Strip("header-bottom", double.NaN, 14, stretch, top, new(Rail, 81, CornerWide, 0), 10, "SettingsHeader:bottom"));
         // The rails run between CornerTop (515) and CornerBottom (226), so the corner sprites
         // cover their ends.
-        outer.Children.Add(Strip("l1-left", 50, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new(0, 515, 0, 226), 10, "SettingsRail:left"));
-        outer.Children.Add(Strip("l1-right", 50, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new(0, 515, 0, 226), 10, "SettingsRail:right"));
+        outer.Children.Add(Strip("l1-left", Rail, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new(0, CornerTop, 0, CornerBottom), 10, "SettingsRail:left"));
+        outer.Children.Add(Strip("l1-right", Rail, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new(0, CornerTop, 0, CornerBottom), 10, "SettingsRail:right"));
         // The footer strips stack to 6 + 63 + 33 = 102 = FooterTop. Each bottom margin is the
         // height of the strips below it (96 = 63 + 33, then 33), and each side leaves CornerFoot
         // (68).
-        outer.Children.Add(Strip("footer-top", double.NaN, 6, stretch, bottom, new(68, 0, 68, 96), 10, "SettingsFooter:top"));
-        outer.Children.Add(Strip("footer-middle", double.NaN, 63, stretch, bottom, new(68, 0, 68, 33), 10, "SettingsFooter:middle", 404));
-        outer.Children.Add(Strip("footer-bottom", double.NaN, 33, stretch, bottom, new(68, 0, 68, 0), 10, "SettingsFooter:bottom"));
+        outer.Children.Add(Strip("footer-top", double.NaN, FooterTopHeight, stretch, bottom, new(CornerFoot, 0, CornerFoot, 96), 10, "SettingsFooter:top"));
+        outer.Children.Add(Strip("footer-middle", double.NaN, FooterMiddleHeight, stretch, bottom, new(CornerFoot, 0, CornerFoot, FooterBottomHeight), 10, "SettingsFooter:middle", 404));
+        outer.Children.Add(Strip("footer-bottom", double.NaN, FooterBottomHeight, stretch, bottom, new(CornerFoot, 0, CornerFoot, 0), 10, "SettingsFooter:bottom"));
         // Corners sit at z 100, above the strips at z 10, so the sprites hide where they overlap.
         outer.Children.Add(Fixed("l1-top-left", HorizontalAlignment.Left, top, new(0, 0, 0, 0), 100, "T13Decor:settings-top-left"));
         outer.Children.Add(Fixed("l1-top-right", HorizontalAlignment.Right, top, new(0, 0, 0, 0), 100, "T13Decor:settings-top-right"));
@@ -191,9 +191,9 @@ public static class SettingsSkin
         // The rails start below the title (Tail) and stop above the bottom corners: 28 =
         // InnerBottomLeftHeight on the left, 20 = InnerBottom on the right. Their widths are
         // InnerLeft and InnerRight.
-        grid.Children.Add(Strip(pre + "rail-left", 35, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new(0, skin.Tail, 0, 28), 10, "T13TitleSide:left"));
-        grid.Children.Add(Strip(pre + "rail-right", 36, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new(0, skin.Tail, 0, 20), 10, "T13TitleSide:right"));
-        grid.Children.Add(Strip(pre + "bottom", double.NaN, 20, HorizontalAlignment.Stretch, bottom, new(90, 0, 98, 0), 10, "SettingsInner:bottom"));
+        grid.Children.Add(Strip(pre + "rail-left", InnerLeft, double.NaN, HorizontalAlignment.Left, VerticalAlignment.Stretch, new(0, skin.Tail, 0, InnerBottomLeftHeight), 10, "T13TitleSide:left"));
+        grid.Children.Add(Strip(pre + "rail-right", InnerRight, double.NaN, HorizontalAlignment.Right, VerticalAlignment.Stretch, new(0, skin.Tail, 0, InnerBottom), 10, "T13TitleSide:right"));
+        grid.Children.Add(Strip(pre + "bottom", double.NaN, InnerBottom, HorizontalAlignment.Stretch, bottom, new(InnerBottomLeft, 0, InnerBottomRight, 0), 10, "SettingsInner:bottom"));
         grid.Children.Add(Fixed(pre + "bottom-left", HorizontalAlignment.Left, bottom, new(0, 0, 0, 0), 11, "SettingsInner:bottom-left"));
         grid.Children.Add(Fixed(pre + "bottom-right", HorizontalAlignment.Right, bottom, new(0, 0, 0, 0), 11, "SettingsInner:bottom-right"));
         // With Tail 112 the minimum height is 112 + 28 + 40 = 180.
