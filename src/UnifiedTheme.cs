@@ -124,7 +124,7 @@ public static class UnifiedTheme
         bool outer = false, bool compact = false, int screenshotFooter = 0)
     {
         // The main-canvas variant is used only for an outer frame of exactly 1448 by 1049.
-        var frame = Frame(null, outer, title, outer && width == 1448 && height == 1049);
+        var frame = Frame(null, outer, title, outer && width == Skin.DesignWidth && height == Skin.DesignHeight);
         // The frame stays transparent and non-hit-testable so the canvas backings show through and
         // clicks reach the elements underneath.
         frame.Background = Brushes.Transparent;
@@ -150,7 +150,7 @@ public static class UnifiedTheme
             Panel.SetZIndex(frame, 1000);
             // These extra strips are added only for the 1448 by 1049 outer frame. Their offsets
             // and sizes are fixed pixels, so they must change together with that frame art.
-            if (width == 1448 && height == 1049)
+            if (width == Skin.DesignWidth && height == Skin.DesignHeight)
             {
                 AddBacking(canvas, x, y, 36, height,
                     new Thickness(0), "FrameBacking:outer-left");
