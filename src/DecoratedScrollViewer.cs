@@ -24,7 +24,7 @@ public sealed class DecoratedScrollViewer : Canvas
         scroll = new ScrollViewer { Content = child, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Background = System.Windows.Media.Brushes.Transparent };
         Children.Add(scroll);
         SetLeft(scroll, 0); SetTop(scroll, 0);
-        Bar = new ScrollBar { Orientation = System.Windows.Controls.Orientation.Vertical, Width = 34, Style = (Style)Resources[typeof(ScrollBar)], SmallChange = 24, Tag = "MainSharedScrollBar" };
+        Bar = new ScrollBar { Orientation = System.Windows.Controls.Orientation.Vertical, Width = SettingsControlTheme.ScrollWidth, Style = (Style)Resources[typeof(ScrollBar)], SmallChange = 24, Tag = "MainSharedScrollBar" };
         Children.Add(Bar);
         // Only user-driven bar changes move the content; changes made during synchronization are
         // ignored.
@@ -38,7 +38,7 @@ public sealed class DecoratedScrollViewer : Canvas
     private void UpdateScroll()
     {
         // The bar is pinned 34 pixels in from the right edge and spans the full height.
-        SetLeft(Bar, Math.Max(0, Width - 34)); SetTop(Bar, 0); Bar.Height = Math.Max(0, Height);
+        SetLeft(Bar, Math.Max(0, Width - SettingsControlTheme.ScrollWidth)); SetTop(Bar, 0); Bar.Height = Math.Max(0, Height);
         synchronizing = true;
         try
         {
