@@ -16,7 +16,7 @@ public static class GuideReportTheme
     {
         // The corner image is drawn at its natural size and never scaled, so its width and height
         // must match the crop.
-        var c=new Image{Source=Crop(x,y,w,h),Width=w,Height=h,Stretch=Stretch.None,HorizontalAlignment=right?HorizontalAlignment.Right:HorizontalAlignment.Left,VerticalAlignment=bottom?VerticalAlignment.Bottom:VerticalAlignment.Top,IsHitTestVisible=false,Tag="GuideReportCorner"};
+        var corner=new Image{Source=Crop(x,y,w,h),Width=w,Height=h,Stretch=Stretch.None,HorizontalAlignment=right?HorizontalAlignment.Right:HorizontalAlignment.Left,VerticalAlignment=bottom?VerticalAlignment.Bottom:VerticalAlignment.Top,IsHitTestVisible=false,Tag="GuideReportCorner"};
         // Only the bottom-left corner is clipped. It keeps its left 76 px column and its bottom 24
         // px strip (y 96–120). The 24×96 block at its top right is cut out so it does not cover
         // content above the bottom rail.
@@ -25,10 +25,10 @@ public static class GuideReportTheme
             var clip=new GeometryGroup();
             clip.Children.Add(new RectangleGeometry(new Rect(0,0,76,h)));
             clip.Children.Add(new RectangleGeometry(new Rect(76,96,w-76,h-96)));
-            c.Clip=clip;
+            corner.Clip=clip;
         }
         // Z-index 10 keeps corners above rails and content whatever the order they were added in.
-        Panel.SetZIndex(c,10);grid.Children.Add(c);
+        Panel.SetZIndex(corner,10);grid.Children.Add(corner);
     }
     static void Rail(Grid grid,int x,int y,int w,int h,bool horizontal,bool end)
     {

@@ -177,16 +177,16 @@ public static class SettingsSkin
         // This run strip is Tail high and stops 510 before the right edge, and it clips its
         // pieces. The right piece is added separately above it at z 22, and the gem goes above
         // that at z 23.
-        var title88 = new Grid { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = top, Height = skin.Tail, Margin = new(0, 0, 510, 0), ClipToBounds = true, IsHitTestVisible = false, Tag = "SettingsTitle:run" };
-        title88.Children.Add(Strip(pre + "fill", double.NaN, skin.Band, HorizontalAlignment.Stretch, top, new(510, 0, 0, 0), 0, "SettingsTitle:fill"));
-        title88.Children.Add(Fixed(pre + "left", HorizontalAlignment.Left, top, new(0, 0, 0, 0), 1, "T13Join:left"));
-        title88.Children.Add(Fixed(pre + "text", HorizontalAlignment.Left, top, new(135, 0, 0, 0), 1, "SettingsTitle:text-zone"));
-        title88.Children.Add(Fixed(pre + "center-left", HorizontalAlignment.Left, top, new(510, 0, 0, 0), 1, "T13Decor:title-center"));
+        var titleRun = new Grid { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = top, Height = skin.Tail, Margin = new(0, 0, 510, 0), ClipToBounds = true, IsHitTestVisible = false, Tag = "SettingsTitle:run" };
+        titleRun.Children.Add(Strip(pre + "fill", double.NaN, skin.Band, HorizontalAlignment.Stretch, top, new(510, 0, 0, 0), 0, "SettingsTitle:fill"));
+        titleRun.Children.Add(Fixed(pre + "left", HorizontalAlignment.Left, top, new(0, 0, 0, 0), 1, "T13Join:left"));
+        titleRun.Children.Add(Fixed(pre + "text", HorizontalAlignment.Left, top, new(135, 0, 0, 0), 1, "SettingsTitle:text-zone"));
+        titleRun.Children.Add(Fixed(pre + "center-left", HorizontalAlignment.Left, top, new(510, 0, 0, 0), 1, "T13Decor:title-center"));
         // 698 = 510 + 188, placed directly after the center-left piece.
-        title88.Children.Add(Fixed(pre + "center-right", HorizontalAlignment.Left, top, new(698, 0, 0, 0), 1, "SettingsTitle:center-right"));
-        AutomationProperties.SetName(title88, title);
-        Panel.SetZIndex(title88, 21);
-        grid.Children.Add(title88); grid.Children.Add(Fixed(pre + "right", HorizontalAlignment.Right, top, new(0, 0, 0, 0), 22, "T13Join:right"));
+        titleRun.Children.Add(Fixed(pre + "center-right", HorizontalAlignment.Left, top, new(698, 0, 0, 0), 1, "SettingsTitle:center-right"));
+        AutomationProperties.SetName(titleRun, title);
+        Panel.SetZIndex(titleRun, 21);
+        grid.Children.Add(titleRun); grid.Children.Add(Fixed(pre + "right", HorizontalAlignment.Right, top, new(0, 0, 0, 0), 22, "T13Join:right"));
         grid.Children.Add(Fixed(pre + "gem", HorizontalAlignment.Center, top, new(0, 0, 0, 0), 23, "SettingsTitle:gem"));
         // The rails start below the title (Tail) and stop above the bottom corners: 28 =
         // InnerBottomLeftHeight on the left, 20 = InnerBottom on the right. Their widths are

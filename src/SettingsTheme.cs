@@ -259,10 +259,10 @@ public static class SettingsTheme
 
     public static SettingsFrame Section(string title, UIElement child, Thickness content)
     {
-        var outer = GameTheme.Frame(FrameLevel.Inner, child, title);
+        var section = GameTheme.Frame(FrameLevel.Inner, child, title);
         // Replaces the margin the frame set on its content host.
-        outer.ContentHost.Margin = content;
-        return outer;
+        section.ContentHost.Margin = content;
+        return section;
     }
 
     public static ScrollViewer Scroll(UIElement child)

@@ -59,20 +59,20 @@ public static class TargetPickerTheme
 
     public static ListBox List(IEnumerable source)
     {
-        ListBox l = new() { ItemsSource = source, Background = Skin.Brush("#0A0F10"), BorderBrush = Skin.Brush("#D2AE4D"), BorderThickness = new Thickness(2), Padding = new Thickness(12), FontFamily = SettingsSkin.Heading, FontSize=22, Foreground = Skin.Brush("#F1E2BE"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Tag="TargetPickerList" };
+        ListBox list = new() { ItemsSource = source, Background = Skin.Brush("#0A0F10"), BorderBrush = Skin.Brush("#D2AE4D"), BorderThickness = new Thickness(2), Padding = new Thickness(12), FontFamily = SettingsSkin.Heading, FontSize=22, Foreground = Skin.Brush("#F1E2BE"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Tag="TargetPickerList" };
         // The built-in scrollbar is hidden but wheel scrolling still works.
-        ScrollViewer.SetVerticalScrollBarVisibility(l, ScrollBarVisibility.Hidden);
-        ScrollViewer.SetHorizontalScrollBarVisibility(l, ScrollBarVisibility.Disabled);
+        ScrollViewer.SetVerticalScrollBarVisibility(list, ScrollBarVisibility.Hidden);
+        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         // When both triggers apply, the later IsMouseOver background wins over the selected one.
         // The selected border stays.
-        l.ItemContainerStyle = (Style)XamlReader.Parse(@"<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='ListBoxItem'><Setter Property='Padding' Value='8,8'/><Setter Property='HorizontalContentAlignment' Value='Stretch'/><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='ListBoxItem'><Border x:Name='Surface' Background='Transparent' BorderBrush='Transparent' BorderThickness='1' Padding='{TemplateBinding Padding}'><ContentPresenter/></Border><ControlTemplate.Triggers><Trigger Property='IsSelected' Value='True'><Setter TargetName='Surface' Property='Background' Value='#5C0B0E'/><Setter TargetName='Surface' Property='BorderBrush' Value='#B99750'/></Trigger><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='Surface' Property='Background' Value='#30271B'/></Trigger></ControlTemplate.Triggers></ControlTemplate></Setter.Value></Setter></Style>");
+        list.ItemContainerStyle = (Style)XamlReader.Parse(@"<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='ListBoxItem'><Setter Property='Padding' Value='8,8'/><Setter Property='HorizontalContentAlignment' Value='Stretch'/><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='ListBoxItem'><Border x:Name='Surface' Background='Transparent' BorderBrush='Transparent' BorderThickness='1' Padding='{TemplateBinding Padding}'><ContentPresenter/></Border><ControlTemplate.Triggers><Trigger Property='IsSelected' Value='True'><Setter TargetName='Surface' Property='Background' Value='#5C0B0E'/><Setter TargetName='Surface' Property='BorderBrush' Value='#B99750'/></Trigger><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='Surface' Property='Background' Value='#30271B'/></Trigger></ControlTemplate.Triggers></ControlTemplate></Setter.Value></Setter></Style>");
         // The tooltip is bound to the whole item.
         var item = new FrameworkElementFactory(typeof(DockPanel)); item.SetBinding(ListBoxItem.ToolTipProperty, new Binding());
         // The metadata is docked right before the name is added, so the name fills what remains
         // and ends in an ellipsis when too long.
         var metadata = new FrameworkElementFactory(typeof(TextBlock)); metadata.SetValue(DockPanel.DockProperty, Dock.Right); metadata.SetValue(TextBlock.FontSizeProperty, 15.0); metadata.SetValue(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center); metadata.SetValue(TextBlock.MarginProperty, new Thickness(12,0,0,0)); metadata.SetBinding(TextBlock.TextProperty, new Binding { Converter = new TargetLabel(true) }); item.AppendChild(metadata);
         var name = new FrameworkElementFactory(typeof(TextBlock)); name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis); name.SetBinding(TextBlock.TextProperty, new Binding { Converter = new TargetLabel(false) }); item.AppendChild(name);
-        l.ItemTemplate = new DataTemplate { VisualTree = item }; return l;
+        list.ItemTemplate = new DataTemplate { VisualTree = item }; return list;
     }
 
     private sealed class TargetLabel : IValueConverter

@@ -59,11 +59,11 @@ public static class UnifiedTheme
     /// <summary>為全域重疊框架補一層與畫布同相位的不透明底板。</summary>
     public static FrameworkElement AddBacking(Canvas canvas, double x, double y, double w, double h, Thickness fade, string tag)
     {
-        var rect = new Border { Width = w, Height = h, Background = CanvasBackground(x, y), IsHitTestVisible = false };
+        var inner = new Border { Width = w, Height = h, Background = CanvasBackground(x, y), IsHitTestVisible = false };
         // A single OpacityMask holds only one gradient direction. The horizontal fade goes on the
         // inner border and the vertical fade on the outer one, and the two masks multiply.
-        if (fade.Left > 0 || fade.Right > 0) rect.OpacityMask = Ramp(true, fade.Left / w, fade.Right / w);
-        var body = new Border { Width = w, Height = h, Child = rect, IsHitTestVisible = false, Tag = tag };
+        if (fade.Left > 0 || fade.Right > 0) inner.OpacityMask = Ramp(true, fade.Left / w, fade.Right / w);
+        var body = new Border { Width = w, Height = h, Child = inner, IsHitTestVisible = false, Tag = tag };
         if (fade.Top > 0 || fade.Bottom > 0) body.OpacityMask = Ramp(false, fade.Top / h, fade.Bottom / h);
         Canvas.SetLeft(body, x);
         Canvas.SetTop(body, y);
