@@ -21,26 +21,24 @@ public static class UnifiedTheme
     {
         get
         {
-            var b = new ImageBrush(Crop("plate_monitor.png", 80, 520, 480, 70))
+            return new ImageBrush(Crop("plate_monitor.png", 80, 520, 480, 70))
             {
                 TileMode = TileMode.Tile,
                 ViewportUnits = BrushMappingMode.Absolute,
                 Viewport = new Rect(0, 0, 480, 70),
             };
-            return b;
         }
     }
 
     /// <summary>主畫面畫布專用底板：依畫布位置對齊相位重複同一片暗色金屬，避免相鄰元件的磚面錯位。</summary>
     public static Brush CanvasBackground(double left, double top)
     {
-        var b = new ImageBrush(Crop("plate_monitor.png", 80, 520, 480, 70))
+        return new ImageBrush(Crop("plate_monitor.png", 80, 520, 480, 70))
         {
             TileMode = TileMode.FlipXY,
             ViewportUnits = BrushMappingMode.Absolute,
             Viewport = new Rect(-(left % 960), -(top % 140), 480, 70),
         };
-        return b;
     }
 
     private static Brush Ramp(bool horizontal, double start, double end)
