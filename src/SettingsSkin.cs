@@ -8,7 +8,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 
-/// <summary>T13 Settings art as separately measured layers.</summary>
+/// <summary>Settings art as separately measured layers.</summary>
 public static class SettingsSkin
 {
     /// <summary>The original frame sprites are constructed, not stretched.</summary>
@@ -77,7 +77,7 @@ public static class SettingsSkin
         images[name] = found; return found;
     }
 
-    /// <summary>Local T13 art tiles across the measured opaque interior.</summary>
+    /// <summary>Local art tiles across the measured opaque interior.</summary>
     public static ImageBrush Tile(string name, double originX = 0, double originY = 0)
     {
         var source = Image(name);
@@ -220,7 +220,7 @@ public static class SettingsSkin
         return image;
     }
 
-    /// <summary>Use measured T13 glyphs, but scale their document glyphs with the card.</summary>
+    /// <summary>Use measured glyphs, but scale their document glyphs with the card.</summary>
     public static AdaptiveLettering Adaptive(string name, string text, double x, double y, double size, Brush fill, double lineHeight = 0) => new(name, text, size, fill, lineHeight) { Margin = new(x, y, 0, 0) };
 
     /// <summary>
@@ -240,7 +240,7 @@ public static class SettingsSkin
         check.Padding = new(labelX - cropX - boxW - 14, 2 * (labelY - cropY) - (boxH - 30), 0, 0);
     }
 
-    /// <summary>A captured T13 lettering crop is positionable disabled content.</summary>
+    /// <summary>A captured lettering crop is positionable disabled content.</summary>
     public static void Lettering(CheckBox check, string name)
     {
         // Padding is cleared because the crop image carries its own placement.
