@@ -10,8 +10,8 @@ using System.Windows.Input;
 namespace LineageStatusMonitor
 {
     /// <summary>
-    /// Runtime adapter for the frozen v10.0 main-window baseline.  The outer
-    /// physical frame lives in v9's UnifiedTheme; this class owns the extracted
+    /// Runtime adapter for the main-window layout.  The outer
+    /// physical frame lives in UnifiedTheme; this class owns the extracted
     /// tab rails, buttons, layout contract and arbitrary-tab overlay primitive.
     /// </summary>
     public static class Skin
@@ -32,7 +32,7 @@ namespace LineageStatusMonitor
         private static readonly Dictionary<string, double> glyphTops = new Dictionary<string, double>();
 
         /// <summary>
-        /// Canonical v10.0 layout.
+        /// Canonical layout.
         /// </summary>
         public static SkinLayout Layout
         {
@@ -57,8 +57,8 @@ namespace LineageStatusMonitor
         }
 
         /// <summary>
-        /// Renders the single physical frame and page controls from the frozen
-        /// v10.0 layout.
+        /// Renders the single physical frame and page controls from the
+        /// layout.
         /// </summary>
         public static Canvas CanvasFor(string pageName, bool includeExamples = false)
         {
