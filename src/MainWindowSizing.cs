@@ -13,8 +13,8 @@ public static class MainWindowSizing
     {
         // Never enlarges past 1:1 and centres the window in the work area.
         double scale = Math.Min(1, MaximumScale(work, chromeWidth, chromeHeight));
-        double width = 1448 * scale + chromeWidth;
-        double height = 1049 * scale + chromeHeight;
+        double width = Skin.DesignWidth * scale + chromeWidth;
+        double height = Skin.DesignHeight * scale + chromeHeight;
         return new Rect(work.Left + (work.Width - width) / 2, work.Top + (work.Height - height) / 2, width, height);
     }
     /// <summary>
@@ -22,19 +22,19 @@ public static class MainWindowSizing
     /// 0.626) = 0.626. The 0.01 floor keeps the scale positive.
     /// </summary>
     public static double MaximumScale(Rect work, double chromeWidth, double chromeHeight)
-        => Math.Max(.01, Math.Min((work.Width - 24 - chromeWidth) / 1448, (work.Height - 24 - chromeHeight) / 1049));
+        => Math.Max(.01, Math.Min((work.Width - 24 - chromeWidth) / Skin.DesignWidth, (work.Height - 24 - chromeHeight) / Skin.DesignHeight));
     public static Size Minimum(Rect work, double chromeWidth, double chromeHeight)
     {
         // Aims for a 720-wide canvas (scale ≈ 0.497) unless the work area forces it smaller.
-        double scale = Math.Min(MinimumCanvasWidth / 1448, MaximumScale(work, chromeWidth, chromeHeight));
-        return new Size(1448 * scale + chromeWidth, 1049 * scale + chromeHeight);
+        double scale = Math.Min(MinimumCanvasWidth / Skin.DesignWidth, MaximumScale(work, chromeWidth, chromeHeight));
+        return new Size(Skin.DesignWidth * scale + chromeWidth, Skin.DesignHeight * scale + chromeHeight);
     }
     public static Size Resize(Rect work, double chromeWidth, double chromeHeight, double canvasScale)
     {
         double maximum = MaximumScale(work, chromeWidth, chromeHeight);
         // The requested scale is kept between the minimum and maximum; the maximum wins when they
         // conflict.
-        double scale = Math.Max(Math.Min(MinimumCanvasWidth / 1448, maximum), Math.Min(maximum, canvasScale));
-        return new Size(1448 * scale + chromeWidth, 1049 * scale + chromeHeight);
+        double scale = Math.Max(Math.Min(MinimumCanvasWidth / Skin.DesignWidth, maximum), Math.Min(maximum, canvasScale));
+        return new Size(Skin.DesignWidth * scale + chromeWidth, Skin.DesignHeight * scale + chromeHeight);
     }
 }

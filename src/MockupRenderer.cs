@@ -56,7 +56,7 @@ public static class MockupRenderer
         bool longMonitor = pageName.StartsWith("monitor-long");
         if (longMonitor)
             pageName = pageName.Replace("monitor-long", "monitor");
-        double outputWidth = 1448, outputHeight = 1049;
+        double outputWidth = Skin.DesignWidth, outputHeight = Skin.DesignHeight;
         // Only monitor, drop and craft take an "@WxH" size: width 400 to 2400, height 300 to 1800.
         // For example, "drop@1024x768" renders at 1024x768.
         if (pageName.StartsWith("monitor@") || pageName.StartsWith("drop@") || pageName.StartsWith("craft@"))
@@ -226,8 +226,8 @@ public static class MockupRenderer
             {
                 // The view needs one layout pass first so its item buttons exist in the visual
                 // tree. First throws if no button for that item is present.
-                drop.Measure(new Size(1448, 1049));
-                drop.Arrange(new Rect(0, 0, 1448, 1049));
+                drop.Measure(new Size(Skin.DesignWidth, Skin.DesignHeight));
+                drop.Arrange(new Rect(0, 0, Skin.DesignWidth, Skin.DesignHeight));
                 drop.UpdateLayout();
                 Descendants<Button>(drop).First(b => b.Tag is DropItem item && item.Name == "金屬盔甲").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             }
@@ -351,14 +351,14 @@ public static class MockupRenderer
         {
             // The favourite star only exists after layout. It is clicked only when not already
             // "★", because a click toggles it.
-            view.Width = 1448; view.Height = 1049;
+            view.Width = Skin.DesignWidth; view.Height = Skin.DesignHeight;
             view.Measure(new Size(view.Width, view.Height)); view.Arrange(new Rect(0, 0, view.Width, view.Height)); view.UpdateLayout();
             var star = Descendants<Button>(view).Single(b => Convert.ToString(b.Tag) == "CraftFavorite:" + view.Selected.UserKey);
             if (Convert.ToString(star.Content) != "★")
                 star.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Descendants<TextBox>(view).Single(b => Convert.ToString(b.Tag) == "CraftSessionNotes").Text = "範例備註：材料準備好後繼續製作。";
         }
-        double width = 1448, height = 1049;
+        double width = Skin.DesignWidth, height = Skin.DesignHeight;
         view.Width = width; view.Height = height;
         view.Measure(new Size(width, height)); view.Arrange(new Rect(0, 0, width, height)); view.UpdateLayout();
         if (totalKey != null)
@@ -405,7 +405,7 @@ public static class MockupRenderer
     private static void RenderNavigation(string spec, string outputPath, bool hover = false)
     {
         string[] parts = spec.Split('@');
-        double width = 1448, height = 1049;
+        double width = Skin.DesignWidth, height = Skin.DesignHeight;
         if (parts.Length == 2)
         {
             string[] dimensions = parts[1].Split('x');

@@ -83,7 +83,7 @@ namespace LineageStatusMonitor
             // Children draw in add order: plate, outer frame, logo, header, tab frame, tab text,
             // then page frames.
             canvas.Children.Add(plate);
-            UnifiedTheme.OverlayFrame(canvas, 0, 0, 1448, 1049, null, true, false, 12);
+            UnifiedTheme.OverlayFrame(canvas, 0, 0, (int)DesignWidth, (int)DesignHeight, null, true, false, 12);
             MainFrameSkin.AddLogoBaseline(canvas, page.Plate);
             MainFrameSkin.AddHeader(canvas);
             MainFrameSkin.AddTabFrame(canvas, pageName);
