@@ -15,8 +15,8 @@ internal static class MainRoleLayout
     /// 595; index 1 gives X 778 and width 603.
     /// </summary>
     public static Rect Content(int index) => new(
-        (index == 0 ? 31 : 742) + Inset, 310,
-        (index == 0 ? 667 : 675) - 2 * Inset, 42);
+        (index == 0 ? 31 : 742) + Inset, FieldTop,
+        (index == 0 ? 667 : 675) - 2 * Inset, FieldHeight);
 
     public static Rect Field(int index, bool job)
     {

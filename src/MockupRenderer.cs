@@ -543,7 +543,7 @@ public static class MockupRenderer
         if (target.WindowStyle == WindowStyle.None && target is not BuffSettingsWindow and not UpdateWindow and not FloatingMonitorWindow)
         {
             var elevated = new Grid();
-            elevated.RowDefinitions.Add(new RowDefinition { Height = new GridLength(33.75) });
+            elevated.RowDefinitions.Add(new RowDefinition { Height = new GridLength(GameTheme.CaptionHeight) });
             elevated.RowDefinitions.Add(new RowDefinition());
             elevated.Children.Add(AppCaptionTheme.CreateCaption(target));
             Grid.SetRow(content, 1);
