@@ -206,10 +206,9 @@ namespace LineageStatusMonitor
                 header.FontSize=14;
                 // Keys ending in "_start" are tagged "Primary".
                 header.Tag=key.EndsWith("_start")||key=="hdr_start"?"Primary":null;
-                var headerButton=header;
-                headerButton.Click+=(s,e)=>action();
-                if(rect!=null)Place(canvas,headerButton,rect);
-                return headerButton;
+                header.Click+=(s,e)=>action();
+                if(rect!=null)Place(canvas,header,rect);
+                return header;
             }
             var b=new Button();
             b.Content=null; // each physical strip owns its states
@@ -222,34 +221,34 @@ namespace LineageStatusMonitor
             if(rect==null)return b;
             var holder=new Grid{Width=rect[2],Height=rect[3],ClipToBounds=true};
             Canvas.SetLeft(holder,rect[0]);Canvas.SetTop(holder,rect[1]);canvas.Children.Add(holder);
-            Image state=null,hover=null;TextBlock label=null;
+            TextBlock label=null;
             if(!string.IsNullOrEmpty(text)){
-                var bg=new Image{Stretch=Stretch.Fill,Visibility=Visibility.Collapsed};state=bg;
-                var ho=new Image{Source=Image("btn_small_hover.png"),Stretch=Stretch.Fill,Visibility=Visibility.Collapsed};hover=ho;
+                var bg=new Image{Stretch=Stretch.Fill,Visibility=Visibility.Collapsed};
+                var hover=new Image{Source=Image("btn_small_hover.png"),Stretch=Stretch.Fill,Visibility=Visibility.Collapsed};
                 label=new TextBlock{Text=text,FontFamily=new FontFamily("Microsoft JhengHei UI"),
                                FontWeight=FontWeights.Bold,FontSize=FontSizeForGlyph(14,true),
                                Foreground=Brush("#D3CCC4"),TextAlignment=TextAlignment.Center,
                                HorizontalAlignment=HorizontalAlignment.Stretch,
                                VerticalAlignment=System.Windows.VerticalAlignment.Center,
                                IsHitTestVisible=false};
-                holder.Children.Add(bg);holder.Children.Add(ho);holder.Children.Add(label);
+                holder.Children.Add(bg);holder.Children.Add(hover);holder.Children.Add(label);
                 // running is the default enabled state: false only for keys ending in "_stop". The
                 // drawn background and label appear only when IsEnabled differs from that default,
                 // or while hovering. Otherwise the holder shows nothing over the plate.
-                System.Action sync=()=>{bool running=!key.EndsWith("_stop",System.StringComparison.OrdinalIgnoreCase);bool changed=b.IsEnabled!=running;bg.Source=Image(b.IsEnabled?"btn_small_on.png":"btn_small_off.png");bg.Visibility=changed?Visibility.Visible:Visibility.Collapsed;label.Foreground=b.IsEnabled?Brush("#D3CCC4"):Brush("#545352");label.Visibility=changed||ho.Visibility==Visibility.Visible?Visibility.Visible:Visibility.Collapsed;};
+                System.Action sync=()=>{bool running=!key.EndsWith("_stop",System.StringComparison.OrdinalIgnoreCase);bool changed=b.IsEnabled!=running;bg.Source=Image(b.IsEnabled?"btn_small_on.png":"btn_small_off.png");bg.Visibility=changed?Visibility.Visible:Visibility.Collapsed;label.Foreground=b.IsEnabled?Brush("#D3CCC4"):Brush("#545352");label.Visibility=changed||hover.Visibility==Visibility.Visible?Visibility.Visible:Visibility.Collapsed;};
                 b.IsEnabledChanged+=(s,e)=>sync();
                 b.Loaded+=(s,e)=>sync();
-                b.MouseEnter+=(s,e)=>{ho.Visibility=Visibility.Visible;label.Visibility=Visibility.Visible;};
+                b.MouseEnter+=(s,e)=>{hover.Visibility=Visibility.Visible;label.Visibility=Visibility.Visible;};
                 // sync runs once now, again on Loaded, and on every enabled change. Leaving the
                 // button hides the hover and recomputes label visibility.
-                b.MouseLeave+=(s,e)=>{ho.Visibility=Visibility.Collapsed;sync();};sync();
+                b.MouseLeave+=(s,e)=>{hover.Visibility=Visibility.Collapsed;sync();};sync();
             }else{
                 // A hover image under tab-text/ wins over one in the ui root. With neither
                 // present, no hover image is added.
                 string tabHover=System.IO.File.Exists(UiPath("tab-text/hover_"+page.Name+"_"+key+".png"))
                     ?"tab-text/hover_"+page.Name+"_"+key+".png":"hover_"+page.Name+"_"+key+".png";
                 if(System.IO.File.Exists(UiPath(tabHover))){var h=new Image{Source=Image(tabHover),Stretch=Stretch.Fill};
-                h.Visibility=Visibility.Collapsed;h.Clip=TabInterior(key,rect);hover=h;holder.Children.Add(hover);
+                h.Visibility=Visibility.Collapsed;h.Clip=TabInterior(key,rect);holder.Children.Add(h);
                 b.MouseEnter+=(s,e)=>h.Visibility=Visibility.Visible;b.MouseLeave+=(s,e)=>h.Visibility=Visibility.Collapsed;}
             }
             // The button is added last so it sits above the images and label and receives the
