@@ -13,12 +13,12 @@ public static class ButtonArtwork
     {
         // Converting to Bgra32 makes bytes 0 to 2 blue, green and red and byte 3 alpha, and a
         // stride of width times four leaves no row padding.
-        FormatConvertedBitmap s = new(source, PixelFormats.Bgra32, null, 0);
+        FormatConvertedBitmap converted = new(source, PixelFormats.Bgra32, null, 0);
         int width = source.PixelWidth;
         int height = source.PixelHeight;
         int stride = width * 4;
         byte[] pixels = new byte[stride * height];
-        s.CopyPixels(pixels, stride, 0);
+        converted.CopyPixels(pixels, stride, 0);
         bool[] seen = new bool[width * height];
         Queue<int> queue = new();
         void Visit(int x, int y)

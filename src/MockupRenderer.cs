@@ -115,12 +115,12 @@ public static class MockupRenderer
             // cut off first, keeping its "@", and appended again, so RenderNavigation still
             // receives its size. For example, "hover:drop:k:leave@1200x900" calls
             // RenderNavigation("drop@1200x900") with hoverKey "k" and hoverLeave true.
-            string spec = pageName["hover:".Length..], window = "";
+            string spec = pageName["hover:".Length..], size = "";
             int split = spec.IndexOf('@');
-            if (split >= 0) { window = spec[split..]; spec = spec[..split]; }
+            if (split >= 0) { size = spec[split..]; spec = spec[..split]; }
             string[] parts = spec.Split(':');
             hoverKey = parts.Length > 1 ? parts[1] : null; hoverLeave = parts.Length > 2 && parts[2] == "leave";
-            RenderNavigation(parts[0] + window, outputPath, true);
+            RenderNavigation(parts[0] + size, outputPath, true);
             return;
         }
         // Requests handled above return before the output path check below.
@@ -542,13 +542,13 @@ public static class MockupRenderer
         // types are left as they are.
         if (target.WindowStyle == WindowStyle.None && target is not BuffSettingsWindow and not UpdateWindow and not FloatingMonitorWindow)
         {
-            var elevated = new Grid();
-            elevated.RowDefinitions.Add(new RowDefinition { Height = new GridLength(GameTheme.CaptionHeight) });
-            elevated.RowDefinitions.Add(new RowDefinition());
-            elevated.Children.Add(AppCaptionTheme.CreateCaption(target));
+            var captioned = new Grid();
+            captioned.RowDefinitions.Add(new RowDefinition { Height = new GridLength(GameTheme.CaptionHeight) });
+            captioned.RowDefinitions.Add(new RowDefinition());
+            captioned.Children.Add(AppCaptionTheme.CreateCaption(target));
             Grid.SetRow(content, 1);
-            elevated.Children.Add(content);
-            root = elevated;
+            captioned.Children.Add(content);
+            root = captioned;
         }
         var panel = new Border { Background = target.Background, Child = root, Width = width, Height = height };
         panel.Resources = target.Resources;
@@ -615,10 +615,10 @@ public static class MockupRenderer
             records.Add(new { type = "frame", level = (int)frame.Level, outer = Bounds(frame, root), inner = Bounds(frame.ContentHost, root), clip = frame.ContentHost.ClipToBounds });
         if (node is ScrollViewer scroll)
             records.Add(new { type = "scroll", box = Bounds(scroll, root), extentHeight = scroll.ExtentHeight, viewportHeight = scroll.ViewportHeight, extentWidth = scroll.ExtentWidth, viewportWidth = scroll.ViewportWidth });
-        if (node is Border border && border.Name.StartsWith("P") && border.Background is ImageBrush phase)
+        if (node is Border border && border.Name.StartsWith("P") && border.Background is ImageBrush tile)
         {
-            var bitmap = (BitmapSource)phase.ImageSource;
-            records.Add(new { type = "buttonTile", name = border.Name, box = Bounds(border, root), viewport = phase.Viewport.ToString(), mode = phase.TileMode.ToString(), atlasWidth = bitmap.PixelWidth, atlasHeight = bitmap.PixelHeight, dpiX = bitmap.DpiX, dpiY = bitmap.DpiY });
+            var bitmap = (BitmapSource)tile.ImageSource;
+            records.Add(new { type = "buttonTile", name = border.Name, box = Bounds(border, root), viewport = tile.Viewport.ToString(), mode = tile.TileMode.ToString(), atlasWidth = bitmap.PixelWidth, atlasHeight = bitmap.PixelHeight, dpiX = bitmap.DpiX, dpiY = bitmap.DpiY });
         }
         if (node is Border trim && (trim.Name == "Tableft" || trim.Name == "Tabright") && trim.Background is ImageBrush)
             records.Add(new { type = "tabTrim", side = trim.Name == "Tableft" ? "left" : "right", active = trim.Background == trim.TryFindResource("SettingsTab-active-left") || trim.Background == trim.TryFindResource("SettingsTab-active-right"), box = Bounds(trim, root) });

@@ -44,8 +44,8 @@ internal static class QueryPageLayout
         {
             // Whatever OverlayFrame appends is found by the child count taken before the call.
             int start = canvas.Children.Count;
-            var p = frames[i];
-            UnifiedTheme.OverlayFrame(canvas, p[0], p[1], p[2], p[3], titles[i]);
+            var frame = frames[i];
+            UnifiedTheme.OverlayFrame(canvas, frame[0], frame[1], frame[2], frame[3], titles[i]);
             for (int c = start; c < canvas.Children.Count; c++)
                 Panel.SetZIndex(canvas.Children[c], Convert.ToString((canvas.Children[c] as FrameworkElement)?.Tag).StartsWith("FrameBacking:inner", StringComparison.Ordinal) ? 300 : 301);
         }
