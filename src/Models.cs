@@ -55,15 +55,15 @@ namespace LineageStatusMonitor {
   /// Keys other than "hp" and "mp" fall to the skill rule. A missing rule yields a new one that
   /// inherits the global repeat settings; it is not stored back.
   /// </summary>
-  public AlertVoiceRule Rule(string key){ var r=key=="hp"?HpAlerts:key=="mp"?MpAlerts:SkillAlerts; if(r==null){ r=new AlertVoiceRule(); r.RepeatEnabled=RepeatEnabled; r.RepeatSeconds=RepeatSeconds; } return r; }
+  public AlertVoiceRule Rule(string key){ var rule=key=="hp"?HpAlerts:key=="mp"?MpAlerts:SkillAlerts; if(rule==null){ rule=new AlertVoiceRule(); rule.RepeatEnabled=RepeatEnabled; rule.RepeatSeconds=RepeatSeconds; } return rule; }
   /// <summary>
   /// A blank custom alias falls back to the default.
   /// </summary>
-  public string Alias(string id,string full){ string v; return Aliases!=null && Aliases.TryGetValue(id,out v) && !string.IsNullOrWhiteSpace(v)?v.Trim():DefaultAlias(id,full); }
+  public string Alias(string id,string full){ string alias; return Aliases!=null && Aliases.TryGetValue(id,out alias) && !string.IsNullOrWhiteSpace(alias)?alias.Trim():DefaultAlias(id,full); }
   /// <summary>
   /// A null Enabled counts as on. Returns an empty string when all three are off.
   /// </summary>
-  public string PreviewText(){ var a=new List<string>(); if(Rule("hp").Enabled!=false) a.Add("血量危險。"); if(Rule("mp").Enabled!=false) a.Add("魔力回滿。"); if(Rule("skill").Enabled!=false) a.Add(Alias("41","體魄強健術")+"失效。"+Alias("154","舞躍之火")+"失效。"); return a.Count>0?(AnnounceCharacter?"測試角色，":"")+string.Join("",a):""; }
+  public string PreviewText(){ var parts=new List<string>(); if(Rule("hp").Enabled!=false) parts.Add("血量危險。"); if(Rule("mp").Enabled!=false) parts.Add("魔力回滿。"); if(Rule("skill").Enabled!=false) parts.Add(Alias("41","體魄強健術")+"失效。"+Alias("154","舞躍之火")+"失效。"); return parts.Count>0?(AnnounceCharacter?"測試角色，":"")+string.Join("",parts):""; }
   /// <summary>
   /// ids and aliases are parallel arrays, so entries must stay in the same order. Unknown ids
   /// return the full name.
