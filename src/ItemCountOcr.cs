@@ -19,7 +19,7 @@ public static class ItemCountOcr
     /// malformed line throws on first use.
     /// </summary>
     private static readonly Lazy<Glyph[]> glyphs = new(() => File.ReadAllLines(Path.Combine(BuffCatalog.DirectoryPath, "items", "digits.txt"))
-        .Where(s => s.Length > 0).Select(s => { var p = s.Split('|'); return new Glyph { Digit = int.Parse(p[0]), W = int.Parse(p[1]), H = int.Parse(p[2]), Bits = p[3] }; }).ToArray());
+        .Where(s => s.Length > 0).Select(s => { var fields = s.Split('|'); return new Glyph { Digit = int.Parse(fields[0]), W = int.Parse(fields[1]), H = int.Parse(fields[2]), Bits = fields[3] }; }).ToArray());
     /// <summary>
     /// Scaled from a 1277×952 reference: a 268×132 box placed 9 px from the right edge and 55 px
     /// from the bottom. At 1277×952 this gives X = 1000 and Y = 765.
@@ -56,9 +56,9 @@ public static class ItemCountOcr
         if (source.PixelWidth < 62 || source.PixelWidth > 70)
             image = new TransformedBitmap(source, new ScaleTransform(66.0 / source.PixelWidth, 66.0 / source.PixelHeight));
         int w = image.PixelWidth, h = image.PixelHeight;
-        var c = new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+        var converted = new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         var px = new byte[w * h * 4];
-        c.CopyPixels(px, w * 4, 0);
+        converted.CopyPixels(px, w * 4, 0);
         var bright = new bool[w * h];
         for (int i = 0; i < bright.Length; i++)
         {
@@ -98,17 +98,17 @@ public static class ItemCountOcr
         }
         // Candidates still remaining after six digits also count as unreadable.
         if (chosen.Count == 0 || column.Count > 0) return -1;
-        var final = chosen[^1];
-        int rightBrightBeforeFinal = 0, rows = 0;
-        for (int y = final.Y; y < final.Y + final.H; y++)
+        var leftmost = chosen[^1];
+        int brightLeft = 0, rows = 0;
+        for (int y = leftmost.Y; y < leftmost.Y + leftmost.H; y++)
         {
             int rowBright = 0;
-            for (int x = Math.Max(0, final.X - 9); x < final.X; x++)
-                if (bright[y * w + x]) { rightBrightBeforeFinal++; rowBright++; }
+            for (int x = Math.Max(0, leftmost.X - 9); x < leftmost.X; x++)
+                if (bright[y * w + x]) { brightLeft++; rowBright++; }
             if (rowBright > 0) rows++;
         }
         // 最左位數左側仍有多列亮點時，視為無法判定。
-        if (rightBrightBeforeFinal > 20 && rows >= 8) return -1;
+        if (brightLeft > 20 && rows >= 8) return -1;
         int value = 0;
         // Digits were collected right to left. For example, chosen [5, 2] gives 25.
         for (int i = chosen.Count - 1; i >= 0; i--) value = value * 10 + chosen[i].Digit;
