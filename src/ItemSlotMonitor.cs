@@ -64,9 +64,9 @@ public static class SlotPixels
     public static byte[] Normalize(BitmapSource source)
     {
         var scaled = new TransformedBitmap(source, new ScaleTransform(32.0 / source.PixelWidth, 32.0 / source.PixelHeight));
-        var c = new FormatConvertedBitmap(scaled, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+        var converted = new FormatConvertedBitmap(scaled, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         // 32×32 BGRA gives 1024 pixels in 4096 bytes with a 128-byte stride.
-        var b = new byte[32 * 32 * 4]; c.CopyPixels(b, 128, 0); return b;
+        var pixels = new byte[32 * 32 * 4]; converted.CopyPixels(pixels, 128, 0); return pixels;
     }
 
     public static SlotReading Read(byte[] pixels, byte[][] emptyTemplates)
@@ -81,11 +81,11 @@ public static class SlotPixels
         double difference = 255;
         foreach (var template in emptyTemplates)
         {
-            double count = 0;
+            double total = 0;
             for (int i = 0; i < pixels.Length; i += 4)
-                for (int c = 0; c < 3; c++) count += Math.Abs(pixels[i + c] - template[i + c]);
+                for (int c = 0; c < 3; c++) total += Math.Abs(pixels[i + c] - template[i + c]);
             // Mean absolute difference over the 3072 colour channels.
-            difference = Math.Min(difference, count / 3072);
+            difference = Math.Min(difference, total / 3072);
         }
         // Between 2.5% and 10% bright pixels the slot is Unknown even when a template matches.
         return difference < 19 && bright / 1024 < .025 ? SlotReading.Empty : SlotReading.Unknown;
