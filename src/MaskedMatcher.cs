@@ -47,16 +47,16 @@ public static class MaskedMatcher
         // onward.
         for (var s = 0; s < sampleCount; s++) samples[s] = kept[(int)((long)s * kept.Count / sampleCount)];
         var tValues = new double[sampleCount];
-        double tMean = 0, tSquares = 0;
+        double tSum = 0, tSquares = 0;
         for (var s = 0; s < sampleCount; s++)
         {
             var ti = samples[s] * 4;
             var v = (template[ti] + template[ti + 1] + template[ti + 2]) / 3.0;
-            tValues[s] = v; tMean += v; tSquares += v * v;
+            tValues[s] = v; tSum += v; tSquares += v * v;
         }
         // This is the sum of squared deviations; below 1 the template is flat and the correlation
         // is undefined.
-        var tVariance = tSquares - tMean * tMean / sampleCount;
+        var tVariance = tSquares - tSum * tSum / sampleCount;
         if (tVariance < 1) throw new InvalidOperationException("遮罩內容缺少明暗變化，請降低亮度門檻，保留更多圖案細節。");
 
         var best = new MatchResult { Score = 0, MaskPixels = kept.Count };
@@ -91,7 +91,7 @@ public static class MaskedMatcher
                 if (y % 8 == 0) cancel.ThrowIfCancellationRequested();
                 for (var x = 0; x <= width - size; x++)
                 {
-                    double currentSad = 0, scMean = 0, scSquares = 0, covariance = 0;
+                    double currentSad = 0, scSum = 0, scSquares = 0, covariance = 0;
                     var baseIndex = (y * width + x) * 4;
                     for (var s = 0; s < sampleCount; s++)
                     {
@@ -100,14 +100,14 @@ public static class MaskedMatcher
                         // Once SAD reaches the limit, the partial sums are discarded below.
                         if (currentSad >= sad) break;
                         var sv = (scene[si] + scene[si + 1] + scene[si + 2]) / 3.0;
-                        scMean += sv; scSquares += sv * sv; covariance += sv * tValues[s];
+                        scSum += sv; scSquares += sv * sv; covariance += sv * tValues[s];
                     }
 
                     if (currentSad < sad)
                     {
-                        var denominator = scSquares - scMean * scMean / sampleCount;
+                        var denominator = scSquares - scSum * scSum / sampleCount;
                         var score = denominator > 1
-                            ? (covariance - scMean * tMean / sampleCount) / Math.Sqrt(denominator * tVariance)
+                            ? (covariance - scSum * tSum / sampleCount) / Math.Sqrt(denominator * tVariance)
                             : 0;
                         // Correlation must reach 0.45 to qualify, but ranking among qualifiers is
                         // by SAD.

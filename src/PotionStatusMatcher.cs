@@ -18,10 +18,10 @@ static int[] Offsets(Pattern p,int width,int tw,int th,int size)
 {var result=new int[p.X.Length];for(int i=0;i<result.Length;i++)result[i]=((int)Math.Round(p.Y[i]*(size-1.0)/(th-1))*width+(int)Math.Round(p.X[i]*(size-1.0)/(tw-1)))*4;return result;
 }
 static double Compare(byte[] scene,Pattern p,int origin,int[] offsets,out double gain,out double mean)
-{double a=0,s2=0,cross=0;int n=p.Gray.Length;for(int i=0;i<n;i++){double g=Gray(scene,origin+offsets[i]);a+=g;s2+=g*g;cross+=g*p.Gray[i];}
+{double sum=0,sq=0,cross=0;int n=p.Gray.Length;for(int i=0;i<n;i++){double g=Gray(scene,origin+offsets[i]);sum+=g;sq+=g*g;cross+=g*p.Gray[i];}
 // gain is the slope of scene gray against template gray, and mean is the average scene gray. A
 // patch with variance of 9 or less per sample (std dev 3 or less) is flat and scores 0.
-double covariance=cross-a*p.Sum/n,variance=s2-a*a/n;gain=covariance/p.Variance;mean=a/n;return variance>9*n?covariance/Math.Sqrt(variance*p.Variance):0;
+double covariance=cross-sum*p.Sum/n,variance=sq-sum*sum/n;gain=covariance/p.Variance;mean=sum/n;return variance>9*n?covariance/Math.Sqrt(variance*p.Variance):0;
 }
 /// <summary>
 /// Keeps only the 8 best candidates, highest correlation first.
@@ -42,21 +42,21 @@ for(int size=44;size<=68;size+=2)
 {cancel.ThrowIfCancellationRequested();var offsets=Offsets(small,width,tw,th,size);
 for(int y=0;y<=height-size;y++)
 {if(y%16==0)cancel.ThrowIfCancellationRequested();for(int x=0;x<=width-size;x++)
-{double gain,mean;double c=Compare(scene,small,(y*width+x)*4,offsets,out gain,out mean);
+{double gain,mean;double correlation=Compare(scene,small,(y*width+x)*4,offsets,out gain,out mean);
 // A high gain with a mean of at least 70 means a brighter copy of the icon. A gain near 1 means
 // the same brightness.
-if(c>=.88){var hit=new Candidate{X=x,Y=y,Size=size,Correlation=c};if(inferBright&&gain>=1.8&&mean>=70)Keep(brightHits,hit);else if(gain>=.55&&gain<=1.35)Keep(structureHits,hit);}
+if(correlation>=.88){var hit=new Candidate{X=x,Y=y,Size=size,Correlation=correlation};if(inferBright&&gain>=1.8&&mean>=70)Keep(brightHits,hit);else if(gain>=.55&&gain<=1.35)Keep(structureHits,hit);}
 }}}
 double bright=0,structure=0;
-foreach(var hits in new[]{brightHits,structureHits})foreach(var h in hits)
-{cancel.ThrowIfCancellationRequested();for(int size=Math.Max(44,h.Size-1);size<=Math.Min(68,h.Size+1);size++)
-{var offsets=offsetsBySize[size];for(int y=Math.Max(0,h.Y-1);y<=Math.Min(height-size,h.Y+1);y++)
-{for(int x=Math.Max(0,h.X-1);x<=Math.Min(width-size,h.X+1);x++)
-{int origin=(y*width+x)*4;double gain,mean;double c=Compare(scene,confirm,origin,offsets,out gain,out mean);
-if(c<.92)continue;
-if(inferBright&&gain>=1.8&&mean>=70)bright=Math.Max(bright,c);
+foreach(var hits in new[]{brightHits,structureHits})foreach(var hit in hits)
+{cancel.ThrowIfCancellationRequested();for(int size=Math.Max(44,hit.Size-1);size<=Math.Min(68,hit.Size+1);size++)
+{var offsets=offsetsBySize[size];for(int y=Math.Max(0,hit.Y-1);y<=Math.Min(height-size,hit.Y+1);y++)
+{for(int x=Math.Max(0,hit.X-1);x<=Math.Min(width-size,hit.X+1);x++)
+{int origin=(y*width+x)*4;double gain,mean;double correlation=Compare(scene,confirm,origin,offsets,out gain,out mean);
+if(correlation<.92)continue;
+if(inferBright&&gain>=1.8&&mean>=70)bright=Math.Max(bright,correlation);
 else if(gain>=.55&&gain<=1.35)
-{double diff=0;for(int i=0;i<confirm.X.Length;i++){int s=(confirm.Y[i]*tw+confirm.X[i])*4;for(int ch=0;ch<3;ch++)diff+=Math.Abs(scene[origin+offsets[i]+ch]-icon[s+ch]);}if(diff/(confirm.X.Length*3)<=20)structure=Math.Max(structure,c);}
+{double diff=0;for(int i=0;i<confirm.X.Length;i++){int s=(confirm.Y[i]*tw+confirm.X[i])*4;for(int ch=0;ch<3;ch++)diff+=Math.Abs(scene[origin+offsets[i]+ch]-icon[s+ch]);}if(diff/(confirm.X.Length*3)<=20)structure=Math.Max(structure,correlation);}
 }}}}
 if(bright>=.92||(activeReference&&structure>=.92))return new BuffVerification{Score=.9,StructureScore=activeReference?structure:bright};
 // A structure match on a bright background is not reported as expired.
