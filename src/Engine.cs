@@ -105,16 +105,16 @@ namespace LineageStatusMonitor
             {
                 cancel.ThrowIfCancellationRequested();
                 if (size>width||size>height) continue;
-                var p1=new int[take]; var p2=new int[take]; var dv=new double[take];
+                var p1=new int[take]; var p2=new int[take]; var divisors=new double[take];
                 for(int i=0;i<take;i++){var p=chosen[i];
                     p1[i]=Scale(p.Y,size,th)*width+Scale(p.X,size,tw);p2[i]=Scale(p.Qy,size,th)*width+Scale(p.Qx,size,tw);
                     // A scene edge with half the template's contrast, and never less than 24
                     // levels, already earns the full +1 for that pair.
-                    dv[i]=Math.Max(24,p.Contrast*.5);}
+                    divisors[i]=Math.Max(24,p.Contrast*.5);}
                 // The coarse pass steps 2 px and checks for cancellation every eighth row.
                 for(int sy=0;sy<=height-size;sy+=2){if((sy&15)==0)cancel.ThrowIfCancellationRequested();
                     for(int sx=0;sx<=width-size;sx+=2){
-                        double score=Compare(gray,sy*width+sx,p1,p2,dv,take);
+                        double score=Compare(gray,sy*width+sx,p1,p2,divisors,take);
                         if(score>best){best=score;result.HasCandidate=true;result.X=sx;result.Y=sy;result.Size=size;}
                     }
                 }
@@ -127,13 +127,13 @@ namespace LineageStatusMonitor
                 for(int size=Math.Max(16,bs-1);size<=bs+1;size++)
                 {
                     cancel.ThrowIfCancellationRequested();
-                    var p1=new int[take];var p2=new int[take];var dv=new double[take];
+                    var p1=new int[take];var p2=new int[take];var divisors=new double[take];
                     for(int i=0;i<take;i++){var p=chosen[i];
                         p1[i]=Scale(p.Y,size,th)*width+Scale(p.X,size,tw);p2[i]=Scale(p.Qy,size,th)*width+Scale(p.Qx,size,tw);
-                        dv[i]=Math.Max(24,p.Contrast*.5);}
+                        divisors[i]=Math.Max(24,p.Contrast*.5);}
                     for(int sy=Math.Max(0,by-1);sy<=Math.Min(height-size,by+1);sy++)
                     for(int sx=Math.Max(0,bx-1);sx<=Math.Min(width-size,bx+1);sx++){
-                        double score=Compare(gray,sy*width+sx,p1,p2,dv,take);
+                        double score=Compare(gray,sy*width+sx,p1,p2,divisors,take);
                         if(score>best){best=score;result.X=sx;result.Y=sy;result.Size=size;}
                     }
                 }
