@@ -60,11 +60,11 @@ public sealed class AutoMonitorService
         sample.SkillSpeechEnabled = SpeechAlerts.Options.Rule("skill").Enabled != false; sample.BuffSoundEnabled = profile.BuffSoundEnabled != false; History.Add(sample);
     }
 
-    public AutoMonitorService(Profile value, List<BuffEntry> entries, Func<TargetWindow> target, Func<bool> isMuted)
+    public AutoMonitorService(Profile profile, List<BuffEntry> entries, Func<TargetWindow> target, Func<bool> isMuted)
     {
         // Vitals diagnostics are recorded only when no skills are observed, and at most once every
         // two seconds. Item changes are recorded only while running.
-        profile = value; catalog = entries; Items = new ItemSlotMonitor(profile, target, isMuted); Items.Changed += () => { if (IsRunning) RecordDiagnostic("items"); Notify(); }; getTarget = target; muted = isMuted; Vitals = new VitalMonitorService(profile, getTarget, muted); Vitals.Changed += () => { if (observations.Count == 0 && Vitals.IsRunning && DateTime.UtcNow >= nextVitalDiagnostic) { RecordDiagnostic("vitals"); nextVitalDiagnostic = DateTime.UtcNow.AddSeconds(2); } Notify(); };
+        this.profile = profile; catalog = entries; Items = new ItemSlotMonitor(profile, target, isMuted); Items.Changed += () => { if (IsRunning) RecordDiagnostic("items"); Notify(); }; getTarget = target; muted = isMuted; Vitals = new VitalMonitorService(profile, getTarget, muted); Vitals.Changed += () => { if (observations.Count == 0 && Vitals.IsRunning && DateTime.UtcNow >= nextVitalDiagnostic) { RecordDiagnostic("vitals"); nextVitalDiagnostic = DateTime.UtcNow.AddSeconds(2); } Notify(); };
         Message = "尚未開始偵測"; LastAlert = "";
     }
     private void Notify() => Changed?.Invoke();

@@ -108,8 +108,8 @@ public sealed class ItemSlotMonitor
         public bool IsRunning { get { return run != null; } }
         public bool Enabled { get { return profile.ItemSlots?.Any(x => x?.Enabled == true) == true; } }
         public readonly string[] Status = Enumerable.Repeat("未監控", 8).ToArray();
-        public ItemSlotMonitor(Profile p, Func<TargetWindow> t, Func<bool> m)
-        { profile = p; target = t; muted = m; }
+        public ItemSlotMonitor(Profile profile, Func<TargetWindow> target, Func<bool> isMuted)
+        { this.profile = profile; this.target = target; muted = isMuted; }
         private void Notify() { Changed?.Invoke(); }
         public void Start()
         {

@@ -25,8 +25,8 @@ public sealed class VitalMonitorService
     public string Message { get; private set; } = "尚未開始偵測";
     public string ReadingCode { get; private set; } = "not_started";
 
-    public VitalMonitorService(Profile value, Func<TargetWindow> window, Func<bool> isMuted)
-    { profile = value; target = window; muted = isMuted; }
+    public VitalMonitorService(Profile profile, Func<TargetWindow> target, Func<bool> isMuted)
+    { this.profile = profile; this.target = target; muted = isMuted; }
     private void Notify() => Changed?.Invoke();
 
     public void Start()
