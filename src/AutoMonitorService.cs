@@ -195,8 +195,8 @@ public sealed class AutoMonitorService
                     if (ScreenCapture.PointerOverChat(target)) { chatResumeAt = Elapsed.TotalSeconds + 2; PauseChatEvidence(selected); continue; }
                     // A change in resolution breaks line adjacency with the previous read, so the
                     // chat baseline is dropped.
-                    if (priorW != 0 && (priorW != observed.Item2 || priorH != observed.Item3)) textTracker.Gap();
-                    priorW = observed.Item2; priorH = observed.Item3;
+                    if (priorW != 0 && (priorW != observed.PixelWidth || priorH != observed.PixelHeight)) textTracker.Gap();
+                    priorW = observed.PixelWidth; priorH = observed.PixelHeight;
                     var read = observed.read;
                     if (read.Error != null) { textTracker.Gap(); OcrCode = "engine_error"; TextStatus = "文字辨識不可用：" + read.Error; }
                     else
@@ -334,12 +334,12 @@ public sealed class AutoMonitorService
                     if (resetGeometryHistory)
                     {
                         textTracker!.Gap();
-                        foreach (var reset in selected)
+                        foreach (var item in selected)
                         {
-                            reset.EndRecoveryCount = 0;
+                            item.EndRecoveryCount = 0;
                             // Items with an explicit text end keep their state across a resize.
                             // All other items restart their presence and repeat history.
-                            if (reset.Time is not { ExplicitEnd: true }) { SpeechAlerts.Cancel(this, reset.Entry.Id); reset.Presence.Reset(); reset.Repeat.Reset(); }
+                            if (item.Time is not { ExplicitEnd: true }) { SpeechAlerts.Cancel(this, item.Entry.Id); item.Presence.Reset(); item.Repeat.Reset(); }
                         }
                     }
                     // Audit already-loaded rules only when their original capture time is
