@@ -45,24 +45,24 @@ public class BuffSettingsWindow : Window
         MinWidth = MaxWidth = Width; MinHeight = MaxHeight = Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         GameTheme.Apply(this); SettingsTheme.Apply(this); SettingsControlTheme.Apply(this);
-        var p = new DesignFlowPanel();
-        p.Children.Add(SettingsSkin.Adaptive("label-desc", "調整完成後按「儲存並套用」，關閉或取消不會中斷目前監控。", 8, 2, 20, SettingsSkin.White));
+        var optionsPanel = new DesignFlowPanel();
+        optionsPanel.Children.Add(SettingsSkin.Adaptive("label-desc", "調整完成後按「儲存並套用」，關閉或取消不會中斷目前監控。", 8, 2, 20, SettingsSkin.White));
         // A null toggle counts as enabled, and a null HP direction means "above". Missing
         // thresholds default to 40 and 95.
         hp.IsChecked = profile.HpAlertEnabled; mp.IsChecked = profile.MpAlertEnabled; buff.IsChecked = profile.BuffMonitorEnabled != false; buff.ToolTip = "同時控制下方勾選的技能及道具效果，包含藥水、魔法娃娃與變身。"; hpLimit.Text = (profile.HpThreshold ?? 40).ToString(); mpLimit.Text = (profile.MpHighThreshold ?? 95).ToString(); hpDirection.SelectedIndex = profile.HpAlertAbove != false ? 1 : 0;
         SettingsSkin.Lettering(hp, "label-hp");
         SettingsSkin.Lettering(mp, "label-mp");
         SettingsSkin.Lettering(buff, "label-buff");
-        Place(p, hp, 13, 54);
-        Place(p, hpDirection, 224, 41);
-        Place(p, hpLimit, 356, 41);
-        p.Children.Add(SettingsSkin.Lettering("label-percent-hp", "%", 460, 56));
-        Place(p, mp, 13, 108);
-        p.Children.Add(SettingsSkin.Lettering("label-higher", "高於", 230, 118));
-        Place(p, mpLimit, 294, 104);
-        p.Children.Add(SettingsSkin.Lettering("label-percent-mp", "%", 398, 118));
-        Place(p, buff, 13, 158);
-        p.Children.Add(SettingsSkin.Adaptive("label-rules", "" +
+        Place(optionsPanel, hp, 13, 54);
+        Place(optionsPanel, hpDirection, 224, 41);
+        Place(optionsPanel, hpLimit, 356, 41);
+        optionsPanel.Children.Add(SettingsSkin.Lettering("label-percent-hp", "%", 460, 56));
+        Place(optionsPanel, mp, 13, 108);
+        optionsPanel.Children.Add(SettingsSkin.Lettering("label-higher", "高於", 230, 118));
+        Place(optionsPanel, mpLimit, 294, 104);
+        optionsPanel.Children.Add(SettingsSkin.Lettering("label-percent-mp", "%", 398, 118));
+        Place(optionsPanel, buff, 13, 158);
+        optionsPanel.Children.Add(SettingsSkin.Adaptive("label-rules", "" +
             "HP 小於門檻播「血量危險」，大於門檻播「血量已高於設定」；" +
             "等於不觸發，均需連續兩次確認。" +
             "一次模式需回到門檻另一側 5% 並確認，才允許下次提醒。 " +
@@ -71,13 +71,13 @@ public class BuffSettingsWindow : Window
         sound = new CheckBox { Content = "啟用技能語音提醒", IsChecked = profile.BuffSoundEnabled != false };
         sound.ToolTip = "同時控制下方技能與道具效果的狀態語音；不影響畫面辨識。";
         SettingsSkin.Lettering(sound, "label-sound");
-        Place(p, sound, 13, 261);
+        Place(optionsPanel, sound, 13, 261);
         occlusionSpeech.IsChecked = profile.SkillOcclusionSpeechEnabled != false;
         SettingsSkin.Lettering(occlusionSpeech, "label-occlusion");
-        Place(p, occlusionSpeech, 13, 303);
+        Place(optionsPanel, occlusionSpeech, 13, 303);
         textEvidence.IsChecked = profile.TextEvidenceEnabled != false;
         SettingsSkin.Lettering(textEvidence, "label-text");
-        Place(p, textEvidence, 13, 345);
+        Place(optionsPanel, textEvidence, 13, 345);
         var actions = new Grid { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left };
         var apply = new Button { Content = "儲存並套用", Tag = "Primary", Width = 219, HorizontalAlignment = HorizontalAlignment.Left, ContentTemplate = SettingsSkin.Label("button-label-save") };
         apply.Click += (s, e) =>
@@ -112,15 +112,15 @@ public class BuffSettingsWindow : Window
         var items = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
         // A profile with no stored list starts from the catalog defaults.
         var selectedIds = profile.MonitoredSpellIds ?? BuffCatalog.Defaults;
-        foreach (var b in catalog)
+        foreach (var entry in catalog)
         {
-            var choice = new CheckBox { Content = b.Name, Tag = b.Id, IsChecked = Array.IndexOf(selectedIds, b.Id) >= 0, Height = 30, Margin = new(0, 0, 0, 12.33), Foreground = SettingsSkin.White, FontWeight = System.Windows.FontWeights.Normal, VerticalAlignment = VerticalAlignment.Top };
-            if (b.EstimateFromIcon) choice.ToolTip = $"持續 {b.Duration / 60} 分鐘；從首次連續辨識圖示後估計，實際剩餘可能較短。";
+            var choice = new CheckBox { Content = entry.Name, Tag = entry.Id, IsChecked = Array.IndexOf(selectedIds, entry.Id) >= 0, Height = 30, Margin = new(0, 0, 0, 12.33), Foreground = SettingsSkin.White, FontWeight = System.Windows.FontWeights.Normal, VerticalAlignment = VerticalAlignment.Top };
+            if (entry.EstimateFromIcon) choice.ToolTip = $"持續 {entry.Duration / 60} 分鐘；從首次連續辨識圖示後估計，實際剩餘可能較短。";
             // Only names found in SkillLettering get custom lettering; the rest show plain
             // Content.
-            if (SkillLettering.TryGetValue(b.Name, out var letter)) SettingsSkin.Lettering(choice, letter);
+            if (SkillLettering.TryGetValue(entry.Name, out var letter)) SettingsSkin.Lettering(choice, letter);
             choices.Add(choice);
-            (b.IsItem ? (Panel)items : skills).Children.Add(choice);
+            (entry.IsItem ? (Panel)items : skills).Children.Add(choice);
         }
         // The last item loses its bottom spacing, matching the row-height formula in ChoiceGroup.
         if (items.Children.Count > 0) ((FrameworkElement)items.Children[items.Children.Count - 1]).Margin = new(0);
@@ -129,7 +129,7 @@ public class BuffSettingsWindow : Window
         var status = new Grid();
         status.RowDefinitions.Add(new RowDefinition { Height = new(484, GridUnitType.Star) });
         status.RowDefinitions.Add(new RowDefinition { Height = new(363, GridUnitType.Star) });
-        var statusOptions = SettingsTheme.Scroll(p);
+        var statusOptions = SettingsTheme.Scroll(optionsPanel);
         statusOptions.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; statusOptions.Tag = "MonitorOptions";
         status.Children.Add(SettingsTheme.Section("監控與提醒", statusOptions, new(50, 80, 42, 21)));
         var itemGroups = new Grid { Tag = "MonitorItemGroups", Margin = new(13, 0, 0, 0) };
