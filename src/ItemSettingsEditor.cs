@@ -10,7 +10,7 @@ using System.Windows.Shapes;
 namespace LineageStatusMonitor
 {
 /// <summary>
-/// Eight rows map to slots 0–7, shown as F5–F12. The legacy flag selects a stacked layout instead
+/// Eight rows map to slots 0–7, shown as F5–F12. The stacked flag selects a stacked layout instead
 /// of fixed positions over skin art.
 /// </summary>
 public sealed class ItemSettingsEditor : DesignFlowPanel
@@ -24,12 +24,12 @@ public sealed class ItemSettingsEditor : DesignFlowPanel
     readonly TextBox[] thresholds=new TextBox[8],messages=new TextBox[8];
     public ItemSettingsEditor(Profile profile):this(profile,false){}
     public bool PageSwitchSpeechEnabled{get;private set;}
-    public ItemSettingsEditor(Profile profile,bool legacy)
+    public ItemSettingsEditor(Profile profile,bool stacked)
     {
         // Region is copied and passed through unchanged. Saving returns this copy rather than the
         // profile's object.
         Region=profile.ItemBarRegion==null?null:profile.ItemBarRegion.Copy();
-        if(legacy){BuildLegacy(profile);return;}
+        if(stacked){BuildStacked(profile);return;}
         Children.Add(SettingsSkin.Adaptive("label-items-intro",Intro,8,3,22,SettingsSkin.White,30));
         Children.Add(SettingsSkin.Adaptive("label-items-bar",Bar,8,86,22,SettingsSkin.White,30));
         // A null setting counts as on. Only an explicit false unchecks it.
@@ -59,23 +59,23 @@ public sealed class ItemSettingsEditor : DesignFlowPanel
             Place(messages[i],268,y-2);messages[i].HorizontalAlignment=HorizontalAlignment.Stretch;messages[i].Margin=new Thickness(268,y-2,MessageRight,0);
         }
     }
-    void BuildLegacy(Profile profile)
+    void BuildStacked(Profile profile)
     {
         var panel=new StackPanel();Children.Add(panel);
         panel.Children.Add(new TextBlock{Text=Intro,TextWrapping=TextWrapping.Wrap,Foreground=GameTheme.Ink,Margin=new Thickness(0,0,0,14)});
         panel.Children.Add(new TextBlock{Text=Bar,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,12)});
         pageSpeech=new CheckBox{Content="切換欄位語音提醒（F1／F2／F3）",IsChecked=!(profile.PageSwitchSpeechEnabled==false),Margin=new Thickness(0,6,0,14)};panel.Children.Add(pageSpeech);
-        panel.Children.Add(LegacyRow(new TextBlock{Text="快捷鍵"},new TextBlock{Text="數量 ≤"},new TextBlock{Text="自訂提醒語音"}));
+        panel.Children.Add(StackedRow(new TextBlock{Text="快捷鍵"},new TextBlock{Text="數量 ≤"},new TextBlock{Text="自訂提醒語音"}));
         for(int i=0;i<8;i++)
         {
             var rule=profile.ItemSlots!=null&&i<profile.ItemSlots.Length?profile.ItemSlots[i]:null;
             checks[i]=new CheckBox{Content="F"+(i+5),IsChecked=rule!=null&&rule.Enabled,VerticalAlignment=VerticalAlignment.Center};
             thresholds[i]=new TextBox{Text=(rule==null?0:rule.Threshold).ToString(),Padding=new Thickness(10,4,10,4),Margin=new Thickness(0,0,16,0),ToolTip=ThresholdTip};
             messages[i]=new TextBox{Text=rule==null||string.IsNullOrWhiteSpace(rule.Message)?"數量不足":rule.Message,Padding=new Thickness(10,4,10,4),MaxLength=120,ToolTip="自訂播報，例如：勇水數量不足"};
-            panel.Children.Add(LegacyRow(checks[i],thresholds[i],messages[i]));
+            panel.Children.Add(StackedRow(checks[i],thresholds[i],messages[i]));
         }
     }
-    static Grid LegacyRow(UIElement key,UIElement count,UIElement message)
+    static Grid StackedRow(UIElement key,UIElement count,UIElement message)
     {
         var row=new Grid(){Margin=new Thickness(0,3,0,3)};row.ColumnDefinitions.Add(new ColumnDefinition(){Width=new GridLength(95)});row.ColumnDefinitions.Add(new ColumnDefinition(){Width=new GridLength(130)});row.ColumnDefinitions.Add(new ColumnDefinition());
         row.Children.Add(key);Grid.SetColumn(count,1);row.Children.Add(count);Grid.SetColumn(message,2);row.Children.Add(message);return row;
