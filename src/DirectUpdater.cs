@@ -30,8 +30,8 @@ public static class DirectUpdater
         try
         {
             // Any missing file, bad JSON or missing property counts as not installed.
-            using var d = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory ?? AppContext.BaseDirectory, "installed-update.json")));
-            return string.Equals(d.RootElement.GetProperty("sha256").GetString(), release.Sha256, StringComparison.OrdinalIgnoreCase);
+            using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory ?? AppContext.BaseDirectory, "installed-update.json")));
+            return string.Equals(document.RootElement.GetProperty("sha256").GetString(), release.Sha256, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -41,19 +41,19 @@ public static class DirectUpdater
         ReleaseManifest? local = null;
         try
         {
-            var f = Path.Combine(UpdatesRoot, "direct-latest.json");
+            var file = Path.Combine(UpdatesRoot, "direct-latest.json");
             // Manifests over 64 KiB are ignored unparsed.
-            if (File.Exists(f) && new FileInfo(f).Length <= 65536)
+            if (File.Exists(file) && new FileInfo(file).Length <= 65536)
             {
-                using var d = JsonDocument.Parse(File.ReadAllText(f));
-                var e = d.RootElement;
+                using var document = JsonDocument.Parse(File.ReadAllText(file));
+                var root = document.RootElement;
                 local = new ReleaseManifest
                 {
-                    Version = e.GetProperty("version").GetString()!,
-                    Sha256 = e.GetProperty("sha256").GetString()!,
-                    Size = e.GetProperty("size").GetInt64(),
-                    PackageFile = e.GetProperty("packageFile").GetString()!,
-                    Notes = e.TryGetProperty("notes", out var n) ? n.GetString() : "本機已驗證修正包",
+                    Version = root.GetProperty("version").GetString()!,
+                    Sha256 = root.GetProperty("sha256").GetString()!,
+                    Size = root.GetProperty("size").GetInt64(),
+                    PackageFile = root.GetProperty("packageFile").GetString()!,
+                    Notes = root.TryGetProperty("notes", out var notes) ? notes.GetString() : "本機已驗證修正包",
                     IsLocal = true
                 };
                 // The result is discarded; an unparsable version throws into the catch below and
@@ -68,21 +68,21 @@ public static class DirectUpdater
         }
         catch { local = null; }
         // Local is tried first and the first usable entry wins, even if remote is newer.
-        foreach (var r in new[] { local, remote })
+        foreach (var release in new[] { local, remote })
         {
             // An equal version passes; AlreadyInstalled then filters out the same package by hash.
-            if (!PackageMetadataValid(r) || UpdateChecker.NormalizeVersion(r!.Version) < UpdateChecker.Current) continue;
-            if (AlreadyInstalled(r)) continue;
-            if (r.IsLocal)
+            if (!PackageMetadataValid(release) || UpdateChecker.NormalizeVersion(release!.Version) < UpdateChecker.Current) continue;
+            if (AlreadyInstalled(release)) continue;
+            if (release.IsLocal)
             {
-                if (File.Exists(Path.Combine(UpdatesRoot, r.PackageFile))) return r;
+                if (File.Exists(Path.Combine(UpdatesRoot, release.PackageFile))) return release;
             }
             else
             {
                 // Called only so an invalid URL skips the remote release.
-                try { _ = UpdateChecker.PackageUri(r.DownloadUrl); }
+                try { _ = UpdateChecker.PackageUri(release.DownloadUrl); }
                 catch { continue; }
-                return r;
+                return release;
             }
         }
         return null;
@@ -155,7 +155,7 @@ public static class DirectUpdater
                         }
                     }
                 }
-                using (var p = File.OpenRead(partial)) Verify(p, release);
+                using (var stream = File.OpenRead(partial)) Verify(stream, release);
                 // Only verified data ever reaches the package path.
                 File.Move(partial, package);
             }
@@ -357,15 +357,15 @@ public static class DirectUpdater
             Marshal.FinalReleaseComObject(item);
             Marshal.FinalReleaseComObject(shell);
             var pins = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(directory, "background-client-pin.json")))!;
-            using var m = JsonDocument.Parse(File.ReadAllText(manifest));
+            using var document = JsonDocument.Parse(File.ReadAllText(manifest));
             // The pending file is created next to activeFile so the move stays on one volume.
             var transaction = activeFile + ".pending-" + Guid.NewGuid().ToString("N");
             File.WriteAllText(transaction, JsonSerializer.Serialize(new
             {
                 Directory = directory,
                 AllowedHashes = pins,
-                Sha256 = m.RootElement.GetProperty("sha256").GetString(),
-                Version = m.RootElement.GetProperty("version").GetString(),
+                Sha256 = document.RootElement.GetProperty("sha256").GetString(),
+                Version = document.RootElement.GetProperty("version").GetString(),
                 SwitchedUtc = DateTime.UtcNow
             }));
             // 以同磁碟原子 rename 提交，避免讀取端看到截斷或舊新交錯的activation。

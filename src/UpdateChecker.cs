@@ -22,8 +22,8 @@ public static class UpdateChecker
     /// </summary>
     public static Version NormalizeVersion(string? text)
     {
-        var v = Version.Parse(text ?? throw new FormatException("缺少版本號。"));
-        return v.Revision > 0 ? v : new Version(v.Major, v.Minor, Math.Max(v.Build, 0));
+        var version = Version.Parse(text ?? throw new FormatException("缺少版本號。"));
+        return version.Revision > 0 ? version : new Version(version.Major, version.Minor, Math.Max(version.Build, 0));
     }
 
     /// <summary>
