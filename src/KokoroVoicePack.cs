@@ -57,13 +57,13 @@ public sealed class KokoroVoicePack
             catch { return false; }
         }
     }
-    private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(90);
+    private static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(90);
 
     /// <summary>
     /// Waits at most 90 seconds for one line; a null line means the worker closed its output.
     /// </summary>
     private string Read(CancellationToken cancellation) =>
-        worker!.StandardOutput.ReadLineAsync(cancellation).AsTask().WaitAsync(StartTimeout, cancellation).GetAwaiter().GetResult() ?? throw new IOException("本機語音引擎已關閉。");
+        worker!.StandardOutput.ReadLineAsync(cancellation).AsTask().WaitAsync(ReadTimeout, cancellation).GetAwaiter().GetResult() ?? throw new IOException("本機語音引擎已關閉。");
     private void Start(CancellationToken cancellation)
     {
         // A running worker is reused; an exited one is disposed by Reset before a new one starts.
