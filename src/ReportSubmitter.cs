@@ -18,8 +18,8 @@ namespace LineageStatusMonitor
             var result=new ReportSubmission{Id=Guid.NewGuid().ToString("N"),Report=new DiagnosticReport{SchemaVersion=report.SchemaVersion,AppVersion=report.AppVersion,CreatedUtc=report.CreatedUtc,OperatingSystem=report.OperatingSystem,Problem=report.Problem,UserNotes=report.UserNotes,Privacy=report.Privacy,Roles=(report.Roles??new DiagnosticSample[0][]).Select(r=>(r??new DiagnosticSample[0]).ToArray()).ToArray()}};
             while(true)
             {
-                byte[] exactArray;using(var stream=new MemoryStream()){new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(DiagnosticReport)).WriteObject(stream,result.Report);exactArray=stream.ToArray();}
-                using(var document=JsonDocument.Parse(exactArray))result.Payload=JsonSerializer.SerializeToUtf8Bytes(new{reportId=result.Id,diagnosticsTruncated=result.DiagnosticsTruncated,diagnosticReport=document.RootElement});
+                byte[] reportJson;using(var stream=new MemoryStream()){new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(DiagnosticReport)).WriteObject(stream,result.Report);reportJson=stream.ToArray();}
+                using(var document=JsonDocument.Parse(reportJson))result.Payload=JsonSerializer.SerializeToUtf8Bytes(new{reportId=result.Id,diagnosticsTruncated=result.DiagnosticsTruncated,diagnosticReport=document.RootElement});
                 // Returns only when the whole envelope, including the id and the truncation flag,
                 // fits in 256 KiB.
                 if(result.Payload.Length<=MaximumBytes)return result;
