@@ -9,7 +9,7 @@ public static class UserGuideTheme
  /// The reference sheet is loaded once, on the first crop, and every later crop reuses it. Each
  /// crop is frozen so the same bitmap can back several elements.
  /// </summary>
- static BitmapSource? reference;static ImageSource Crop(int x,int y,int w,int h){ reference ??= UiPalette.LoadOriginal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"catalog","ui","user-guide-reference-20261018","reference.png"),false);var b=new CroppedBitmap(reference,new Int32Rect(x,y,w,h));b.Freeze();return b;}
+ static BitmapSource? reference;static ImageSource Crop(int x,int y,int w,int h){ reference ??= UiPalette.LoadOriginal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"catalog","ui","user-guide-reference-20261018","reference.png"),false);var cropped=new CroppedBitmap(reference,new Int32Rect(x,y,w,h));cropped.Freeze();return cropped;}
  static Image Art(int x,int y,int w,int h)=>new(){Source=Crop(x,y,w,h),Stretch=Stretch.Fill,IsHitTestVisible=false};
  public static FrameworkElement Sidebar(ListBox chapters)
  {
@@ -64,16 +64,16 @@ public static class UserGuideTheme
  static FrameworkElement Icon(int index)
  {
   var canvas=new Canvas{Width=40,Height=44};var gold=new LinearGradientBrush(Color.FromRgb(255,233,167),Color.FromRgb(163,111,35),90);
-  void P(string data){canvas.Children.Add(new System.Windows.Shapes.Path{Data=Geometry.Parse(data),Stroke=gold,StrokeThickness=2.2,StrokeLineJoin=PenLineJoin.Round});}
+  void AddPath(string data){canvas.Children.Add(new System.Windows.Shapes.Path{Data=Geometry.Parse(data),Stroke=gold,StrokeThickness=2.2,StrokeLineJoin=PenLineJoin.Round});}
   switch(index){
    // An arc whose end point equals its start point draws nothing, so the end sits 0.1 px to the
    // left (20,5 to 19.9,5) to get a near-full circle. The default case's ring does the same.
-   case 0:P("M20,2 L20,42 M0,22 L40,22 M20,5 A17,17 0 1 1 19.9,5 M20,11 L25,22 20,33 15,22 Z");break;
-   case 1:P("M20,3 L20,12 M20,8 C3,9 3,28 9,34 L13,24 15,42 20,35 25,42 27,24 31,34 C37,28 37,9 20,8 M9,16 L20,21 31,16 M20,21 L20,35");break;
-   case 2:P("M4,19 L36,19 36,39 4,39 Z M4,19 L7,9 33,9 36,19 M5,24 L35,24 M12,20 L12,38 M28,20 L28,38 M18,23 L22,23 22,30 18,30 Z");break;
-   case 3:P("M5,5 L16,16 11,21 0,10 Z M12,18 L34,40 38,36 16,14 M36,5 L25,16 30,21 41,10 Z M29,18 L7,40 3,36 25,14");break;
-   case 4:P("M6,4 L34,4 34,40 6,40 Z M12,13 L28,13 M12,20 L28,20 M12,27 L28,27 M12,34 L23,34");break;
-   default:P("M20,3 A19,19 0 1 1 19.9,3 M13,16 C13,6 31,9 26,20 L20,25 20,29 M20,34 L20,36");break;
+   case 0:AddPath("M20,2 L20,42 M0,22 L40,22 M20,5 A17,17 0 1 1 19.9,5 M20,11 L25,22 20,33 15,22 Z");break;
+   case 1:AddPath("M20,3 L20,12 M20,8 C3,9 3,28 9,34 L13,24 15,42 20,35 25,42 27,24 31,34 C37,28 37,9 20,8 M9,16 L20,21 31,16 M20,21 L20,35");break;
+   case 2:AddPath("M4,19 L36,19 36,39 4,39 Z M4,19 L7,9 33,9 36,19 M5,24 L35,24 M12,20 L12,38 M28,20 L28,38 M18,23 L22,23 22,30 18,30 Z");break;
+   case 3:AddPath("M5,5 L16,16 11,21 0,10 Z M12,18 L34,40 38,36 16,14 M36,5 L25,16 30,21 41,10 Z M29,18 L7,40 3,36 25,14");break;
+   case 4:AddPath("M6,4 L34,4 34,40 6,40 Z M12,13 L28,13 M12,20 L28,20 M12,27 L28,27 M12,34 L23,34");break;
+   default:AddPath("M20,3 A19,19 0 1 1 19.9,3 M13,16 C13,6 31,9 26,20 L20,25 20,29 M20,34 L20,36");break;
   }return canvas;
  }
 }
@@ -194,9 +194,9 @@ public static class UserGuideEntry
  public static readonly Int32Rect Area=new(GuildEmblemAdEntry.Area.X-GuildEmblemAdEntry.Area.Width-8,981,120,46);
  public static void Add(Canvas canvas)
  {
-  var b=new Button{Content="使用說明",ToolTip="查看操作步驟與常見問題",Tag="UserGuideEntry"};
+  var button=new Button{Content="使用說明",ToolTip="查看操作步驟與常見問題",Tag="UserGuideEntry"};
   // The window is looked up at click time. Nothing happens unless the window is a MainWindow.
-  b.Click+=(_,_)=>(Window.GetWindow(b) as MainWindow)?.OpenUserGuide();
-  MainFrameSkin.Gold(b,Area.X,Area.Y,Area.Width,Area.Height,false,18,true);b.Tag="UserGuideEntry";canvas.Children.Add(b);
+  button.Click+=(_,_)=>(Window.GetWindow(button) as MainWindow)?.OpenUserGuide();
+  MainFrameSkin.Gold(button,Area.X,Area.Y,Area.Width,Area.Height,false,18,true);button.Tag="UserGuideEntry";canvas.Children.Add(button);
  }
 }
