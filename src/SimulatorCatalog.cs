@@ -32,13 +32,13 @@ public class EnchantCatalog
 		if (Items == null || Items.Count == 0 || Items.Count > 10000)
 			throw new InvalidDataException("道具庫必須有 1～10000 筆資料。");
 		var ids = new HashSet<string>();
-		foreach (var i in Items) {
-			if (i == null || string.IsNullOrWhiteSpace(i.Id) || string.IsNullOrWhiteSpace(i.Name) || !ids.Add(i.Id))
+		foreach (var item in Items) {
+			if (item == null || string.IsNullOrWhiteSpace(item.Id) || string.IsNullOrWhiteSpace(item.Name) || !ids.Add(item.Id))
 				throw new InvalidDataException("道具 ID／名稱不可空白，ID 不可重複。");
-			if (i.Category != "weapon" && i.Category != "armor" && i.Category != "scroll")
+			if (item.Category != "weapon" && item.Category != "armor" && item.Category != "scroll")
 				throw new InvalidDataException("Category 必須為 weapon、armor 或 scroll。");
-			if (i.SafeLevel < 0 || i.SafeLevel > 30) throw new InvalidDataException("SafeLevel 必須為 0～30。");
-			if (i.Category == "scroll" && i.ScrollTarget != "weapon" && i.ScrollTarget != "armor")
+			if (item.SafeLevel < 0 || item.SafeLevel > 30) throw new InvalidDataException("SafeLevel 必須為 0～30。");
+			if (item.Category == "scroll" && item.ScrollTarget != "weapon" && item.ScrollTarget != "armor")
 				throw new InvalidDataException("卷軸需指定武器或防具。");
 		}
 	}
