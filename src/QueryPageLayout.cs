@@ -97,7 +97,7 @@ internal static class QueryPageLayout
     {
         var scroll = new DecoratedScrollViewer(page, "query", content)
         {
-            Width = width + 34 + 12.0,
+            Width = width + SettingsControlTheme.ScrollWidth + 12.0,
             Height = height
         };
         scroll.Inner.Width = width;
